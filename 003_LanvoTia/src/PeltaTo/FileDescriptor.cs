@@ -1,0 +1,56 @@
+using System;
+
+namespace PeltaTo
+{
+/// <summary>
+/// Дескриптор архива Raltano
+/// </summary>
+	internal class FileDescriptor
+	{
+		// Тип файла архива
+		public enum Type
+		{
+			Events_Arch = 0,
+			Hour_Arch,
+			Daily_Arch,
+			Month_Arch,
+			Size_Arch
+		}
+		
+		public ushort _fileno;		// Порядковый номер файла конфигурации
+		public ushort _descrlength;	// Длина дескриптора в байтах
+		public ushort _rectype;		// Тип записи
+		public ushort _reccount;	// Количество записей в файле
+		public ushort _reclength;	// Размер одной записи в байтах
+		public ushort _filetype;	// Тип файла архива
+		public ushort _nextidx;		// Номер следующей записи для записи
+		/// <summary>
+		/// The only 32-bit field; all others are 16-bit.
+		/// </summary>
+		public uint _totalCounter;	// Общее количество записей
+			
+		public FileDescriptor()
+		{
+			_fileno = 0;
+			_descrlength = 0;
+			_rectype = 0;
+			_reccount = 0;
+			_reclength = 0;
+			_filetype = 0;
+			_nextidx = 0;
+			_totalCounter = 0;
+		}
+		
+		public void CopyFrom(FileDescriptor src)
+		{
+			_fileno = src._fileno;
+			_descrlength = src._descrlength;
+			_rectype = src._rectype;
+			_reccount = src._reccount;
+			_reclength = src._reclength;
+			_filetype = src._filetype;
+			_nextidx = src._nextidx;
+			_totalCounter = src._totalCounter;
+		}
+	}
+}
