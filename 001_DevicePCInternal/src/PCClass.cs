@@ -1,8 +1,8 @@
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
-using InSAT.Library.Interfaces2;
 using InSAT.OPC;
+using Device_TV7_Internal;
 
 namespace Device_PC_Internal
 {

@@ -1,5 +1,4 @@
 using CommonNamespace;
-using Insat.Opc;
 using InSAT.MasterOpc.Common;
 
 namespace LanvoTia
@@ -42,14 +41,13 @@ namespace LanvoTia
         public virtual TypeError GetConnect()
         {
             // Deliberately throws instead of returning a TypeError: a subclass that forgets to
-            // override fails loudly, and the message carries the configured Kind. The cast assumes
-            // _options implements IOptions.
-            throw new ExceptionEx(string.Format("Метод BasicDevice::GetConnect не должен был вызываться для {0}", ((IOptions)_options).Kind), _driver.Services);
+            // override fails loudly, and the message carries the configured Kind.
+            throw new ExceptionEx(string.Format("Метод BasicDevice::GetConnect не должен был вызываться для {0}", _options.Kind), _driver.Services);
         }
 
         public virtual TypeError WorkLoop()
         {
-            throw new ExceptionEx(string.Format("Метод BasicDevice::WorkLoop не должен был вызываться для {0}", ((IOptions)_options).Kind), _driver.Services);
+            throw new ExceptionEx(string.Format("Метод BasicDevice::WorkLoop не должен был вызываться для {0}", _options.Kind), _driver.Services);
         }
 
 

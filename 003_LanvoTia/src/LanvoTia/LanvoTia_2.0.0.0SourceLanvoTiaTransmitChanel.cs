@@ -451,7 +451,7 @@ namespace LanvoTia
                     {
                         case State.connect:
                             {
-                                if (_worker.Connect() == CommonNamespace.CodeError._noerror)
+                                if (_worker.Connect() == CommonNamespace.TypeError.no_error)
                                     _state = State.connect;
                                 break;
                             }
@@ -463,7 +463,7 @@ namespace LanvoTia
                                 // short.
                                 if (cmd == State.exit)
                                     _worker._stop = false;
-                                if (_worker.Disconnect() == CommonNamespace.CodeError._noerror)
+                                if (_worker.Disconnect() == CommonNamespace.TypeError.no_error)
                                     _state = State.disconnect;
                                 if (cmd == State.exit)
                                     return;
@@ -476,7 +476,7 @@ namespace LanvoTia
                                 {
                                     // If no device answered on a pass, the channel is dropped so
                                     // it can reconnect. This is skipped while a stop is pending.
-                                    if (Work() == 0 && _worker._stop == false && _worker.Disconnect() == CommonNamespace.CodeError._noerror)
+                                    if (Work() == 0 && _worker._stop == false && _worker.Disconnect() == CommonNamespace.TypeError.no_error)
                                         _state = State.disconnect;
 
                                 }
@@ -534,7 +534,7 @@ namespace LanvoTia
                             {
                                 case BasicDevice.State.disconnected:
                                     {
-                                        if (device.GetConnect() == CommonNamespace.CodeError._noerror)
+                                        if (device.GetConnect() == CommonNamespace.TypeError.no_error)
                                         {
                                             device._state = BasicDevice.State.connected;
                                             numGood++;
@@ -543,7 +543,7 @@ namespace LanvoTia
                                     break;
                                 case BasicDevice.State.connected:
                                     {
-                                        if (device.WorkLoop() != CommonNamespace.CodeError._noerror)
+                                        if (device.WorkLoop() != CommonNamespace.TypeError.no_error)
                                             device._state = BasicDevice.State.disconnected;
                                         else
                                             numGood++;

@@ -72,7 +72,7 @@ namespace LanvoTia
 			ExceptionEx.Informer(exception);
 			if (_logger!=null)
 			{
-				_logger.AddMessage(CommonNamespace.ClassError.logicerror_error, 0,
+				_logger.AddMessage(CommonNamespace.ClassError.exception_error, 0,
 					"class " + GetType().ToString() + " method " + method + ": " + exception);
 			}
 		}

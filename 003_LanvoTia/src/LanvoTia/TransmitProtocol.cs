@@ -82,7 +82,7 @@ namespace LanvoTia
 
                     //////////
                     // ReadData
-                    switch (ret = _tcw.ReadData(_buf._rBuffer, _buf._rLength, out nBytesRead, msTimeout))
+                    switch (ret = _tcw.ReadData(_buf._rBuffer, _buf._rLength, ref nBytesRead, msTimeout))
                     {
                         case TypeError.no_error:
                             // Reads append at _rLength, so a reply that arrives in pieces builds

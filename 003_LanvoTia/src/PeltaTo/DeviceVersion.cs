@@ -118,17 +118,17 @@ namespace PeltaTo
 
             try
             {
-                Common.UInt16ToBuffer(_DeviceType, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_HardwareVersion, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_SoftwareVersion, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_CrcPoMean, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_CrcPoNoMean, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_CrcTunes, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_CrcKalibr, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_Model, buffer, offset + nBytes, out nBytes);
-                Common.UInt32ToBuffer(_SerialNumVar, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_Software, buffer, offset + nBytes, out nBytes);
-                Common.UInt16ToBuffer(_ServiceFields, buffer, offset + nBytes, out nBytes);
+                Common.UInt16ToBuffer(_DeviceType, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_HardwareVersion, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_SoftwareVersion, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_CrcPoMean, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_CrcPoNoMean, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_CrcTunes, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_CrcKalibr, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_Model, buffer, offset + nBytes, ref nBytes);
+                Common.UInt32ToBuffer(_SerialNumVar, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_Software, buffer, offset + nBytes, ref nBytes);
+                Common.UInt16ToBuffer(_ServiceFields, buffer, offset + nBytes, ref nBytes);
                 if (nBytes != Size)
                     logger.AddMessage(
                         ClassError.exception_error, 0,

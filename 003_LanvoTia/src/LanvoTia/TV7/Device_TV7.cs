@@ -49,10 +49,10 @@ namespace LanvoTia.TV7
         private TimeSpan _minSubscribeInterval = new TimeSpan(0, 0, 5);			
         private ItemEvents _itemEvents = new ItemEvents();			
 
-        private ClientCommandArray[] _cmdArray_Read = new ClientCommandArray[(int)CItemProperties.Type.COUNT];
-        private ClientCommandArray[] _cmdArray_Write = new ClientCommandArray[(int)CItemProperties.Type.COUNT];
-        private ClientCommandArray[] _cmdArray_HistoryRead = new ClientCommandArray[(int)CItemProperties.Type.COUNT];
-        private ClientCommandArray[] _cmdArray_HistoryReadAsync = new ClientCommandArray[(int)CItemProperties.Type.COUNT];
+        private ClientCommandArray[] _cmdArray_Read = new ClientCommandArray[(int)CItemProperties.Type.Size];
+        private ClientCommandArray[] _cmdArray_Write = new ClientCommandArray[(int)CItemProperties.Type.Size];
+        private ClientCommandArray[] _cmdArray_HistoryRead = new ClientCommandArray[(int)CItemProperties.Type.Size];
+        private ClientCommandArray[] _cmdArray_HistoryReadAsync = new ClientCommandArray[(int)CItemProperties.Type.Size];
 
         private ModbusExtendErrors _extErrors = new ModbusExtendErrors();
 
@@ -72,8 +72,8 @@ namespace LanvoTia.TV7
         /// </summary>
         private TimeSpan _analizeArchiveRangeRepiod = new TimeSpan(0, 20, 0);
 
-        private ArchiveAsyncCash[] _asyncArchiveCash = new ArchiveAsyncCash[(int)CItemProperties.Async.Count];
-        private AsyncArchRead[] _asyncArchRead = new AsyncArchRead[(int)CItemProperties.Async.Count];
+        private ArchiveAsyncCash[] _asyncArchiveCash = new ArchiveAsyncCash[(int)CItemProperties.Async.Size];
+        private AsyncArchRead[] _asyncArchRead = new AsyncArchRead[(int)CItemProperties.Async.Size];
 
         public ConnectionParams.ProtoType _protoType = ConnectionParams.ProtoType._modbusrtu;		        
         public int _repeatCnt = 5;																								        
@@ -116,9 +116,9 @@ namespace LanvoTia.TV7
 
             // Each item type has its own subscription state and its own four command queues,
             // indexed by (int)CItemProperties.Type.
-            _subscribeProperties = new SubscribeProperties[(int)CItemProperties.Type.COUNT];
+            _subscribeProperties = new SubscribeProperties[(int)CItemProperties.Type.Size];
 
-            for (int i = 0; i < (int)CItemProperties.Type.COUNT; i++)
+            for (int i = 0; i < (int)CItemProperties.Type.Size; i++)
             {
                 _subscribeProperties[i] = new SubscribeProperties();
                 _cmdArray_Read[i] = new ClientCommandArray();
@@ -127,7 +127,7 @@ namespace LanvoTia.TV7
                 _cmdArray_HistoryReadAsync[i] = new ClientCommandArray();
             }
 
-            for (int i = 0; i < (int)CItemProperties.Async.Count; i++)
+            for (int i = 0; i < (int)CItemProperties.Async.Size; i++)
             {
                 _asyncArchiveCash[i] = new ArchiveAsyncCash();
                 _asyncArchRead[i] = new AsyncArchRead();
@@ -268,13 +268,13 @@ namespace LanvoTia.TV7
 
             // Only three items can be written: time correction, temperature threshold and active
             // database. Any other item gets E_FAIL at once.
-            if (attr._data._type == CItemProperties.Type.SERVICE)			
+            if (attr._data._type == CItemProperties.Type.Service)			
             {
                 switch (subType)
                 {
                     // The password is only stored on the driver side, with no device I/O. It is
                     // sent before each protected write.
-                    case (int)CItemProperties.ServiceSubType.PASSWORD:	
+                    case (int)CItemProperties.Service.Password:	
                         try
                         {
                             _tv7._password = (string)value;
@@ -287,21 +287,21 @@ namespace LanvoTia.TV7
                             break;
                         }
                         return;
-                    case (int)CItemProperties.ServiceSubType.CORRECTION:	
+                    case (int)CItemProperties.Service.TimeCorrection:	
                         ok = true;
                         break;
                 }
             }
-            else if (attr._data._type == CItemProperties.Type.TUNES)		
+            else if (attr._data._type == CItemProperties.Type.Tunes)		
             {
-                if (subType == (int)CItemProperties.TunesSubType.TXTHREATY)	
+                if (subType == (int)CItemProperties.Tunes.Wi_txThreaty)	
                 {
                     ok = true;
                 }
             }
-            else if (attr._data._type == CItemProperties.Type.CURRENT)		
+            else if (attr._data._type == CItemProperties.Type.Current)		
             {
-                if (subType == (int)CItemProperties.CurrentSubType.ACTIVEBD)		
+                if (subType == (int)CItemProperties.Values.ActiveBd)		
                 {
                     ok = true;
                 }
@@ -437,7 +437,7 @@ namespace LanvoTia.TV7
 
             try
             {
-                if (attr._data._type == CItemProperties.Type.CONNECTION)	
+                if (attr._data._type == CItemProperties.Type.Connection)	
                 {
                     // The connection item is true only while the device handshake succeeded and
                     // the channel is connected.
@@ -634,16 +634,16 @@ namespace LanvoTia.TV7
 
             switch (t)
             {
-                case CItemProperties.Type.ARCH_HOUR:
+                case CItemProperties.Type.HourArchive:
                     record = _hourArchiveCash.Search(date);
                     break;
-                case CItemProperties.Type.ARCH_DAILY:
+                case CItemProperties.Type.DailyArchive:
                     record = _dailyArchiveCash.Search(date);
                     break;
-                case CItemProperties.Type.ARCH_MONTH:
+                case CItemProperties.Type.MonthArchive:
                     record = _monthArchiveCash.Search(date);
                     break;
-                case CItemProperties.Type.ARCH_ITOGO:
+                case CItemProperties.Type.ItogoArchive:
                     record = _itogoArchiveCash.Search(date);
                     break;
                 default:
@@ -662,7 +662,7 @@ namespace LanvoTia.TV7
             CItemProperties.Type type;
             TypeError err = TypeError.no_error;
             Chrono timeoutDateChrono = new Chrono();
-            CItemProperties.Type timeoutType = CItemProperties.Type.COUNT;
+            CItemProperties.Type timeoutType = CItemProperties.Type.Size;
             DateTime now = DateTime.Now;
             bool needMakeRangeCmd = false;
 
@@ -675,7 +675,7 @@ namespace LanvoTia.TV7
                 }
                 else if (DateTime.Now - _lastAnalizeArchiveRange >= _analizeArchiveRangeRepiod)		
                 {
-                    for (k = 0; k < (int)CItemProperties.Type.COUNT; k++)
+                    for (k = 0; k < (int)CItemProperties.Type.Size; k++)
                     {
                         if (_cmdArray_HistoryRead[k].GetCount() > 0)									
                         {
@@ -705,7 +705,7 @@ namespace LanvoTia.TV7
                 {
                     _itemEvents._archiveNotReadyCnt = 0;
                     _lastAnalizeArchive = now;
-                    for (k = 0; k < (int)CItemProperties.Type.COUNT; k++)
+                    for (k = 0; k < (int)CItemProperties.Type.Size; k++)
                     {
                         type = (CItemProperties.Type)k;
 
@@ -776,19 +776,19 @@ namespace LanvoTia.TV7
 
             switch (t)
             {
-                case CItemProperties.Type.ARCH_HOUR:
+                case CItemProperties.Type.HourArchive:
                     first = intervalDates.Hour[0];
                     last = intervalDates.Hour[1];
                     break;
-                case CItemProperties.Type.ARCH_DAILY:
+                case CItemProperties.Type.DailyArchive:
                     first = intervalDates.Daily[0];
                     last = intervalDates.Daily[1];
                     break;
-                case CItemProperties.Type.ARCH_MONTH:
+                case CItemProperties.Type.MonthArchive:
                     first = intervalDates.Month[0];
                     last = intervalDates.Month[1];
                     break;
-                case CItemProperties.Type.ARCH_ITOGO:
+                case CItemProperties.Type.ItogoArchive:
                     first = intervalDates.Itogi[0];
                     last = intervalDates.Itogi[1];
                     break;
@@ -904,18 +904,18 @@ namespace LanvoTia.TV7
                     CItemProperties.Type stepType = type;
                     switch (stepType)
                     {
-                        case CItemProperties.Type.ARCH_HOUR:
+                        case CItemProperties.Type.HourArchive:
                             Date.DATE_BrowseHour(true, cmd._hdaLastDate);
                             break;
                         // Daily records are keyed to the report hour of the device settings. The
                         // cursor is moved to that hour before stepping one day, so cache lookups
                         // match the stored keys.
-                        case CItemProperties.Type.ARCH_DAILY:
+                        case CItemProperties.Type.DailyArchive:
                             // добавили согласования по часу суток
                             cmd._hdaLastDate.ti_hour = _tunes._systemTunes._reportHour;
                             Date.DATE_BrowseDay(true, cmd._hdaLastDate);
                             break;
-                        case CItemProperties.Type.ARCH_MONTH:
+                        case CItemProperties.Type.MonthArchive:
                             //Месячные данные - Расчетный день месяца и Расчетный час дня согласования 
                             cmd._hdaLastDate.da_day = _tunes._systemTunes._reportDay;
                             cmd._hdaLastDate.ti_hour = _tunes._systemTunes._reportHour;
@@ -929,7 +929,7 @@ namespace LanvoTia.TV7
                             break;
                         // The total archive steps one day and then sets the report hour. This is
                         // the reverse order of the daily case.
-                        case CItemProperties.Type.ARCH_ITOGO:
+                        case CItemProperties.Type.ItogoArchive:
                             Date.DATE_BrowseDay(true, cmd._hdaLastDate);
                             cmd._hdaLastDate.ti_hour = _tunes._systemTunes._reportHour;
                             break;
@@ -958,18 +958,18 @@ namespace LanvoTia.TV7
             int count;
             ClientCommand cmd = null;
             TypeError err = TypeError.no_error;
-            ClientCommandArray clientCmds = _cmdArray_HistoryReadAsync[(int)CItemProperties.Type.ARCH_ASYNC];
-            CItemProperties.Async asyncType = CItemProperties.Async.Count;
+            ClientCommandArray clientCmds = _cmdArray_HistoryReadAsync[(int)CItemProperties.Type.AsyncArchive];
+            CItemProperties.Async asyncType = CItemProperties.Async.Size;
             ArchiveAsyncCashRecord record = null;
             ItemProperties_TV7 attr;
             AsyncArchRead asyncRead = null;
             bool needMakeRangeCmd = false;
             bool needRead = false;
-            CItemProperties.Async firstAsync = CItemProperties.Async.Count;
-            bool[] asyncExists = new bool[(int)CItemProperties.Async.Count];
+            CItemProperties.Async firstAsync = CItemProperties.Async.Size;
+            bool[] asyncExists = new bool[(int)CItemProperties.Async.Size];
 
 
-            for (i = 0; i < (int)CItemProperties.Async.Count; i++)
+            for (i = 0; i < (int)CItemProperties.Async.Size; i++)
             {
                 asyncExists[i] = false;
             }
@@ -985,9 +985,9 @@ namespace LanvoTia.TV7
 
                     switch (asyncType)
                     {
-                        case CItemProperties.Async.DataBase:
-                        case CItemProperties.Async.Events:
-                        case CItemProperties.Async.Diagnostic:
+                        case CItemProperties.Async.CBD:
+                        case CItemProperties.Async.Admin:
+                        case CItemProperties.Async.Diagn:
                             break;
                         default:
                             continue;
@@ -1014,7 +1014,7 @@ namespace LanvoTia.TV7
                 }
                 else if (DateTime.Now - _lastAnalizeArchiveAsyncRange >= _analizeArchiveRangeRepiod)	
                 {
-                    for (i = 0; i < (int)CItemProperties.Async.Count; i++)
+                    for (i = 0; i < (int)CItemProperties.Async.Size; i++)
                     {
                         if (asyncExists[i])											
                         {
@@ -1045,7 +1045,7 @@ namespace LanvoTia.TV7
                 }
             }
 
-            for (i = 0; i < (int)CItemProperties.Async.Count; i++)
+            for (i = 0; i < (int)CItemProperties.Async.Size; i++)
             {
                 if (asyncExists[i])												
                 {
@@ -1055,7 +1055,7 @@ namespace LanvoTia.TV7
                     // DataBase, Events, Diagnostic, is read in this pass. Others wait for later
                     // passes.
                     if (asyncRead._readstate == AsyncArchRead.State.read && asyncRead._cnttoreadtotal > 0 &&
-                        firstAsync == CItemProperties.Async.Count)					
+                        firstAsync == CItemProperties.Async.Size)					
                     {
                         firstAsync = (CItemProperties.Async)i;
                         // At most 15 records are requested at once, because the read size is the
@@ -1127,7 +1127,7 @@ namespace LanvoTia.TV7
                 }
             }
 
-            if (firstAsync != CItemProperties.Async.Count)				
+            if (firstAsync != CItemProperties.Async.Size)				
             {
                 asyncRead = _asyncArchRead[(int)firstAsync];
 
@@ -1168,9 +1168,9 @@ namespace LanvoTia.TV7
                     {
                         switch (asyncType)
                         {
-                            case CItemProperties.Async.DataBase:
-                            case CItemProperties.Async.Events:
-                            case CItemProperties.Async.Diagnostic:
+                            case CItemProperties.Async.CBD:
+                            case CItemProperties.Async.Admin:
+                            case CItemProperties.Async.Diagn:
                                 break;
                             default:    
                                 continue;
@@ -1193,7 +1193,7 @@ namespace LanvoTia.TV7
                                     {
                                         string s;
 
-                                        if (asyncType == CItemProperties.Async.DataBase)
+                                        if (asyncType == CItemProperties.Async.CBD)
                                         {
                                             // DataBase records carry an old and a new value, so
                                             // they are shown as "description: from A to B". The
@@ -1276,13 +1276,13 @@ namespace LanvoTia.TV7
             attr._item._historyread = new DriverItem.DelegateHistoryRead(HistoryRead);
 
             // обнуляем значение
-            attr._data._type = CItemProperties.Type.COUNT;
+            attr._data._type = CItemProperties.Type.Size;
             attr._data._subtype = -1;
 
             if (kind == _PROPERTIES_DEV_CONNECTION)
             {
                 GetConnectionProperties(attr._item._options);
-                attr._data._type = CItemProperties.Type.CONNECTION;
+                attr._data._type = CItemProperties.Type.Connection;
             }
             else if (kind.StartsWith("Common_"))
             {
@@ -1302,37 +1302,37 @@ namespace LanvoTia.TV7
             else if (kind.StartsWith("Current_"))
             {
                 kind = kind.Replace("Current_", "");
-                Parse_Values(kind, attr, CItemProperties.Type.CURRENT);
+                Parse_Values(kind, attr, CItemProperties.Type.Current);
             }
             else if (kind.StartsWith("ArchHour_"))
             {
                 kind = kind.Replace("ArchHour_", "");
-                Parse_Values(kind, attr, CItemProperties.Type.ARCH_HOUR);
+                Parse_Values(kind, attr, CItemProperties.Type.HourArchive);
             }
             else if (kind.StartsWith("ArchDaily_"))
             {
                 kind = kind.Replace("ArchDaily_", "");
-                Parse_Values(kind, attr, CItemProperties.Type.ARCH_DAILY);
+                Parse_Values(kind, attr, CItemProperties.Type.DailyArchive);
             }
             else if (kind.StartsWith("ArchMonth_"))
             {
                 kind = kind.Replace("ArchMonth_", "");
-                Parse_Values(kind, attr, CItemProperties.Type.ARCH_MONTH);
+                Parse_Values(kind, attr, CItemProperties.Type.MonthArchive);
             }
             else if (kind.StartsWith("ArchItog_"))
             {
                 kind = kind.Replace("ArchItog_", "");
-                Parse_Values(kind, attr, CItemProperties.Type.ARCH_ITOGO);
+                Parse_Values(kind, attr, CItemProperties.Type.ItogoArchive);
             }
             else if (kind.StartsWith("ArchAsync_"))
             {
                 kind = kind.Replace("ArchAsync_", "");
-                Parse_Async(kind, attr, CItemProperties.Type.ARCH_ASYNC);
+                Parse_Async(kind, attr, CItemProperties.Type.AsyncArchive);
             }
             else if (kind.StartsWith("Service_"))
             {
                 kind = kind.Replace("Service_", "");
-                Parse_Service(kind, attr, CItemProperties.Type.SERVICE);
+                Parse_Service(kind, attr, CItemProperties.Type.Service);
             }
             else
             {
@@ -1360,23 +1360,23 @@ namespace LanvoTia.TV7
 
         private void Parse_Common(string kind, ItemProperties_TV7 iAttr)
         {
-            iAttr._data._type = CItemProperties.Type.COMMON;
+            iAttr._data._type = CItemProperties.Type.Common;
             // Common info is read once at connect and is not polled.
             iAttr._issubscribeable = false;
 
             switch (kind)
             {
                 case "Model":
-                    iAttr._data._subtype = (int)CItemProperties.CommonSubType.MODEL;
+                    iAttr._data._subtype = (int)CItemProperties.Common.Model;
                     break;
                 case "SoftwareVersion":
-                    iAttr._data._subtype = (int)CItemProperties.CommonSubType.PO;
+                    iAttr._data._subtype = (int)CItemProperties.Common.AV;
                     break;
                 case "HardwareVersion":
-                    iAttr._data._subtype = (int)CItemProperties.CommonSubType.SOFTWARE;
+                    iAttr._data._subtype = (int)CItemProperties.Common.PV;
                     break;
                 case "Serial":
-                    iAttr._data._subtype = (int)CItemProperties.CommonSubType.SERIAL;
+                    iAttr._data._subtype = (int)CItemProperties.Common.Serial;
                     break;
                 default:
                     throw new ExceptionEx(string.Format("Device_TV7::Parse_Common " +
@@ -1386,25 +1386,25 @@ namespace LanvoTia.TV7
 
         private void Parse_ArchRange(string kind, ItemProperties_TV7 iAttr)
         {
-            iAttr._data._type = CItemProperties.Type.ARCH_RANGE;
+            iAttr._data._type = CItemProperties.Type.ArchRange;
             // Range items are subscribable, but GetSubscribeProperties keeps their polling no
             // faster than the range period.
             iAttr._issubscribeable = true;
 
             if (kind == "Reset")															
             {
-                iAttr._data._subtype = (int)CItemProperties.ArchRangeSubType.RESET;
+                iAttr._data._subtype = (int)CItemProperties.ArchRange.reset;
                 return;
             }
             else if (kind.StartsWith("Start"))												
             {
                 kind = kind.Replace("Start", "");
-                iAttr._data._unit = (int)CIntervalDates.ElementSubType.START;
+                iAttr._data._unit = 0;
             }
             else if (kind.StartsWith("End"))												
             {
                 kind = kind.Replace("End", "");
-                iAttr._data._unit = (int)CIntervalDates.ElementSubType.END;
+                iAttr._data._unit = 1;
             }
             else
             {
@@ -1415,16 +1415,16 @@ namespace LanvoTia.TV7
             switch (kind)
             {
                 case "Hour":
-                    iAttr._data._subtype = (int)CItemProperties.ArchRangeSubType.HOUR;
+                    iAttr._data._subtype = (int)CItemProperties.ArchRange.hour;
                     break;
                 case "Daily":
-                    iAttr._data._subtype = (int)CItemProperties.ArchRangeSubType.DAILY;
+                    iAttr._data._subtype = (int)CItemProperties.ArchRange.daily;
                     break;
                 case "Month":
-                    iAttr._data._subtype = (int)CItemProperties.ArchRangeSubType.MONTH;
+                    iAttr._data._subtype = (int)CItemProperties.ArchRange.month;
                     break;
                 case "Itogi":
-                    iAttr._data._subtype = (int)CItemProperties.ArchRangeSubType.ITOGO;
+                    iAttr._data._subtype = (int)CItemProperties.ArchRange.itog;
                     break;
                 default:
                     throw new ExceptionEx(string.Format("Device_TV7::Parse_ArchRange " +
@@ -1442,74 +1442,74 @@ namespace LanvoTia.TV7
 
             if (kind.StartsWith("Chrono"))													
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.CHRONO;
+                iAttr._data._subtype = (int)CItemProperties.Values.Chrono;
             }
             else if (kind.StartsWith("ExtParCurr"))												
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.EXT_PAR_CURRENT;
+                iAttr._data._subtype = (int)CItemProperties.Values.ExtParCurr;
             }
             else if (kind.StartsWith("ExtPar"))												
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.EXT_PAR;
+                iAttr._data._subtype = (int)CItemProperties.Values.ExtPar;
                 // Counter-like values (totals, volumes, masses, heat and times) are read from the
                 // PARAM block. For the current type they are retyped to PARAM_AGGREGATE below.
                 // Archive types keep their own type.
-                aggregate = type == CItemProperties.Type.CURRENT;
+                aggregate = type == CItemProperties.Type.Current;
             }
             else if (kind.StartsWith("NSExtPar"))												
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.NS_EXT_PAR;
+                iAttr._data._subtype = (int)CItemProperties.Values.NSExtPar;
             }
             else if (kind.StartsWith("Events"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.EVENTS;
+                iAttr._data._subtype = (int)CItemProperties.Values.Events;
             }
             else if (kind.StartsWith("ActiveBd"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.ACTIVEBD;
-                if (type == CItemProperties.Type.CURRENT)
+                iAttr._data._subtype = (int)CItemProperties.Values.ActiveBd;
+                if (type == CItemProperties.Type.Current)
                 {
                     iAttr._iswritable = true;
                 }
             }
             else if (kind.StartsWith("HardErrors"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.HARD_ERRORS;
+                iAttr._data._subtype = (int)CItemProperties.Values.HardErrors;
             }
             else if (kind.StartsWith("DiscrInputs"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.DISCR_INPUTS;
+                iAttr._data._subtype = (int)CItemProperties.Values.DiscrInputs;
             }
             else if (kind.StartsWith("EPipeEvent"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.EPIPE_EVENT;
+                iAttr._data._subtype = (int)CItemProperties.Values.EPipeEvent;
             }
             else if (kind.StartsWith("RPipeEvent"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.RPIPE_EVENT;
+                iAttr._data._subtype = (int)CItemProperties.Values.RPipeEvent;
             }
             else if (kind.StartsWith("NsReverse"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.NS_REVERS;
+                iAttr._data._subtype = (int)CItemProperties.Values.NsReverse;
             }
             else if (kind.StartsWith("ModbusTotalCounter"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.MODBUS_TOTALCOUNTER;
+                iAttr._data._subtype = (int)CItemProperties.Values.ModbusTotalCounter;
                 aggregate = true;
             }
             else if (kind.StartsWith("DisplayTotalCounter"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.DISPLAY_TOTALCOUNTER;
+                iAttr._data._subtype = (int)CItemProperties.Values.DisplayTotalCounter;
                 aggregate = true;
             }
             else if (kind.StartsWith("NoPwrCnt"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.NOPWRCNT;
+                iAttr._data._subtype = (int)CItemProperties.Values.NoPwrCnt;
                 aggregate = true;
             }
             else if (kind.StartsWith("Qsum"))										
             {
-                iAttr._data._subtype = (int)CItemProperties.CurrentSubType.QSUM;
+                iAttr._data._subtype = (int)CItemProperties.Values.Qsum;
                 aggregate = true;
             }
             else if (kind.StartsWith("Pipe_"))														
@@ -1523,7 +1523,7 @@ namespace LanvoTia.TV7
                         "Необрабатываемое kind для {0}", _options.Kind), _driver.Services);
                 }
 
-                iAttr._data._unitType = (int)CItemProperties.UnitType.PIPE;
+                iAttr._data._unitType = (int)CItemProperties.UnitType.Pipe;
 
                 s = kind.Substring(0, p);
                 // The unit number in a name is 1-based. For example, "Pipe_2_t" gives unit index 1
@@ -1536,29 +1536,29 @@ namespace LanvoTia.TV7
                 switch (s)
                 {
                     case "t":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.t;
+                        iAttr._data._subtype = (int)CItemProperties.Values.t;
                         break;
                     case "P":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.P;
+                        iAttr._data._subtype = (int)CItemProperties.Values.P;
                         break;
                     case "Gv":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.GV;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Gv;
                         break;
                     case "Gm":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.GM;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Gm;
                         break;
                     case "WPIPE":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.W;
+                        iAttr._data._subtype = (int)CItemProperties.Values.W;
                         break;
                     case "NSPIPE":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.NS;
+                        iAttr._data._subtype = (int)CItemProperties.Values.NS;
                         break;
                     case "V":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.V;
+                        iAttr._data._subtype = (int)CItemProperties.Values.V;
                         aggregate = true;
                         break;
                     case "M":
-                        iAttr._data._subtype = (int)CItemProperties.PipeSubType.M;
+                        iAttr._data._subtype = (int)CItemProperties.Values.M;
                         aggregate = true;
                         break;
                     default:
@@ -1568,7 +1568,7 @@ namespace LanvoTia.TV7
             }
             else if (kind.StartsWith("Wi_"))														
             {
-                iAttr._data._unitType = (int)CItemProperties.UnitType.WI;
+                iAttr._data._unitType = (int)CItemProperties.UnitType.Wi;
 
                 kind = kind.Replace("Wi_", "");
                 p = kind.IndexOf('_');
@@ -1588,77 +1588,77 @@ namespace LanvoTia.TV7
                 switch (s)
                 {
                     case "WWI":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.W;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Wwi;
                         break;
                     case "NSWI":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.NS;
+                        iAttr._data._subtype = (int)CItemProperties.Values.NSwi;
                         break;
                     case "dt":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.dt;
+                        iAttr._data._subtype = (int)CItemProperties.Values.dt;
                         break;
                     case "tx":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.tx;
+                        iAttr._data._subtype = (int)CItemProperties.Values.tx;
                         break;
                     case "Px":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.Px;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Px;
                         break;
                     case "ta":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.ta;
+                        iAttr._data._subtype = (int)CItemProperties.Values.ta;
                         break;
                     case "dM":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.dM;
+                        iAttr._data._subtype = (int)CItemProperties.Values.dM;
                         aggregate = true;
                         break;
                     case "Qwi":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.Q;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Qwi;
                         aggregate = true;
                         break;
                     case "Q12":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.Q12;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Q12;
                         aggregate = true;
                         break;
                     case "Qg":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.Qg;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Qg;
                         aggregate = true;
                         break;
                     case "VNR":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.VNR;
+                        iAttr._data._subtype = (int)CItemProperties.Values.VNR;
                         aggregate = true;
                         break;
                     case "VOS":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.VOS;
+                        iAttr._data._subtype = (int)CItemProperties.Values.VOS;
                         aggregate = true;
                         break;
                     case "TVMIN":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.TVMIN;
+                        iAttr._data._subtype = (int)CItemProperties.Values.TVmin;
                         aggregate = true;
                         break;
                     case "TVMAX":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.TVMAX;
+                        iAttr._data._subtype = (int)CItemProperties.Values.TVmax;
                         aggregate = true;
                         break;
                     case "TDT":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.TDT;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Tdt;
                         aggregate = true;
                         break;
                     case "TNOPWR":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.TNOPWR;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Tnopwr;
                         aggregate = true;
                         break;
                     case "TERR":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.TERR;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Terr;
                         aggregate = true;
                         break;
                     case "SI":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.SI;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Si;
                         aggregate = true;
                         break;
                     case "T3":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.T3;
+                        iAttr._data._subtype = (int)CItemProperties.Values.T3;
                         aggregate = true;
                         break;
                     case "FT":
-                        iAttr._data._subtype = (int)CItemProperties.WISubType.FT;
+                        iAttr._data._subtype = (int)CItemProperties.Values.Ft;
                         aggregate = true;
                         break;
                     default:
@@ -1675,19 +1675,19 @@ namespace LanvoTia.TV7
             CItemProperties.Type t = type;
             switch (t)
             {
-                case CItemProperties.Type.ARCH_HOUR:
-                case CItemProperties.Type.ARCH_DAILY:
-                case CItemProperties.Type.ARCH_MONTH:
-                case CItemProperties.Type.ARCH_ITOGO:
+                case CItemProperties.Type.HourArchive:
+                case CItemProperties.Type.DailyArchive:
+                case CItemProperties.Type.MonthArchive:
+                case CItemProperties.Type.ItogoArchive:
                     iAttr._isarchive = true;
                     break;
             }
 
-            if (type == CItemProperties.Type.CURRENT)
+            if (type == CItemProperties.Type.Current)
             {
                 if (aggregate)
                 {
-                    iAttr._data._type = CItemProperties.Type.PARAM_AGGREGATE;
+                    iAttr._data._type = CItemProperties.Type.CurrentItogi;
                 }
             }
         }
@@ -1702,17 +1702,17 @@ namespace LanvoTia.TV7
 
             if (kind.StartsWith("CBD"))						
             {
-                iAttr._data._subtype = (int)CItemProperties.Async.DataBase;
+                iAttr._data._subtype = (int)CItemProperties.Async.CBD;
                 return;
             }
             else if (kind.StartsWith("Admin"))				
             {
-                iAttr._data._subtype = (int)CItemProperties.Async.Events;
+                iAttr._data._subtype = (int)CItemProperties.Async.Admin;
                 return;
             }
             else if (kind.StartsWith("Diagnostic"))			
             {
-                iAttr._data._subtype = (int)CItemProperties.Async.Diagnostic;
+                iAttr._data._subtype = (int)CItemProperties.Async.Diagn;
                 return;
             }
             throw new ExceptionEx(string.Format("Device_TV7::Parse_Async (1) Необрабатываемое kind для {0}", _options.Kind), _driver.Services);
@@ -1720,7 +1720,7 @@ namespace LanvoTia.TV7
 
         private void Parse_Tunes(string kind, ItemProperties_TV7 iAttr)
         {
-            iAttr._data._type = CItemProperties.Type.TUNES;
+            iAttr._data._type = CItemProperties.Type.Tunes;
             iAttr._issubscribeable = false;
 
             int p;
@@ -1735,22 +1735,22 @@ namespace LanvoTia.TV7
                         switch (kind)
                         {
                             case "UseBd2":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.USE_BD_1_2;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.UseBd2;
                                 break;
                             case "ChangeType":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.CHANGE_CYCLE;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.ChangeType;
                                 break;
                             case "AccessKeyboard":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.ACCESS_KEYBD;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.AccessKeyboard;
                                 break;
                             case "AccessModbus":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.ACCESS_MODBUS;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.AccessModbus;
                                 break;
                             case "Bd1Date":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.BD1_DATE;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.Bd1Date;
                                 break;
                             case "Bd2Date":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.BD2_DATE;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.Bd2Date;
                                 break;
                             default:
                                 throw new ExceptionEx(string.Format("Device_TV7::Parse_Tunes (1) Необрабатываемое kind для {0}", _options.Kind), _driver.Services);
@@ -1761,19 +1761,19 @@ namespace LanvoTia.TV7
                         switch (kind)
                         {
                             case "ReportHour":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.REPORT_HOUR;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.ReportHour;
                                 break;
                             case "ReportDay":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.REPORT_DAY;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.ReportDay;
                                 break;
                             case "UnitType":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.UNIT_TYPE;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.UnitType;
                                 break;
                             case "TermoSensor":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.TERMO_SENSOR;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.TermoSensor;
                                 break;
                             case "ClockTransfer":
-                                iAttr._data._subtype = (int)CItemProperties.TunesSubType.CLOCKTRANSFER;
+                                iAttr._data._subtype = (int)CItemProperties.Tunes.ClockTransfer;
                                 break;
                             default:
                                 throw new ExceptionEx(string.Format("Device_TV7::Parse_Tunes (2) Необрабатываемое kind для {0}", _options.Kind), _driver.Services);
@@ -1837,22 +1837,22 @@ namespace LanvoTia.TV7
             switch (kind)
             {
                 case "UseType":
-                    iAttr._data._subtype = (int)CItemProperties.TunesSubType.USETYPE_DP;
+                    iAttr._data._subtype = (int)CItemProperties.Tunes.ExtPar_UseType;
                     break;
                 case "KontType":
-                    iAttr._data._subtype = (int)CItemProperties.TunesSubType.KONTTYPE_DP;
+                    iAttr._data._subtype = (int)CItemProperties.Tunes.ExtPar_KontType;
                     break;
                 case "UnitType":
-                    iAttr._data._subtype = (int)CItemProperties.TunesSubType.UNITTYPE_DP;
+                    iAttr._data._subtype = (int)CItemProperties.Tunes.ExtPar_UnitType;
                     break;
                 case "K":
-                    iAttr._data._subtype = (int)CItemProperties.TunesSubType.K_DP;
+                    iAttr._data._subtype = (int)CItemProperties.Tunes.ExtPar_K;
                     break;
                 case "DPmin":
-                    iAttr._data._subtype = (int)CItemProperties.TunesSubType.DPMIN_DP;
+                    iAttr._data._subtype = (int)CItemProperties.Tunes.ExtPar_DPmin;
                     break;
                 case "DPmax":
-                    iAttr._data._subtype = (int)CItemProperties.TunesSubType.DPMAX_DP;
+                    iAttr._data._subtype = (int)CItemProperties.Tunes.ExtPar_DPmax;
                     break;
                 default:
                     throw new ExceptionEx(string.Format("Device_TV7::Parse_Tunes_DP (1) " +
@@ -1867,56 +1867,56 @@ namespace LanvoTia.TV7
 
             if (subkind.StartsWith("Pipe_"))
             {
-                iAttr._data._unitType = (int)CItemProperties.UnitType.PIPE;
+                iAttr._data._unitType = (int)CItemProperties.UnitType.Pipe;
                 switch (kind)
                 {
                     case "ImpulseType":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.IMPULSE_TYPE;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_ImpulseType;
                         break;
                     case "K":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.K;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_K;
                         break;
                     case "CtrlPwrFlowmeter":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.CTRL_POT_FLOWMETER;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_CtrlPwrFlowmeter;
                         break;
                     case "VNsCtr":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.V_NS_CTR;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_VNsCtr;
                         break;
                     case "Vmax":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.V_MAX;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_Vmax;
                         break;
                     case "Vmin":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.V_MIN;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_Vmin;
                         break;
                     case "Vdog":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.V_DOG;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_Vdog;
                         break;
                     case "tdog":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.TDOG;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_tdog;
                         break;
                     case "Pdog":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.PDOG;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_Pdog;
                         break;
                     case "PSens":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.P_SENS;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_PSens;
                         break;
                     case "Pmax":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.PMAX;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_Pmax;
                         break;
                     case "Pp":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.PP;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_Pp;
                         break;
                     case "TelemetryFlowMode":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.TELEMETRYFLOWMODE;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_TelemetryFlowMode;
                         break;
                     case "EmptyPipeEn":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.EMPTYPIPEEN;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_EmptyPipeEn;
                         break;
                     case "EmptyPipeDD":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.EMPTYPIPEDD;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_EmptyPipeDD;
                         break;
                    case "ReverseDD":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.Revers;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Pipe_ReverseDD;
                         break;
                     default:
                         throw new ExceptionEx(string.Format("Device_TV7::Parse_Tunes_BD (1) Необрабатываемое kind для {0}", _options.Kind), _driver.Services);
@@ -1924,53 +1924,53 @@ namespace LanvoTia.TV7
             }
             else if (subkind.StartsWith("Wi_"))
             {
-                iAttr._data._unitType = (int)CItemProperties.UnitType.WI;
+                iAttr._data._unitType = (int)CItemProperties.UnitType.Wi;
                 switch (kind)
                 {
                     case "Scheme":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.SCHEME;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_Scheme;
                         break;
                     case "T3":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.T3;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_T3;
                         break;
                     case "FT":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.FT;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_FT;
                         break;
                     case "TNsCtr":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.TNSCTR;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_TNsCtr;
                         break;
                     case "dtNsCtr":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.DTNSCTR;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_dtNsCtr;
                         break;
                     case "txType":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.TXTYPE;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_txType;
                         break;
                     case "txThreaty":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.TXTHREATY;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_txThreaty;
                         // The threshold is the only writable setting. It is written through the
                         // password-protected path in WriteCmd.
                         iAttr._iswritable = true;
                         break;
                     case "PxThreaty":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.PXTHREATY;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_PxThreaty;
                         break;
                     case "QNsCtr":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.QNSCTR;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_QNsCtr;
                         break;
                     case "DisbProc":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.DISBPROC;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_DisbProc;
                         break;
                     case "dMNsCtr":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.DMNSCTR;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_dMNsCtr;
                         break;
                     case "taType":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.TATYPE;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_taType;
                         break;
                     case "QvalueUse":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.QVALUEUSE;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_QvalueUse;
                         break;
                     case "Reverse":
-                        iAttr._data._subtype = (int)CItemProperties.TunesSubType.REVERSE;
+                        iAttr._data._subtype = (int)CItemProperties.Tunes.Wi_Reverse;
                         break;
 
                     default:
@@ -1991,11 +1991,11 @@ namespace LanvoTia.TV7
 
             if (kind == "TimeCorrection")										
             {
-                iAttr._data._subtype = (int)CItemProperties.ServiceSubType.CORRECTION;
+                iAttr._data._subtype = (int)CItemProperties.Service.TimeCorrection;
             }
             else if (kind == "Password")										
             {
-                iAttr._data._subtype = (int)CItemProperties.ServiceSubType.PASSWORD;
+                iAttr._data._subtype = (int)CItemProperties.Service.Password;
             }
             else
             {
@@ -2054,7 +2054,7 @@ namespace LanvoTia.TV7
 
                             // Archive range items are never polled more often than the 20-minute
                             // range period, even if a client asks for less.
-                            if (t < _subscribeProperties.Length && t == (int)CItemProperties.Type.ARCH_RANGE &&
+                            if (t < _subscribeProperties.Length && t == (int)CItemProperties.Type.ArchRange &&
                                 _subscribeProperties[t]._subscribercnt > 0 && _subscribeProperties[t]._interval < _analizeArchiveRangeRepiod)
                             {
                                 _subscribeProperties[t]._interval = _analizeArchiveRangeRepiod;
@@ -2104,44 +2104,44 @@ namespace LanvoTia.TV7
             switch (type)
             {
                 // The connection and service types have no device data. They succeed without I/O.
-                case CItemProperties.Type.CONNECTION:	
+                case CItemProperties.Type.Connection:	
                     err = TypeError.no_error;
                     break;
-                case CItemProperties.Type.COMMON:		
+                case CItemProperties.Type.Common:		
                     _driver.Services.Logger.AddMessage("Чтение текущих (общие)");
 
-                    if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_COMMONINFO)) != TypeError.no_error)		
+                    if ((err = ReadData(TV7Class.TVarProperties.Version)) != TypeError.no_error)		
                     {
                         break;
                     }
                     break;
-                case CItemProperties.Type.ARCH_RANGE:	
+                case CItemProperties.Type.ArchRange:	
                     _driver.Services.Logger.AddMessage("Чтение текущих (диапазон дат архива)");
 
                     // The range is converted into _intervalDates only after a successful read, so
                     // a failed read keeps the previous dates.
-                    if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_RANGE)) == TypeError.no_error)			
+                    if ((err = ReadData(TV7Class.TVarProperties.ArchiveValueInfo)) == TypeError.no_error)			
                     {
                         _tv7.GetIntervalDates(_tv7._intervalDates);
                     }
                     break;
-                case CItemProperties.Type.CURRENT:	
+                case CItemProperties.Type.Current:	
                     _driver.Services.Logger.AddMessage("Чтение текущих (значения)");
 
-                    if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_CURRENT)) != TypeError.no_error)		
+                    if ((err = ReadData(TV7Class.TVarProperties.Current)) != TypeError.no_error)		
                     {
                         break;
                     }
                     break;
-                case CItemProperties.Type.PARAM_AGGREGATE:
+                case CItemProperties.Type.CurrentItogi:
                     _driver.Services.Logger.AddMessage("Чтение текущих (итоговые значения)");
 
-                    if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_PARAM)) != TypeError.no_error)			
+                    if ((err = ReadData(TV7Class.TVarProperties.CurrentItogi)) != TypeError.no_error)			
                     {
                         break;
                     }
                     break;
-                case CItemProperties.Type.TUNES:		
+                case CItemProperties.Type.Tunes:		
                     _driver.Services.Logger.AddMessage("Чтение всех настроек");
 
                     if ((err = GetTunes()) != TypeError.no_error)			
@@ -2149,7 +2149,7 @@ namespace LanvoTia.TV7
                         break;
                     }
                     break;
-                case CItemProperties.Type.SERVICE:	
+                case CItemProperties.Type.Service:	
                     err = TypeError.no_error;
                     break;
                 default:								
@@ -2193,7 +2193,7 @@ namespace LanvoTia.TV7
             int result = (int)SharedHelpers.ResultCodes.E_FAIL;
             TypeError err = TypeError.no_error;
 
-            for (t = 0; t < (int)CItemProperties.Type.COUNT; t++)
+            for (t = 0; t < (int)CItemProperties.Type.Size; t++)
             {
                 lock (_sync)
                 {
@@ -2256,7 +2256,7 @@ namespace LanvoTia.TV7
             TypeError err = TypeError.no_error;
             ClientCommand cmd = null;
 
-            for (t = 0; t < (int)CItemProperties.Type.COUNT; t++)
+            for (t = 0; t < (int)CItemProperties.Type.Size; t++)
             {
                 lock (_sync)
                 {
@@ -2330,9 +2330,9 @@ namespace LanvoTia.TV7
 
             attr = (ItemProperties_TV7)cmd._iAttr;
 
-            if (attr._data._type == CItemProperties.Type.SERVICE)							
+            if (attr._data._type == CItemProperties.Type.Service)							
             {
-                if (attr._data._subtype == (int)CItemProperties.ServiceSubType.CORRECTION)	
+                if (attr._data._subtype == (int)CItemProperties.Service.TimeCorrection)	
                 {
                     try
                     {
@@ -2349,9 +2349,9 @@ namespace LanvoTia.TV7
                     passwd = false;
                 }
             }
-            else if (attr._data._type == CItemProperties.Type.TUNES)						
+            else if (attr._data._type == CItemProperties.Type.Tunes)						
             {
-                if (attr._data._subtype == (int)CItemProperties.TunesSubType.TXTHREATY)		
+                if (attr._data._subtype == (int)CItemProperties.Tunes.Wi_txThreaty)		
                 {
                     try
                     {
@@ -2365,9 +2365,9 @@ namespace LanvoTia.TV7
                     passwd = true;
                 }
             }
-            else if (attr._data._type == CItemProperties.Type.CURRENT)						
+            else if (attr._data._type == CItemProperties.Type.Current)						
             {
-                if (attr._data._subtype == (int)CItemProperties.CurrentSubType.ACTIVEBD)	
+                if (attr._data._subtype == (int)CItemProperties.Values.ActiveBd)	
                 {
                     try
                     {
@@ -2395,7 +2395,7 @@ namespace LanvoTia.TV7
             // write fails, the value write is not attempted.
             if (passwd)																	
             {
-                if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.TV7_MODBUS_SETARCH, _varPropw))
+                if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.ValueType, _varPropw))
                 {
                     // The password is sent as at most 6 ASCII bytes, zero-padded to the block
                     // size. For example, "1234" becomes 31 32 33 34 00 00. Each char is cut to its
@@ -2426,11 +2426,11 @@ namespace LanvoTia.TV7
                     err = TypeError.logicerror_error;
                 }
             }
-            if (attr._data._type == CItemProperties.Type.SERVICE)							
+            if (attr._data._type == CItemProperties.Type.Service)							
             {
-                if (attr._data._subtype == (int)CItemProperties.ServiceSubType.CORRECTION)	
+                if (attr._data._subtype == (int)CItemProperties.Service.TimeCorrection)	
                 {
-                    if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.TV7_MODBUS_SETTIME, _varPropw))
+                    if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.ServiceCmd, _varPropw))
                     {
                         for (i = 0; i < _varPropw.m_size * 2; i++)
                         {
@@ -2457,11 +2457,11 @@ namespace LanvoTia.TV7
                     }
                 } 
             }
-            else if (attr._data._type == CItemProperties.Type.TUNES)						
+            else if (attr._data._type == CItemProperties.Type.Tunes)						
             {
-                if (attr._data._subtype == (int)CItemProperties.TunesSubType.TXTHREATY)		
+                if (attr._data._subtype == (int)CItemProperties.Tunes.Wi_txThreaty)		
                 {
-                    if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.TV7_MODBUS_SETTIME, _varPropw))
+                    if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.ServiceCmd, _varPropw))
                     {
                         for (i = 0; i < _varPropw.m_size * 2; i++)
                         {
@@ -2502,11 +2502,11 @@ namespace LanvoTia.TV7
                     }
                 }
             }
-            else if (attr._data._type == CItemProperties.Type.CURRENT)						
+            else if (attr._data._type == CItemProperties.Type.Current)						
             {
-                if (attr._data._subtype == (int)CItemProperties.CurrentSubType.ACTIVEBD)	
+                if (attr._data._subtype == (int)CItemProperties.Values.ActiveBd)	
                 {
-                    if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.TV7_MODBUS_SETBD, _varPropw))
+                    if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.ServiceCmd, _varPropw))
                     {
                         for (i = 0; i < _varPropw.m_size * 2; i++)
                         {
@@ -2619,7 +2619,7 @@ namespace LanvoTia.TV7
                     _transmitChanel, _extErrors, GetExtendedModbusSize())
                     ) == TypeError.no_error)	
                 {
-                    _tv7.CopyData(_varPropr, _bufferr, TV7Class.Direction.ReadFromDevice);
+                    _tv7.CopyData(_varPropr, _bufferr, TV7Class.Direction.In);
                 }
             }
 
@@ -2642,16 +2642,16 @@ namespace LanvoTia.TV7
 
             switch (type)
             {
-                case CItemProperties.Type.ARCH_HOUR:
+                case CItemProperties.Type.HourArchive:
                     s = "Чтение часового архива";
                     break;
-                case CItemProperties.Type.ARCH_DAILY:
+                case CItemProperties.Type.DailyArchive:
                     s = "Чтение суточного архива";
                     break;
-                case CItemProperties.Type.ARCH_MONTH:
+                case CItemProperties.Type.MonthArchive:
                     s = "Чтение месячного архива";
                     break;
-                case CItemProperties.Type.ARCH_ITOGO:
+                case CItemProperties.Type.ItogoArchive:
                     s = "Чтение итогового архива";
                     break;
             }
@@ -2661,23 +2661,23 @@ namespace LanvoTia.TV7
 
             switch (type)
             {
-                case CItemProperties.Type.ARCH_HOUR:
-                case CItemProperties.Type.ARCH_DAILY:
-                case CItemProperties.Type.ARCH_MONTH:
+                case CItemProperties.Type.HourArchive:
+                case CItemProperties.Type.DailyArchive:
+                case CItemProperties.Type.MonthArchive:
                     // Hourly, daily and monthly records are all read through the HOURVALUE block.
                     // The archive kind is chosen only by the request that FillModbusValueType puts
                     // into the write part.
-                    tvprop = TV7Class.TVarProperties.TV7_MODBUS_HOURVALUE;
+                    tvprop = TV7Class.TVarProperties.ArchiveRecord;
                     break;
-                case CItemProperties.Type.ARCH_ITOGO:
-                    tvprop = TV7Class.TVarProperties.TV7_MODBUS_ITOGOVALUE;
+                case CItemProperties.Type.ItogoArchive:
+                    tvprop = TV7Class.TVarProperties.ArchiveRecordItogi;
                     break;
                 default:
                     throw new ExceptionEx(string.Format("Device_TV7::ReadData (2) Необрабатываемый тип команды для обработки {0}",
                         type.ToString()), _driver.Services);
             }
 
-            if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.TV7_MODBUS_SETARCH, _varPropw))			
+            if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.ValueType, _varPropw))			
             {
                 // The archive type and date are written into _bufferw. The same exchange then
                 // writes that request to the SETARCH block and reads the selected record back.
@@ -2696,20 +2696,20 @@ namespace LanvoTia.TV7
                     // asking the device for it again.
                     if (err == TypeError.no_error || (err != TypeError.no_error && (errcode == 0x84 || errcode == 0x85)))	
                     {
-                        _tv7.CopyData(_varPropr, _bufferr, TV7Class.Direction.ReadFromDevice);
+                        _tv7.CopyData(_varPropr, _bufferr, TV7Class.Direction.In);
 
                         switch (type)
                         {
-                            case CItemProperties.Type.ARCH_HOUR:
+                            case CItemProperties.Type.HourArchive:
                                 _hourArchiveCash.Add(chrono, errcode, _bufferr, _varPropr.m_size * 2);
                                 break;
-                            case CItemProperties.Type.ARCH_DAILY:
+                            case CItemProperties.Type.DailyArchive:
                                 _dailyArchiveCash.Add(chrono, errcode, _bufferr, _varPropr.m_size * 2);
                                 break;
-                            case CItemProperties.Type.ARCH_MONTH:
+                            case CItemProperties.Type.MonthArchive:
                                 _monthArchiveCash.Add(chrono, errcode, _bufferr, _varPropr.m_size * 2);
                                 break;
-                            case CItemProperties.Type.ARCH_ITOGO:
+                            case CItemProperties.Type.ItogoArchive:
                                 _itogoArchiveCash.Add(chrono, errcode, _bufferr, _varPropr.m_size * 2);
                                 break;
                             default:
@@ -2735,7 +2735,7 @@ namespace LanvoTia.TV7
 
             _driver.Services.Logger.AddMessage("Чтение интервалов дат синхронных архивов");
 
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_RANGE)) != TypeError.no_error)			
+            if ((err = ReadData(TV7Class.TVarProperties.ArchiveValueInfo)) != TypeError.no_error)			
             {
                 return err;
             }
@@ -2754,12 +2754,12 @@ namespace LanvoTia.TV7
 
             _driver.Services.Logger.AddMessage("Чтение интервалов дат асинхронных архивов");
 
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_RANGE_ADEVT)) != TypeError.no_error)			
+            if ((err = ReadData(TV7Class.TVarProperties.ArchiveAsyncInfo)) != TypeError.no_error)			
             {
                 return err;
             }
 
-            for (i = 0; i < (int)CItemProperties.Async.Count; i++)
+            for (i = 0; i < (int)CItemProperties.Async.Size; i++)
             {
                 _tv7.GetAsyncArchInfo((CItemProperties.Async)i, _asyncArchRead[i]._asyncArchInfo);
             }
@@ -2768,7 +2768,7 @@ namespace LanvoTia.TV7
 
             if (copy)
             {
-                for (i = 0; i < (int)CItemProperties.Async.Count; i++)
+                for (i = 0; i < (int)CItemProperties.Async.Size; i++)
                 {
                     _asyncArchRead[i]._asyncArchInfoLast.CopyFrom(_asyncArchRead[i]._asyncArchInfo);
                 }
@@ -2790,16 +2790,16 @@ namespace LanvoTia.TV7
 
             switch (type)
             {
-                case CItemProperties.Async.DataBase:
-                    tvprop = TV7Class.TVarProperties.TV7_MODBUS_ARCHIVE_CBD;
+                case CItemProperties.Async.CBD:
+                    tvprop = TV7Class.TVarProperties.AsyncArchiveRecord_CBD;
                     s = "Чтение архива ИБД";
                     break;
-                case CItemProperties.Async.Events:
-                    tvprop = TV7Class.TVarProperties.TV7_MODBUS_ARCHIVE_EVENTS;
+                case CItemProperties.Async.Admin:
+                    tvprop = TV7Class.TVarProperties.AsyncArchiveRecord_Admin;
                     s = "Чтение архива событий";
                     break;
-                case CItemProperties.Async.Diagnostic:
-                    tvprop = TV7Class.TVarProperties.TV7_MODBUS_ARCHIVE_DIAGNOSTIC;
+                case CItemProperties.Async.Diagn:
+                    tvprop = TV7Class.TVarProperties.AsyncArchiveRecord_Diagn;
                     s = "Чтение архива диагн.";
                     break;
                 default:
@@ -2809,7 +2809,7 @@ namespace LanvoTia.TV7
 
             _driver.Services.Logger.AddMessage(s + string.Format(" (стартовый индекс {0}, количество {1})", startIdx, cnt));
 
-            if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.TV7_MODBUS_SETARCH, _varPropw))				
+            if (_tv7.GetModbusVarProperties(TV7Class.TVarProperties.ValueType, _varPropw))				
             {
                 _tv7.FillModbusValueTypeAsync(type, startIdx, _bufferw, iAddr);
 
@@ -2828,7 +2828,7 @@ namespace LanvoTia.TV7
                         ref errcode, _transmitChanel, _extErrors, GetExtendedModbusSize())
                         ) == TypeError.no_error)					
                     {
-                        _tv7.CopyData(_varPropr, _bufferr, TV7Class.Direction.ReadFromDevice);
+                        _tv7.CopyData(_varPropr, _bufferr, TV7Class.Direction.In);
 
                         for (i = 0; i < cnt; i++)
                         {
@@ -2860,25 +2860,25 @@ namespace LanvoTia.TV7
             TypeError err = TypeError.no_error;
 
             _driver.Services.Logger.AddMessage("Чтение инф. о настройках");
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_TUNESINFO)) != TypeError.no_error)	
+            if ((err = ReadData(TV7Class.TVarProperties.TunesInfo)) != TypeError.no_error)	
             {
                 return err;
             }
 
             _driver.Services.Logger.AddMessage("Чтение инф. о незащ.настройках");
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_NOPROTTUNESINFO)) != TypeError.no_error)		
+            if ((err = ReadData(TV7Class.TVarProperties.TunesInfoNoProtect)) != TypeError.no_error)		
             {
                 return err;
             }
 
             _driver.Services.Logger.AddMessage("Чтение настроек");
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_TUNES)) != TypeError.no_error)			
+            if ((err = ReadData(TV7Class.TVarProperties.Tunes)) != TypeError.no_error)			
             {
                 return err;
             }
 
             _driver.Services.Logger.AddMessage("Чтение незащ.настроек");
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_NOPROTTUNES)) != TypeError.no_error)		
+            if ((err = ReadData(TV7Class.TVarProperties.TunesNoProtect)) != TypeError.no_error)		
             {
                 return err;
             }
@@ -2893,13 +2893,13 @@ namespace LanvoTia.TV7
             TypeError err = TypeError.no_error;
 
             _driver.Services.Logger.AddMessage("Чтение текущих (значения)");
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_CURRENT)) != TypeError.no_error)	
+            if ((err = ReadData(TV7Class.TVarProperties.Current)) != TypeError.no_error)	
             {
                 return err;
             }
 
             _driver.Services.Logger.AddMessage("Чтение текущих (итоговые значения)");
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_PARAM)) != TypeError.no_error)		
+            if ((err = ReadData(TV7Class.TVarProperties.CurrentItogi)) != TypeError.no_error)		
             {
                 return err;
             }
@@ -2916,7 +2916,7 @@ namespace LanvoTia.TV7
             TypeError err = TypeError.no_error;
 
             _driver.Services.Logger.AddMessage("Чтение информации о приборе");
-            if ((err = ReadData(TV7Class.TVarProperties.TV7_MODBUS_COMMONINFO)) != TypeError.no_error)	
+            if ((err = ReadData(TV7Class.TVarProperties.Version)) != TypeError.no_error)	
             {
                 return err;
             }
