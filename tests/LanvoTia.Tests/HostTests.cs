@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -26,21 +27,34 @@ namespace LanvoTia.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            DeviceSim.Device device = DeviceSim.Device.Load(File.ReadAllLines("adi.dat"));
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        new Thread(() => DeviceSim.Program.Serve(client, device, true)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
             try
             {
                 int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 
-                string manual = Run(port, "ручной", "<Read item=\"Connection\" at=\"0.5\" />");
-                Assert.Contains("Connection read = False", manual);
-                Assert.False(listener.Pending());
+                string manual = Run(port, "ручной", 7,
+                    "<Read item=\"Connection\" at=\"0.5\" /><Write item=\"Connection\" value=\"true\" at=\"1\" />" +
+                    "<Read item=\"Connection\" at=\"4\" /><Write item=\"Connection\" value=\"false\" at=\"4.5\" />" +
+                    "<Read item=\"Connection\" at=\"6\" />");
+                Assert.Equal(new[] { "False", "True", "False" }, Reads(manual, "Connection"));
                 Assert.EndsWith("stopped", manual.Trim());
 
-                Run(port, "ручной", "<Write item=\"Connection\" value=\"true\" at=\"0.5\" />");
-                Assert.True(listener.Pending());
-                listener.AcceptTcpClient().Close();
-
-                Run(port, "авто", "");
-                Assert.True(listener.Pending());
+                string auto = Run(port, "авто", 4, "<Read item=\"Connection\" at=\"3\" />");
+                Assert.Equal(new[] { "True" }, Reads(auto, "Connection"));
             }
             finally
             {
@@ -48,7 +62,13 @@ namespace LanvoTia.Tests
             }
         }
 
-        static string Run(int port, string mode, string actions)
+        /// <summary>The values of an item's read answers, in order.</summary>
+        static string[] Reads(string output, string item)
+        {
+            return output.Split('\n').Where(l => l.StartsWith(item + " read = ")).Select(l => l.Substring(item.Length + 8).Split(' ')[0]).ToArray();
+        }
+
+        static string Run(int port, string mode, double seconds, string actions)
         {
             string config = Path.GetTempFileName();
             File.WriteAllText(config,
@@ -57,9 +77,12 @@ namespace LanvoTia.Tests
                 "<Property name=\"IPAddress\" value=\"127.0.0.1\" />" +
                 "<Property name=\"IPPort\" value=\"" + port + "\" />" +
                 "<Property name=\"Mode\" value=\"" + mode + "\" />" +
-                "</Element></Element>" + actions + "</Configuration>");
+                "</Element><Element kind=\"Group_ADI\"><Element kind=\"DriverItem_DevConnection\">" +
+                "<Property name=\"NetAddress\" value=\"240\" />" +
+                "<Property name=\"DeviceProtocolType\" value=\"Modbus TCP\" />" +
+                "</Element></Element></Element>" + actions + "</Configuration>");
             StringWriter output = new StringWriter();
-            OpcHost.Program.Run(config, 1.5, output);
+            OpcHost.Program.Run(config, seconds, output);
             File.Delete(config);
             return output.ToString();
         }

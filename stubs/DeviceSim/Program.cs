@@ -1,0 +1,225 @@
+// Stand-in for a metering device (TV7, PC, ADI): a Modbus slave that serves the register image
+// and archive files of a hand-written data file, over TCP on 127.0.0.1.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace DeviceSim
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 3 || args[0] != "tcp")
+            {
+                Console.Error.WriteLine("usage: DeviceSim tcp PORT DATAFILE [mbap|rtu]");
+                return 2;
+            }
+            Device device = Device.Load(File.ReadAllLines(args[2]));
+            TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
+            listener.Start();
+            Console.WriteLine("listening on 127.0.0.1:{0}", ((IPEndPoint)listener.LocalEndpoint).Port);
+            bool mbap = args.Length < 4 || args[3] == "mbap";
+            while (true)
+            {
+                TcpClient client = listener.AcceptTcpClient();
+                new Thread(() => Serve(client, device, mbap)) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>Answers the requests of one connection until it closes.</summary>
+        public static void Serve(TcpClient client, Device device, bool mbap)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                List<byte> input = new List<byte>();
+                byte[] chunk = new byte[1024];
+                int n;
+                try
+                {
+                    while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
+                    {
+                        input.AddRange(chunk.Take(n));
+                        byte[] reply = mbap ? Framing.Mbap(input, device) : Framing.Rtu(input, device, Crc.Crc16);
+                        if (reply != null)
+                            stream.Write(reply, 0, reply.Length);
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+    }
+
+    /// <summary>Frames on the line: each takes a whole request off the input and gives the reply.</summary>
+    public static class Framing
+    {
+        /// <summary>Modbus TCP: a 6-byte header (transaction id, protocol, length) and the PDU with the unit.</summary>
+        public static byte[] Mbap(List<byte> input, Device device)
+        {
+            if (input.Count < 6 || input.Count < 6 + (input[4] << 8 | input[5]))
+                return null;
+            int length = input[4] << 8 | input[5];
+            byte[] request = input.Skip(6).Take(length).ToArray();
+            byte[] header = input.Take(4).ToArray();
+            input.RemoveRange(0, 6 + length);
+            byte[] pdu = device.Answer(request);
+            return header.Concat(new[] { (byte)(pdu.Length >> 8), (byte)pdu.Length }).Concat(pdu).ToArray();
+        }
+
+        /// <summary>RTU: the request with its CRC, low byte first; a frame with a bad CRC is not answered.</summary>
+        public static byte[] Rtu(List<byte> input, Device device, Func<byte[], int, ushort> crc)
+        {
+            byte[] frame = input.ToArray();
+            if (frame.Length < 4 || crc(frame, frame.Length - 2) != (frame[frame.Length - 2] | frame[frame.Length - 1] << 8))
+                return null;
+            input.Clear();
+            byte[] pdu = device.Answer(frame.Take(frame.Length - 2).ToArray());
+            ushort c = crc(pdu, pdu.Length);
+            return pdu.Concat(new[] { (byte)c, (byte)(c >> 8) }).ToArray();
+        }
+    }
+
+    public static class Crc
+    {
+        /// <summary>CRC-16/Modbus: reflected polynomial 0xA001, start 0xFFFF.</summary>
+        public static ushort Crc16(byte[] data, int length)
+        {
+            ushort crc = 0xFFFF;
+            for (int i = 0; i < length; i++)
+            {
+                crc ^= data[i];
+                for (int b = 0; b < 8; b++)
+                    crc = (ushort)((crc & 1) != 0 ? (crc >> 1) ^ 0xA001 : crc >> 1);
+            }
+            return crc;
+        }
+    }
+
+    /// <summary>
+    /// The register image: register N holds bytes 2N and 2N+1 of a little-endian byte image, so a
+    /// 32-bit value goes low register first; on the wire each register is big-endian.
+    /// </summary>
+    public class Device
+    {
+        private readonly byte[][] _image = { new byte[131072], new byte[131072] };  // holding, input
+        private readonly bool[][] _mapped = { new bool[65536], new bool[65536] };
+
+        /// <summary>
+        /// Lines "[input] TYPE REGISTER VALUE" with TYPE u8 (one byte at the register's low byte),
+        /// u16, i16, u32, i32, float, double, or "bytes REGISTER HEX..." (raw image bytes), or
+        /// "zero REGISTER COUNT"; '#' starts a comment.
+        /// </summary>
+        public static Device Load(IEnumerable<string> lines)
+        {
+            Device device = new Device();
+            foreach (string raw in lines)
+            {
+                string[] w = raw.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (w.Length == 0)
+                    continue;
+                int space = w[0] == "input" ? 1 : 0;
+                w = w.Skip(space).ToArray();
+                int register = (int)Parse(w[1]);
+                byte[] bytes;
+                switch (w[0])
+                {
+                    case "u8": bytes = new[] { (byte)Parse(w[2]) }; break;
+                    case "u16": bytes = BitConverter.GetBytes((ushort)Parse(w[2])); break;
+                    case "i16": bytes = BitConverter.GetBytes((short)Parse(w[2])); break;
+                    case "u32": bytes = BitConverter.GetBytes((uint)Parse(w[2])); break;
+                    case "i32": bytes = BitConverter.GetBytes((int)Parse(w[2])); break;
+                    case "float": bytes = BitConverter.GetBytes(float.Parse(w[2], CultureInfo.InvariantCulture)); break;
+                    case "double": bytes = BitConverter.GetBytes(double.Parse(w[2], CultureInfo.InvariantCulture)); break;
+                    case "bytes": bytes = w.Skip(2).Select(h => byte.Parse(h, NumberStyles.HexNumber)).ToArray(); break;
+                    case "zero": bytes = new byte[Parse(w[2]) * 2]; break;
+                    default: throw new InvalidDataException("unknown line: " + raw);
+                }
+                Array.Copy(bytes, 0, device._image[space], register * 2, bytes.Length);
+                for (int r = register; r < register + (bytes.Length + 1) / 2; r++)
+                    device._mapped[space][r] = true;
+            }
+            return device;
+        }
+
+        static long Parse(string s)
+        {
+            return s.StartsWith("0x") ? long.Parse(s.Substring(2), NumberStyles.HexNumber) : long.Parse(s, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Answers one request PDU (unit address first, no checksum).</summary>
+        public byte[] Answer(byte[] request)
+        {
+            lock (this)
+            {
+                byte unit = request[0], function = request[1];
+                switch (function)
+                {
+                    case 0x03:
+                    case 0x04:
+                        {
+                            int space = function == 0x03 ? 0 : 1;
+                            int start = Word(request, 2), count = Word(request, 4);
+                            if (!Mapped(space, start, count))
+                                return Exception(unit, function, 2);
+                            List<byte> reply = new List<byte> { unit, function, (byte)(count * 2) };
+                            reply.AddRange(Registers(space, start, count));
+                            return reply.ToArray();
+                        }
+                    case 0x10:
+                        {
+                            int start = Word(request, 2), count = Word(request, 4);
+                            if (!Mapped(0, start, count))
+                                return Exception(unit, function, 2);
+                            Store(start, count, request, 7);
+                            return request.Take(6).ToArray();
+                        }
+                    case 0x14:
+                        return Exception(unit, function, 2);
+                    default:
+                        return Exception(unit, function, 1);
+                }
+            }
+        }
+
+        bool Mapped(int space, int start, int count)
+        {
+            return count > 0 && start + count <= 65536 && Enumerable.Range(start, count).All(r => _mapped[space][r]);
+        }
+
+        IEnumerable<byte> Registers(int space, int start, int count)
+        {
+            for (int r = start; r < start + count; r++)
+            {
+                yield return _image[space][r * 2 + 1];
+                yield return _image[space][r * 2];
+            }
+        }
+
+        void Store(int start, int count, byte[] data, int offset)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _image[0][(start + i) * 2 + 1] = data[offset + i * 2];
+                _image[0][(start + i) * 2] = data[offset + i * 2 + 1];
+            }
+        }
+
+        static int Word(byte[] data, int offset)
+        {
+            return data[offset] << 8 | data[offset + 1];
+        }
+
+        static byte[] Exception(byte unit, byte function, byte code)
+        {
+            return new[] { unit, (byte)(function | 0x80), code };
+        }
+    }
+}
