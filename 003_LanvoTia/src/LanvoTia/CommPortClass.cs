@@ -361,7 +361,7 @@ namespace LanvoTia
 			AddMessageInt(ClassError.infomessage_error, 0, String.Format("{0} сигнала RTS", (state ? "Установка" : "Сброс")));
 			try
 			{
-				SetLine(state ? SETRTS : CLRRTS);
+				_handle.RtsEnable = state;
 				AddMessageInt(ClassError.infomessage_error, 0, "Успешно");
 			}
 			catch (Exception e)
@@ -384,7 +384,7 @@ namespace LanvoTia
 			AddMessageInt(ClassError.infomessage_error, 0, String.Format("{0} сигнала DTR", (state ? "Установка" : "Сброс")));
 			try
 			{
-				SetLine(state ? SETDTR : CLRDTR);
+				_handle.DtrEnable = state;
 				AddMessageInt(ClassError.infomessage_error, 0, "Успешно");
 			}
 			catch (Exception e)

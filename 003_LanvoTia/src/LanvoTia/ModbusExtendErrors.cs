@@ -31,8 +31,8 @@ namespace LanvoTia
         /// </summary>
         public byte GetCode(int index)
         {
-            // Only indexes 1 to Count-1 return a stored code. Any other index gives 0xFF.
-            if (index > 0 && index < _code.Count)
+            // Indexes 0 to Count-1 return a stored code. Any other index gives 0xFF.
+            if (index >= 0 && index < _code.Count)
                 return _code[index];
             else
                 return 0xFF;
@@ -43,7 +43,7 @@ namespace LanvoTia
         public string GetStr(int index)
         {
             // Same index range as GetCode. Outside it an empty string is returned.
-            if (index > 0 && index < _str.Count)
+            if (index >= 0 && index < _str.Count)
                 return _str[index];
             else
                 return "";

@@ -1106,8 +1106,7 @@ namespace PeltaTo
                                                 value = rec._Narabotka;
                                                 break;
                                             case Device_ADI_ItemData.ArchSync.dNoPower:
-                                                // dNoPower returns the same field as NoPower.
-                                                value = rec._NoPower;
+                                                value = rec._dNoPower;
                                                 break;
                                             case Device_ADI_ItemData.ArchSync.NoPower:
                                                 value = rec._NoPower;

@@ -51,11 +51,11 @@ namespace PeltaTo
             Add(TParamDescriptADI.Type._DOModeAdi,87,"OUT(д) режим");
             Add(TParamDescriptADI.Type._DOUstavkaAdi,88,"OUT(д) уставка");
             Add(TParamDescriptADI.Type._SerialAdi,448,"Серийный номер");
-            Add(TParamDescriptADI.Type._ClockCompensationAdi,450,"Компенс.времени");
 
             // Address 514 is listed twice. FindParamByAddr returns the first match, so a lookup by
             // 514 gives _DOPresenceAdi, never _PresenceIOut.
             Add(TParamDescriptADI.Type._DOPresenceAdi,514,"Наличие OUT");
+            Add(TParamDescriptADI.Type._ClockCompensationAdi,450,"Компенс.времени");
             Add(TParamDescriptADI.Type._PresenceIOut,514,"Наличие OUT");
             Add(TParamDescriptADI.Type._PresenceArchive,515,"Наличие архива");
         }
