@@ -89,6 +89,19 @@ namespace DeviceSim
 
     public static class Crc
     {
+        /// <summary>CRC-32 (reflected 0xEDB88320, start and final XOR 0xFFFFFFFF).</summary>
+        public static uint Crc32(byte[] data)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte d in data)
+            {
+                crc ^= d;
+                for (int b = 0; b < 8; b++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            return ~crc;
+        }
+
         /// <summary>CRC-16/Modbus: reflected polynomial 0xA001, start 0xFFFF.</summary>
         public static ushort Crc16(byte[] data, int length)
         {
@@ -111,6 +124,9 @@ namespace DeviceSim
     {
         private readonly byte[][] _image = { new byte[131072], new byte[131072] };  // holding, input
         private readonly bool[][] _mapped = { new bool[65536], new bool[65536] };
+        /// <summary>Archive files by number: record 0 is the descriptor, then the records.</summary>
+        private readonly Dictionary<int, List<byte[]>> _files = new Dictionary<int, List<byte[]>>();
+        private static readonly string[] FileTypes = { "events", "hour", "daily", "month" };
 
         /// <summary>
         /// Lines "[input] TYPE REGISTER VALUE" with TYPE u8 (one byte at the register's low byte),
@@ -120,33 +136,84 @@ namespace DeviceSim
         public static Device Load(IEnumerable<string> lines)
         {
             Device device = new Device();
+            int file = 0;
             foreach (string raw in lines)
             {
                 string[] w = raw.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (w.Length == 0)
                     continue;
+                if (w[0] == "file")
+                {
+                    // file NUMBER TYPE RECORDLENGTH: the records that follow go into it
+                    file = (int)Parse(w[1]);
+                    device._files[file] = new List<byte[]> { Descriptor(0, Array.IndexOf(FileTypes, w[2]), (int)Parse(w[3])) };
+                    continue;
+                }
+                if (w[0] == "record" || w[0] == "badrecord")
+                {
+                    device.AddRecord(file, w.Skip(1).ToArray(), w[0] == "badrecord");
+                    continue;
+                }
                 int space = w[0] == "input" ? 1 : 0;
                 w = w.Skip(space).ToArray();
                 int register = (int)Parse(w[1]);
-                byte[] bytes;
-                switch (w[0])
-                {
-                    case "u8": bytes = new[] { (byte)Parse(w[2]) }; break;
-                    case "u16": bytes = BitConverter.GetBytes((ushort)Parse(w[2])); break;
-                    case "i16": bytes = BitConverter.GetBytes((short)Parse(w[2])); break;
-                    case "u32": bytes = BitConverter.GetBytes((uint)Parse(w[2])); break;
-                    case "i32": bytes = BitConverter.GetBytes((int)Parse(w[2])); break;
-                    case "float": bytes = BitConverter.GetBytes(float.Parse(w[2], CultureInfo.InvariantCulture)); break;
-                    case "double": bytes = BitConverter.GetBytes(double.Parse(w[2], CultureInfo.InvariantCulture)); break;
-                    case "bytes": bytes = w.Skip(2).Select(h => byte.Parse(h, NumberStyles.HexNumber)).ToArray(); break;
-                    case "zero": bytes = new byte[Parse(w[2]) * 2]; break;
-                    default: throw new InvalidDataException("unknown line: " + raw);
-                }
+                byte[] bytes = Value(w[0], w.Skip(2).ToArray());
                 Array.Copy(bytes, 0, device._image[space], register * 2, bytes.Length);
                 for (int r = register; r < register + (bytes.Length + 1) / 2; r++)
                     device._mapped[space][r] = true;
             }
             return device;
+        }
+
+        /// <summary>The image bytes of one value: TYPE and its words.</summary>
+        static byte[] Value(string type, string[] w)
+        {
+            byte[] bytes;
+            switch (type)
+            {
+                case "u8": bytes = new[] { (byte)Parse(w[0]) }; break;
+                case "u16": bytes = BitConverter.GetBytes((ushort)Parse(w[0])); break;
+                case "i16": bytes = BitConverter.GetBytes((short)Parse(w[0])); break;
+                case "u32": bytes = BitConverter.GetBytes((uint)Parse(w[0])); break;
+                case "i32": bytes = BitConverter.GetBytes((int)Parse(w[0])); break;
+                case "u64": bytes = BitConverter.GetBytes((ulong)Parse(w[0])); break;
+                case "float": bytes = BitConverter.GetBytes(float.Parse(w[0], CultureInfo.InvariantCulture)); break;
+                case "double": bytes = BitConverter.GetBytes(double.Parse(w[0], CultureInfo.InvariantCulture)); break;
+                case "bytes": bytes = w.Select(h => byte.Parse(h, NumberStyles.HexNumber)).ToArray(); break;
+                case "zero": bytes = new byte[Parse(w[0]) * 2]; break;
+                default: throw new InvalidDataException("unknown value type " + type);
+            }
+            return bytes;
+        }
+
+        /// <summary>
+        /// A record from "TYPE VALUE" pairs ("bytes" takes the rest of the line), zero-padded and
+        /// closed by its CRC-32 (a wrong one for a badrecord); the descriptor counts it.
+        /// </summary>
+        void AddRecord(int file, string[] w, bool bad)
+        {
+            List<byte[]> records = _files[file];
+            int length = BitConverter.ToUInt16(records[0], 6);
+            List<byte> record = new List<byte>();
+            for (int i = 0; i < w.Length; i += 2)
+            {
+                string[] value = w[i] == "bytes" ? w.Skip(i + 1).ToArray() : new[] { w[i + 1] };
+                record.AddRange(Value(w[i], value));
+                if (w[i] == "bytes")
+                    break;
+            }
+            byte[] data = record.Concat(new byte[Math.Max(0, length - 4 - record.Count)]).Take(length - 4).ToArray();
+            uint crc = Crc.Crc32(data) ^ (bad ? 1u : 0u);
+            records.Add(data.Concat(BitConverter.GetBytes(crc)).ToArray());
+            int count = records.Count - 1;
+            records[0] = Descriptor(count, BitConverter.ToUInt16(records[0], 8), length);
+        }
+
+        /// <summary>Record 0: length, record type, record count, record length, file type, next index, total counter.</summary>
+        static byte[] Descriptor(int count, int fileType, int recordLength)
+        {
+            return new ushort[] { 16, 0, (ushort)Math.Max(count, 1), (ushort)recordLength, (ushort)fileType, (ushort)(count + 1) }
+                .SelectMany(BitConverter.GetBytes).Concat(BitConverter.GetBytes((uint)count)).ToArray();
         }
 
         static long Parse(string s)
@@ -182,7 +249,21 @@ namespace DeviceSim
                             return request.Take(6).ToArray();
                         }
                     case 0x14:
-                        return Exception(unit, function, 2);
+                        {
+                            // addr 14 07 06 file(2) record(2) length(2): data from byte 5
+                            int fileNumber = Word(request, 4), recordNumber = Word(request, 6), count = Word(request, 8);
+                            List<byte[]> records;
+                            if (!_files.TryGetValue(fileNumber, out records) || recordNumber >= records.Count)
+                                return Exception(unit, function, 2);
+                            byte[] data = records[recordNumber].Concat(new byte[count * 2]).Take(count * 2).ToArray();
+                            List<byte> reply = new List<byte> { unit, function, (byte)(data.Length + 2), (byte)(data.Length + 1), 6 };
+                            for (int i = 0; i < data.Length; i += 2)
+                            {
+                                reply.Add(data[i + 1]);
+                                reply.Add(data[i]);
+                            }
+                            return reply.ToArray();
+                        }
                     default:
                         return Exception(unit, function, 1);
                 }

@@ -25,23 +25,7 @@ namespace LanvoTia.Tests
         [Fact]
         public void ChannelConnectsOnWriteInManualModeAndByItselfInAutoMode()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            DeviceSim.Device device = DeviceSim.Device.Load(File.ReadAllLines("adi.dat"));
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        TcpClient client = listener.AcceptTcpClient();
-                        new Thread(() => DeviceSim.Program.Serve(client, device, true)) { IsBackground = true }.Start();
-                    }
-                }
-                catch (SocketException)
-                {
-                }
-            }) { IsBackground = true }.Start();
+            TcpListener listener = StartDevice();
             try
             {
                 int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -62,13 +46,53 @@ namespace LanvoTia.Tests
             }
         }
 
+        [Fact]
+        public void AdiHourArchiveGivesTheRecordsOfTheRangeAndSkipsABadCrc()
+        {
+            TcpListener listener = StartDevice();
+            try
+            {
+                string output = Run(((IPEndPoint)listener.LocalEndpoint).Port, "авто", 8,
+                    "<HistoryRead item=\"DriverItem_ArchSync_Hour_Pmid1\" start=\"2026-12-14 08:30:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />",
+                    "<Element kind=\"DriverItem_ArchSync_Hour_Pmid1\" />");
+                Assert.Contains("DriverItem_ArchSync_Hour_Pmid1 history: 1 values\n  12 (q=0xC0, 2026-12-14 09:00:00)", output.Replace("\r", ""));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        /// <summary>The device stand-in serving examples/adi.dat on a free port.</summary>
+        static TcpListener StartDevice()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            DeviceSim.Device device = DeviceSim.Device.Load(File.ReadAllLines("adi.dat"));
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        new Thread(() => DeviceSim.Program.Serve(client, device, true)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
         /// <summary>The values of an item's read answers, in order.</summary>
         static string[] Reads(string output, string item)
         {
             return output.Split('\n').Where(l => l.StartsWith(item + " read = ")).Select(l => l.Substring(item.Length + 8).Split(' ')[0]).ToArray();
         }
 
-        static string Run(int port, string mode, double seconds, string actions)
+        static string Run(int port, string mode, double seconds, string actions, string items = "")
         {
             string config = Path.GetTempFileName();
             File.WriteAllText(config,
@@ -80,7 +104,7 @@ namespace LanvoTia.Tests
                 "</Element><Element kind=\"Group_ADI\"><Element kind=\"DriverItem_DevConnection\">" +
                 "<Property name=\"NetAddress\" value=\"240\" />" +
                 "<Property name=\"DeviceProtocolType\" value=\"Modbus TCP\" />" +
-                "</Element></Element></Element>" + actions + "</Configuration>");
+                "</Element>" + items + "</Element></Element>" + actions + "</Configuration>");
             StringWriter output = new StringWriter();
             OpcHost.Program.Run(config, seconds, output);
             File.Delete(config);
