@@ -24,11 +24,23 @@ namespace DeviceSim
             TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
             listener.Start();
             Console.WriteLine("listening on 127.0.0.1:{0}", ((IPEndPoint)listener.LocalEndpoint).Port);
-            bool mbap = args.Length < 4 || args[3] == "mbap";
-            while (true)
+            Listen(listener, device, args.Length < 4 || args[3] == "mbap");
+            return 0;
+        }
+
+        /// <summary>Serves each connection on its own thread until the listener stops.</summary>
+        public static void Listen(TcpListener listener, Device device, bool mbap)
+        {
+            try
             {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => Serve(client, device, mbap)) { IsBackground = true }.Start();
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    new Thread(() => Serve(client, device, mbap)) { IsBackground = true }.Start();
+                }
+            }
+            catch (SocketException)
+            {
             }
         }
 

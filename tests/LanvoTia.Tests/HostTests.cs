@@ -69,20 +69,7 @@ namespace LanvoTia.Tests
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             DeviceSim.Device device = DeviceSim.Device.Load(File.ReadAllLines("adi.dat"));
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        TcpClient client = listener.AcceptTcpClient();
-                        new Thread(() => DeviceSim.Program.Serve(client, device, true)) { IsBackground = true }.Start();
-                    }
-                }
-                catch (SocketException)
-                {
-                }
-            }) { IsBackground = true }.Start();
+            new Thread(() => DeviceSim.Program.Listen(listener, device, true)) { IsBackground = true }.Start();
             return listener;
         }
 
