@@ -1,5 +1,6 @@
 // Stand-in for a metering device (TV7, PC, ADI): a Modbus slave that serves the register image
-// and archive files of a hand-written data file, over TCP on 127.0.0.1.
+// and archive files of a hand-written data file, over TCP on 127.0.0.1 (a serial line reaches it
+// through socat), in Modbus TCP, RTU, "Modbus RS", ASCII or PPP framing, or behind a modem.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace DeviceSim
@@ -17,26 +19,26 @@ namespace DeviceSim
         {
             if (args.Length < 3 || args[0] != "tcp")
             {
-                Console.Error.WriteLine("usage: DeviceSim tcp PORT DATAFILE [mbap|rtu]");
+                Console.Error.WriteLine("usage: DeviceSim tcp PORT DATAFILE [mbap|rtu|rs|ascii|ppp] [modem]");
                 return 2;
             }
             Device device = Device.Load(File.ReadAllLines(args[2]));
             TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
             listener.Start();
             Console.WriteLine("listening on 127.0.0.1:{0}", ((IPEndPoint)listener.LocalEndpoint).Port);
-            Listen(listener, device, args.Length < 4 || args[3] == "mbap");
+            Listen(listener, device, args.Length < 4 ? "mbap" : args[3], args.Length > 4 && args[4] == "modem");
             return 0;
         }
 
         /// <summary>Serves each connection on its own thread until the listener stops.</summary>
-        public static void Listen(TcpListener listener, Device device, bool mbap)
+        public static void Listen(TcpListener listener, Device device, string framing, bool modem = false)
         {
             try
             {
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client, device, mbap)) { IsBackground = true }.Start();
+                    new Thread(() => Serve(client, new Line(device, framing, modem))) { IsBackground = true }.Start();
                 }
             }
             catch (SocketException)
@@ -45,20 +47,18 @@ namespace DeviceSim
         }
 
         /// <summary>Answers the requests of one connection until it closes.</summary>
-        public static void Serve(TcpClient client, Device device, bool mbap)
+        public static void Serve(TcpClient client, Line line)
         {
             using (client)
             {
                 NetworkStream stream = client.GetStream();
-                List<byte> input = new List<byte>();
                 byte[] chunk = new byte[1024];
                 int n;
                 try
                 {
                     while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
                     {
-                        input.AddRange(chunk.Take(n));
-                        byte[] reply = mbap ? Framing.Mbap(input, device) : Framing.Rtu(input, device, Crc.Crc16);
+                        byte[] reply = line.Receive(chunk.Take(n));
                         if (reply != null)
                             stream.Write(reply, 0, reply.Length);
                     }
@@ -67,6 +67,72 @@ namespace DeviceSim
                 {
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// One line to the device: its framing and, on a modem line, the modem's command mode (AT
+    /// commands answered OK, ATDT with CONNECT, "+++" after a pause back to commands).
+    /// </summary>
+    public class Line
+    {
+        private readonly Device _device;
+        private readonly string _framing;
+        private readonly List<byte> _input = new List<byte>();
+        private readonly bool _modem;
+        private bool _commands;
+        private DateTime _last = DateTime.MinValue;
+
+        public Line(Device device, string framing, bool modem)
+        {
+            _device = device;
+            _framing = framing;
+            _modem = _commands = modem;
+        }
+
+        /// <summary>Takes bytes off the line and gives what goes back, or null.</summary>
+        public byte[] Receive(IEnumerable<byte> data)
+        {
+            bool pause = (DateTime.Now - _last).TotalSeconds >= 1;
+            _last = DateTime.Now;
+            _input.AddRange(data);
+            if (_commands)
+                return Command();
+            if (_modem && pause && _input.SequenceEqual(Encoding.ASCII.GetBytes("+++")))
+            {
+                _input.Clear();
+                _commands = true;
+                return Encoding.ASCII.GetBytes("\r\nOK\r\n");
+            }
+            switch (_framing)
+            {
+                case "mbap": return Framing.Mbap(_input, _device);
+                case "rtu": return Framing.Rtu(_input, _device, Crc.Crc16);
+                case "rs": return Framing.Rtu(_input, _device, Crc.Crc16X25);
+                case "ascii": return Framing.Ascii(_input, _device);
+                case "ppp": return Framing.Ppp(_input, _device);
+                default: throw new ArgumentException("unknown framing " + _framing);
+            }
+        }
+
+        /// <summary>The modem's command mode: one answer per command line ending in CR.</summary>
+        byte[] Command()
+        {
+            int end = _input.IndexOf((byte)'\r');
+            if (end < 0)
+                return null;
+            string command = Encoding.ASCII.GetString(_input.Take(end).ToArray()).Trim().ToUpperInvariant();
+            _input.RemoveRange(0, end + 1);
+            string answer = "OK";
+            if (command.StartsWith("ATD"))
+            {
+                Console.WriteLine("dialled {0}", command.Substring(4));
+                _commands = false;
+                answer = "CONNECT 9600";
+            }
+            else if (!command.StartsWith("AT"))
+                answer = "ERROR";
+            return Encoding.ASCII.GetBytes("\r\n" + answer + "\r\n");
         }
     }
 
@@ -93,7 +159,50 @@ namespace DeviceSim
             if (frame.Length < 4 || crc(frame, frame.Length - 2) != (frame[frame.Length - 2] | frame[frame.Length - 1] << 8))
                 return null;
             input.Clear();
-            byte[] pdu = device.Answer(frame.Take(frame.Length - 2).ToArray());
+            return WithCrc(device.Answer(frame.Take(frame.Length - 2).ToArray()), crc);
+        }
+
+        /// <summary>ASCII: ':', the request and its LRC as hex pairs, CR LF; a bad LRC is not answered.</summary>
+        public static byte[] Ascii(List<byte> input, Device device)
+        {
+            int start = input.LastIndexOf((byte)':'), end = input.IndexOf((byte)'\n', Math.Max(start, 0));
+            if (start < 0 || end < 0)
+                return null;
+            string hex = Encoding.ASCII.GetString(input.Skip(start + 1).Take(end - start - 2).ToArray());
+            input.Clear();
+            byte[] frame = Enumerable.Range(0, hex.Length / 2).Select(i => byte.Parse(hex.Substring(i * 2, 2), NumberStyles.HexNumber)).ToArray();
+            if (frame.Length < 3 || Crc.Lrc(frame, frame.Length - 1) != frame[frame.Length - 1])
+                return null;
+            byte[] pdu = device.Answer(frame.Take(frame.Length - 1).ToArray());
+            string reply = ":" + string.Concat(pdu.Concat(new[] { Crc.Lrc(pdu, pdu.Length) }).Select(b => b.ToString("X2"))) + "\r\n";
+            return Encoding.ASCII.GetBytes(reply);
+        }
+
+        /// <summary>
+        /// PPP: 0x7E, the RTU frame with 0x7D, 0x7E, 0x7F and bytes below 0x20 escaped as 0x7D and
+        /// the byte XOR 0x20, 0x7F; a bad CRC is not answered.
+        /// </summary>
+        public static byte[] Ppp(List<byte> input, Device device)
+        {
+            int start = input.LastIndexOf(0x7E), end = input.IndexOf(0x7F, Math.Max(start, 0));
+            if (start < 0 || end < 0)
+                return null;
+            List<byte> frame = new List<byte>();
+            for (int i = start + 1; i < end; i++)
+                frame.Add(input[i] == 0x7D ? (byte)(input[++i] ^ 0x20) : input[i]);
+            input.Clear();
+            byte[] reply = Rtu(frame, device, Crc.Crc16);
+            if (reply == null)
+                return null;
+            List<byte> escaped = new List<byte> { 0x7E };
+            foreach (byte b in reply)
+                escaped.AddRange(b == 0x7D || b == 0x7E || b == 0x7F || b < 0x20 ? new[] { (byte)0x7D, (byte)(b ^ 0x20) } : new[] { b });
+            escaped.Add(0x7F);
+            return escaped.ToArray();
+        }
+
+        static byte[] WithCrc(byte[] pdu, Func<byte[], int, ushort> crc)
+        {
             ushort c = crc(pdu, pdu.Length);
             return pdu.Concat(new[] { (byte)c, (byte)(c >> 8) }).ToArray();
         }
@@ -125,6 +234,25 @@ namespace DeviceSim
                     crc = (ushort)((crc & 1) != 0 ? (crc >> 1) ^ 0xA001 : crc >> 1);
             }
             return crc;
+        }
+
+        /// <summary>CRC-16/X-25: reflected polynomial 0x8408, start 0xFFFF, final XOR 0xFFFF.</summary>
+        public static ushort Crc16X25(byte[] data, int length)
+        {
+            ushort crc = 0xFFFF;
+            for (int i = 0; i < length; i++)
+            {
+                crc ^= data[i];
+                for (int b = 0; b < 8; b++)
+                    crc = (ushort)((crc & 1) != 0 ? (crc >> 1) ^ 0x8408 : crc >> 1);
+            }
+            return (ushort)~crc;
+        }
+
+        /// <summary>LRC: the two's complement of the byte sum.</summary>
+        public static byte Lrc(byte[] data, int length)
+        {
+            return (byte)-data.Take(length).Sum(b => b);
         }
     }
 
@@ -199,7 +327,7 @@ namespace DeviceSim
         }
 
         /// <summary>
-        /// A record from "TYPE VALUE" pairs ("bytes" takes the rest of the line), zero-padded and
+        /// A record from "TYPE VALUE" pairs ("bytes" takes the hex pairs that follow), zero-padded and
         /// closed by its CRC-32 (a wrong one for a badrecord); the descriptor counts it.
         /// </summary>
         void AddRecord(int file, string[] w, bool bad)
@@ -209,10 +337,9 @@ namespace DeviceSim
             List<byte> record = new List<byte>();
             for (int i = 0; i < w.Length; i += 2)
             {
-                string[] value = w[i] == "bytes" ? w.Skip(i + 1).ToArray() : new[] { w[i + 1] };
+                string[] value = w[i] == "bytes" ? w.Skip(i + 1).TakeWhile(h => h.Length == 2 && Uri.IsHexDigit(h[0]) && Uri.IsHexDigit(h[1])).ToArray() : new[] { w[i + 1] };
                 record.AddRange(Value(w[i], value));
-                if (w[i] == "bytes")
-                    break;
+                i += value.Length - 1;
             }
             byte[] data = record.Concat(new byte[Math.Max(0, length - 4 - record.Count)]).Take(length - 4).ToArray();
             uint crc = Crc.Crc32(data) ^ (bad ? 1u : 0u);
@@ -259,6 +386,19 @@ namespace DeviceSim
                                 return Exception(unit, function, 2);
                             Store(start, count, request, 7);
                             return request.Take(6).ToArray();
+                        }
+                    case 0x48:
+                        {
+                            // addr 48 read(2) readcount(2) write(2) writecount(2) bytes(2) tid(2) data:
+                            // the write goes first, the reply echoes the transaction id
+                            int read = Word(request, 2), readCount = Word(request, 4);
+                            int write = Word(request, 6), writeCount = Word(request, 8);
+                            if ((writeCount > 0 && !Mapped(0, write, writeCount)) || (readCount > 0 && !Mapped(0, read, readCount)))
+                                return new[] { unit, (byte)0xC8, (byte)2, (byte)0, request[12], request[13] };
+                            Store(write, writeCount, request, 14);
+                            List<byte> reply = new List<byte> { unit, function, (byte)(readCount * 2 >> 8), (byte)(readCount * 2), request[12], request[13] };
+                            reply.AddRange(Registers(0, read, readCount));
+                            return reply.ToArray();
                         }
                     case 0x14:
                         {

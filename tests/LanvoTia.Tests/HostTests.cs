@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,9 +10,11 @@ using Xunit;
 
 namespace LanvoTia.Tests
 {
-    /// <summary>The driver as the host stand-in loads and runs it.</summary>
+    /// <summary>The driver as the host stand-in loads and runs it, against the device stand-in.</summary>
     public class HostTests
     {
+        const string Tcp = "<Property name=\"ConnectType\" value=\"IP network (TCP)\" /><Property name=\"IPAddress\" value=\"127.0.0.1\" />";
+
         [Fact]
         public void DescribeOffersChannelWithConnectionAndTheThreeDevices()
         {
@@ -25,72 +29,157 @@ namespace LanvoTia.Tests
         [Fact]
         public void ChannelConnectsOnWriteInManualModeAndByItselfInAutoMode()
         {
-            TcpListener listener = StartDevice();
-            try
+            using (Device device = new Device("mbap"))
             {
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-
-                string manual = Run(port, "ручной", 7,
+                string manual = Run(device.Connection("ручной"), "Modbus TCP", 7,
                     "<Read item=\"Connection\" at=\"0.5\" /><Write item=\"Connection\" value=\"true\" at=\"1\" />" +
                     "<Read item=\"Connection\" at=\"4\" /><Write item=\"Connection\" value=\"false\" at=\"4.5\" />" +
                     "<Read item=\"Connection\" at=\"6\" />");
                 Assert.Equal(new[] { "False", "True", "False" }, Reads(manual, "Connection"));
                 Assert.EndsWith("stopped", manual.Trim());
 
-                string auto = Run(port, "авто", 4, "<Read item=\"Connection\" at=\"3\" />");
+                string auto = Run(device.Connection("авто"), "Modbus TCP", 4, "<Read item=\"Connection\" at=\"3\" />");
                 Assert.Equal(new[] { "True" }, Reads(auto, "Connection"));
-            }
-            finally
-            {
-                listener.Stop();
             }
         }
 
         [Fact]
-        public void AdiHourArchiveGivesTheRecordsOfTheRangeAndSkipsABadCrc()
+        public void AdiReadsCommonTunesAndCurrentAndPushesCurrentOnItsPeriod()
         {
-            TcpListener listener = StartDevice();
-            try
+            using (Device device = new Device("mbap"))
             {
-                string output = Run(((IPEndPoint)listener.LocalEndpoint).Port, "авто", 8,
-                    "<HistoryRead item=\"DriverItem_ArchSync_Hour_Pmid1\" start=\"2026-12-14 08:30:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />",
-                    "<Element kind=\"DriverItem_ArchSync_Hour_Pmid1\" />");
-                Assert.Contains("DriverItem_ArchSync_Hour_Pmid1 history: 1 values\n  12 (q=0xC0, 2026-12-14 09:00:00)", output.Replace("\r", ""));
-            }
-            finally
-            {
-                listener.Stop();
+                string output = Run(device.Connection("авто"), "Modbus TCP", 5,
+                    "<Read item=\"DriverItem_Common_Serial\" at=\"3\" /><Read item=\"DriverItem_Common_SoftwareVersion\" at=\"3\" />" +
+                    "<Read item=\"DriverItem_Tunes_Weight2\" at=\"3\" /><Read item=\"DriverItem_Current_Date\" at=\"3\" />",
+                    "<Element kind=\"DriverItem_Common_Serial\" /><Element kind=\"DriverItem_Common_SoftwareVersion\" />" +
+                    "<Element kind=\"DriverItem_Tunes_Weight2\" /><Element kind=\"DriverItem_Current_Date\" />" +
+                    "<Element kind=\"DriverItem_Current_Discharge_LIN\"><Property name=\"Interval\" value=\"00:00:01\" /></Element>");
+
+                Assert.Equal(new[] { "123456" }, Reads(output, "DriverItem_Common_Serial"));
+                Assert.Equal(new[] { "ПВ 03.05" }, Reads(output, "DriverItem_Common_SoftwareVersion"));
+                Assert.Equal(new[] { "2.5" }, Reads(output, "DriverItem_Tunes_Weight2"));
+                Assert.Equal(new[] { "2026-12-14 10:30:00" }, Reads(output, "DriverItem_Current_Date"));
+                Assert.Contains("value DriverItem_Current_Discharge_LIN = 12.5 (q=0xC0", output);
             }
         }
 
-        /// <summary>The device stand-in serving examples/adi.dat on a free port.</summary>
-        static TcpListener StartDevice()
+        [Fact]
+        public void AdiArchivesGiveTheRecordsOfTheRangeAndSkipABadCrc()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            DeviceSim.Device device = DeviceSim.Device.Load(File.ReadAllLines("adi.dat"));
-            new Thread(() => DeviceSim.Program.Listen(listener, device, true)) { IsBackground = true }.Start();
-            return listener;
+            using (Device device = new Device("mbap"))
+            {
+                string output = Run(device.Connection("авто"), "Modbus TCP", 6,
+                    "<HistoryRead item=\"DriverItem_ArchSync_Hour_Pmid1\" start=\"2026-12-14 08:30:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
+                    "<HistoryRead item=\"DriverItem_ArchSync_Daily_Pmid1\" start=\"2026-12-15 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
+                    "<HistoryRead item=\"DriverItem_ArchSync_Month_Pmid1\" start=\"2026-01-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
+                    "<Advise item=\"DriverItem_ArchSync_Hour_Pmid2\" start=\"2026-12-14 00:00:00\" at=\"3\" />",
+                    "<Element kind=\"DriverItem_ArchSync_Hour_Pmid1\" /><Element kind=\"DriverItem_ArchSync_Daily_Pmid1\" />" +
+                    "<Element kind=\"DriverItem_ArchSync_Month_Pmid1\" /><Element kind=\"DriverItem_ArchSync_Hour_Pmid2\" />").Replace("\r", "");
+
+                Assert.Contains("DriverItem_ArchSync_Hour_Pmid1 history: 1 values\n  12 (q=0xC0, 2026-12-14 09:00:00)\n", output);
+                Assert.Contains("DriverItem_ArchSync_Daily_Pmid1 history: 1 values\n  5.5 (q=0xC0, 2026-12-15 09:00:00)\n", output);
+                Assert.Contains("DriverItem_ArchSync_Month_Pmid1 history: 1 values\n  3.25 (q=0xC0, 2026-12-01 09:00:00)\n", output);
+                Assert.Contains("DriverItem_ArchSync_Hour_Pmid2 advise: 2 values\n  11 (q=0xC0, 2026-12-14 08:00:00)\n  13 (q=0xC0, 2026-12-14 09:00:00)\n", output);
+            }
+        }
+
+        [Fact]
+        public void AdiEventArchiveGivesTheEventTextsInTimeOrder()
+        {
+            using (Device device = new Device("mbap"))
+            {
+                string output = Run(device.Connection("авто"), "Modbus TCP", 5,
+                    "<HistoryRead item=\"DriverItem_ArchAsync_Events_Record\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />",
+                    "<Element kind=\"DriverItem_ArchAsync_Events_Record\" />").Replace("\r", "");
+
+                Assert.Contains("DriverItem_ArchAsync_Events_Record history: 2 values\n" +
+                    "  14.12.26 08:15:00;0ч:0мин;---;Вкл.пит.;;;;; (q=0xC0, 2026-12-14 08:15:00)\n" +
+                    "  14.12.26 09:20:00;1ч:5мин;---;Компенс.времени;0;30;0x00000000;; (q=0xC0, 2026-12-14 09:20:00)\n", output);
+            }
+        }
+
+        [Theory]
+        [InlineData("tcp", "mbap", "Modbus TCP")]
+        [InlineData("tcp", "rtu", "Modbus RTU")]
+        [InlineData("serial", "rtu", "Modbus RTU")]
+        [InlineData("serial", "ascii", "Modbus ASCII")]
+        [InlineData("serial", "ppp", "Modbus PPP")]
+        [InlineData("modem", "rtu", "Modbus RTU")]
+        public void AdiCurrentValuesReadOverEachLineAndFraming(string line, string framing, string protocol)
+        {
+            using (Device device = new Device(framing, line == "modem"))
+            {
+                string connection = line == "tcp" ? device.Connection("авто") : device.SerialConnection(line == "modem");
+                string output = Run(connection, protocol, line == "modem" ? 10 : 6,
+                    "<Read item=\"DriverItem_Current_V1\" at=\"" + (line == "modem" ? 7 : 4) + "\" />",
+                    "<Element kind=\"DriverItem_Current_V1\" />");
+
+                Assert.Equal(new[] { "111.5" }, Reads(output, "DriverItem_Current_V1"));
+                if (line == "modem")
+                    Assert.Equal(new[] { "ATDT5551234", "+++", "ATH" },
+                        output.Split('\n').Where(l => l.StartsWith("log: Command \"AT") || l.StartsWith("log: Command \"+")).Select(l => l.Split('"')[1]).Skip(4).ToArray());
+            }
+        }
+
+        /// <summary>The device stand-in serving examples/adi.dat on a free port, and a socat pty that leads to it.</summary>
+        internal sealed class Device : IDisposable
+        {
+            readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+            Process _socat;
+
+            public Device(string framing, bool modem = false)
+            {
+                _listener.Start();
+                DeviceSim.Device device = DeviceSim.Device.Load(File.ReadAllLines("adi.dat"));
+                new Thread(() => DeviceSim.Program.Listen(_listener, device, framing, modem)) { IsBackground = true }.Start();
+            }
+
+            int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+            public string Connection(string mode)
+            {
+                return Tcp + "<Property name=\"IPPort\" value=\"" + Port + "\" /><Property name=\"Mode\" value=\"" + mode + "\" />";
+            }
+
+            /// <summary>A serial line to the device: the path of a socat pty.</summary>
+            public string Pty()
+            {
+                string pty = Path.Combine(Path.GetTempPath(), "lanvotia-" + Guid.NewGuid().ToString("N"));
+                _socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + pty + ",raw,echo=0 tcp:127.0.0.1:" + Port) { UseShellExecute = false });
+                for (int i = 0; i < 50 && !File.Exists(pty); i++)
+                    Thread.Sleep(100);
+                return pty;
+            }
+
+            public string SerialConnection(bool modem)
+            {
+                return "<Property name=\"ConnectType\" value=\"" + (modem ? "Модемное" : "Непосредственное") + "\" />" +
+                    "<Property name=\"CommPort\" value=\"" + Pty() + "\" /><Property name=\"PhoneNumber\" value=\"5551234\" />" +
+                    "<Property name=\"Mode\" value=\"авто\" />";
+            }
+
+            public void Dispose()
+            {
+                _listener.Stop();
+                if (_socat != null && !_socat.HasExited)
+                    _socat.Kill();
+            }
         }
 
         /// <summary>The values of an item's read answers, in order.</summary>
         static string[] Reads(string output, string item)
         {
-            return output.Split('\n').Where(l => l.StartsWith(item + " read = ")).Select(l => l.Substring(item.Length + 8).Split(' ')[0]).ToArray();
+            return output.Split('\n').Where(l => l.StartsWith(item + " read = ")).Select(l => l.Substring(item.Length + 8, l.IndexOf(" (q=") - item.Length - 8)).ToArray();
         }
 
-        static string Run(int port, string mode, double seconds, string actions, string items = "")
+        static string Run(string connection, string protocol, double seconds, string actions, string items = "")
         {
             string config = Path.GetTempFileName();
             File.WriteAllText(config,
-                "<Configuration><Element kind=\"Group_Chanel\"><Element kind=\"Connection\">" +
-                "<Property name=\"ConnectType\" value=\"IP network (TCP)\" />" +
-                "<Property name=\"IPAddress\" value=\"127.0.0.1\" />" +
-                "<Property name=\"IPPort\" value=\"" + port + "\" />" +
-                "<Property name=\"Mode\" value=\"" + mode + "\" />" +
+                "<Configuration><Element kind=\"Group_Chanel\"><Element kind=\"Connection\">" + connection +
                 "</Element><Element kind=\"Group_ADI\"><Element kind=\"DriverItem_DevConnection\">" +
                 "<Property name=\"NetAddress\" value=\"240\" />" +
-                "<Property name=\"DeviceProtocolType\" value=\"Modbus TCP\" />" +
+                "<Property name=\"DeviceProtocolType\" value=\"" + protocol + "\" />" +
                 "</Element>" + items + "</Element></Element>" + actions + "</Configuration>");
             StringWriter output = new StringWriter();
             OpcHost.Program.Run(config, seconds, output);
