@@ -264,14 +264,16 @@ namespace DeviceSim
     {
         private readonly byte[][] _image = { new byte[131072], new byte[131072] };  // holding, input
         private readonly bool[][] _mapped = { new bool[65536], new bool[65536] };
+        private readonly bool[] _readonly = new bool[65536];
         /// <summary>Archive files by number: record 0 is the descriptor, then the records.</summary>
         private readonly Dictionary<int, List<byte[]>> _files = new Dictionary<int, List<byte[]>>();
         private static readonly string[] FileTypes = { "events", "hour", "daily", "month" };
 
         /// <summary>
-        /// Lines "[input] TYPE REGISTER VALUE" with TYPE u8 (one byte at the register's low byte),
+        /// Lines "[input] TYPE REGISTER VALUE" (or "@BYTE" for a byte offset in the image) with TYPE u8 (one byte at the register's low byte),
         /// u16, i16, u32, i32, float, double, or "bytes REGISTER HEX..." (raw image bytes), or
-        /// "zero REGISTER COUNT"; '#' starts a comment.
+        /// "zero REGISTER COUNT", "readonly REGISTER COUNT" (holding registers that refuse writes);
+        /// '#' starts a comment.
         /// </summary>
         public static Device Load(IEnumerable<string> lines)
         {
@@ -294,12 +296,19 @@ namespace DeviceSim
                     device.AddRecord(file, w.Skip(1).ToArray(), w[0] == "badrecord");
                     continue;
                 }
+                if (w[0] == "readonly")
+                {
+                    // readonly REGISTER COUNT: holding registers that refuse writes
+                    for (long r = Parse(w[1]); r < Parse(w[1]) + Parse(w[2]); r++)
+                        device._readonly[r] = true;
+                    continue;
+                }
                 int space = w[0] == "input" ? 1 : 0;
                 w = w.Skip(space).ToArray();
-                int register = (int)Parse(w[1]);
+                int offset = w[1].StartsWith("@") ? (int)Parse(w[1].Substring(1)) : (int)Parse(w[1]) * 2;
                 byte[] bytes = Value(w[0], w.Skip(2).ToArray());
-                Array.Copy(bytes, 0, device._image[space], register * 2, bytes.Length);
-                for (int r = register; r < register + (bytes.Length + 1) / 2; r++)
+                Array.Copy(bytes, 0, device._image[space], offset, bytes.Length);
+                for (int r = offset / 2; r <= (offset + bytes.Length - 1) / 2; r++)
                     device._mapped[space][r] = true;
             }
             return device;
@@ -382,7 +391,7 @@ namespace DeviceSim
                     case 0x10:
                         {
                             int start = Word(request, 2), count = Word(request, 4);
-                            if (!Mapped(0, start, count))
+                            if (!Mapped(0, start, count) || !Writable(start, count))
                                 return Exception(unit, function, 2);
                             Store(start, count, request, 7);
                             return request.Take(6).ToArray();
@@ -393,7 +402,7 @@ namespace DeviceSim
                             // the write goes first, the reply echoes the transaction id
                             int read = Word(request, 2), readCount = Word(request, 4);
                             int write = Word(request, 6), writeCount = Word(request, 8);
-                            if ((writeCount > 0 && !Mapped(0, write, writeCount)) || (readCount > 0 && !Mapped(0, read, readCount)))
+                            if ((writeCount > 0 && (!Mapped(0, write, writeCount) || !Writable(write, writeCount))) || (readCount > 0 && !Mapped(0, read, readCount)))
                                 return new[] { unit, (byte)0xC8, (byte)2, (byte)0, request[12], request[13] };
                             Store(write, writeCount, request, 14);
                             List<byte> reply = new List<byte> { unit, function, (byte)(readCount * 2 >> 8), (byte)(readCount * 2), request[12], request[13] };
@@ -425,6 +434,11 @@ namespace DeviceSim
         bool Mapped(int space, int start, int count)
         {
             return count > 0 && start + count <= 65536 && Enumerable.Range(start, count).All(r => _mapped[space][r]);
+        }
+
+        bool Writable(int start, int count)
+        {
+            return Enumerable.Range(start, count).All(r => !_readonly[r]);
         }
 
         IEnumerable<byte> Registers(int space, int start, int count)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -11,6 +12,7 @@ using Xunit;
 namespace LanvoTia.Tests
 {
     /// <summary>The driver as the host stand-in loads and runs it, against the device stand-in.</summary>
+    [Collection("host")]
     public class HostTests
     {
         const string Tcp = "<Property name=\"ConnectType\" value=\"IP network (TCP)\" /><Property name=\"IPAddress\" value=\"127.0.0.1\" />";
@@ -127,10 +129,10 @@ namespace LanvoTia.Tests
             readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
             Process _socat;
 
-            public Device(string framing, bool modem = false)
+            public Device(string framing, bool modem = false, IEnumerable<string> data = null)
             {
                 _listener.Start();
-                DeviceSim.Device device = DeviceSim.Device.Load(File.ReadAllLines("adi.dat"));
+                DeviceSim.Device device = DeviceSim.Device.Load(data ?? File.ReadAllLines("adi.dat"));
                 new Thread(() => DeviceSim.Program.Listen(_listener, device, framing, modem)) { IsBackground = true }.Start();
             }
 
@@ -167,18 +169,18 @@ namespace LanvoTia.Tests
         }
 
         /// <summary>The values of an item's read answers, in order.</summary>
-        static string[] Reads(string output, string item)
+        internal static string[] Reads(string output, string item)
         {
             return output.Split('\n').Where(l => l.StartsWith(item + " read = ")).Select(l => l.Substring(item.Length + 8, l.IndexOf(" (q=") - item.Length - 8)).ToArray();
         }
 
-        static string Run(string connection, string protocol, double seconds, string actions, string items = "")
+        internal static string Run(string connection, string protocol, double seconds, string actions, string items = "", string group = "Group_ADI", int netAddress = 240)
         {
             string config = Path.GetTempFileName();
             File.WriteAllText(config,
                 "<Configuration><Element kind=\"Group_Chanel\"><Element kind=\"Connection\">" + connection +
-                "</Element><Element kind=\"Group_ADI\"><Element kind=\"DriverItem_DevConnection\">" +
-                "<Property name=\"NetAddress\" value=\"240\" />" +
+                "</Element><Element kind=\"" + group + "\"><Element kind=\"DriverItem_DevConnection\">" +
+                "<Property name=\"NetAddress\" value=\"" + netAddress + "\" />" +
                 "<Property name=\"DeviceProtocolType\" value=\"" + protocol + "\" />" +
                 "</Element>" + items + "</Element></Element>" + actions + "</Configuration>");
             StringWriter output = new StringWriter();
