@@ -119,6 +119,7 @@ namespace Device_TV7_Internal
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public unsafe struct TSizeGaz               // итоговые значения
     {
+        public TChrono m_chrono;
         public double m_ExtPar;
         public fixed double m_V[9];
         public fixed double m_M[9];
@@ -435,17 +436,17 @@ namespace Device_TV7_Internal
     }
 
     // m_CurrentDataPlus_len and m_arh_len mark where the 5.00 blocks end: they lie over the
-    // m_ext0501 fields that 5.01 added (sizes of TCdb 280, TCdbArch 308, TSizeGaz 322).
+    // m_ext0501 fields that 5.01 added (sizes of TCdb 280, TCdbArch 308, TSizeGaz 328).
     [StructLayout(LayoutKind.Explicit, Pack = 1)]
     public struct TAgroL
     {
         [FieldOffset(0)] public TCurrentData_AgroL m_Current;
         [FieldOffset(280)] public TCurrentDataPlus_AgroL m_CurrentDataPlus;
-        [FieldOffset(280 + 630)] public uint m_CurrentDataPlus_len;
-        [FieldOffset(914)] public TCurrentArchive_AgroL m_CurrentArchive;
-        [FieldOffset(914 + 630)] public uint m_arh_len;
-        [FieldOffset(1548)] public TTunesPlus_AgroL m_TunesPlus;
-        [FieldOffset(2448)] public TAsyncArchives_AgroL m_AsyncArchives;
+        [FieldOffset(280 + 636)] public uint m_CurrentDataPlus_len;
+        [FieldOffset(920)] public TCurrentArchive_AgroL m_CurrentArchive;
+        [FieldOffset(920 + 636)] public uint m_arh_len;
+        [FieldOffset(1560)] public TTunesPlus_AgroL m_TunesPlus;
+        [FieldOffset(2460)] public TAsyncArchives_AgroL m_AsyncArchives;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]

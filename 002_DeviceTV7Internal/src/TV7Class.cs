@@ -190,78 +190,208 @@ namespace Device_TV7_Internal
                 };
             }
             else
-            {
-                switch ((CItemProperties.Values)iAttr._subtype)
-                {
-                    case CItemProperties.Values.ExtPar: v = itog->m_ExtPar; break;
-                    case CItemProperties.Values.V: v = itog->m_V[p]; break;
-                    case CItemProperties.Values.M: v = itog->m_M[p]; break;
-                    case CItemProperties.Values.dM: v = itog->m_dM[w]; break;
-                    case CItemProperties.Values.Qwi: v = itog->m_Qwi[w]; break;
-                    case CItemProperties.Values.Q12: v = itog->m_Q12[w]; break;
-                    case CItemProperties.Values.Qg: v = itog->m_Qg[w]; break;
-                    case CItemProperties.Values.Si: v = itog->m_Si[w]; break;
-                    case CItemProperties.Values.T3: v = itog->m_T3[w]; break;
-                    case CItemProperties.Values.Ft: v = itog->m_Ft[w]; break;
-                    case CItemProperties.Values.VNR: v = itog->m_VNR[w]; break;
-                    case CItemProperties.Values.VOS: v = itog->m_VOS[w]; break;
-                    case CItemProperties.Values.TVmin: v = itog->m_TVmin[w]; break;
-                    case CItemProperties.Values.TVmax: v = itog->m_TVmax[w]; break;
-                    case CItemProperties.Values.Tdt: v = itog->m_Tdt[w]; break;
-                    case CItemProperties.Values.Tnopwr: v = itog->m_Tnopwr[w]; break;
-                    case CItemProperties.Values.Terr: v = itog->m_Terr[w]; break;
-                    case CItemProperties.Values.ModbusTotalCounter: v = itog->m_ModbusTotalCounter; break;
-                    case CItemProperties.Values.DisplayTotalCounter: v = itog->m_DisplayTotalCounter; break;
-                    case CItemProperties.Values.NoPwrCnt: v = itog->m_NoPwrCnt; break;
-                    case CItemProperties.Values.Qsum: v = itog->m_Qsum; break;
-                };
-            }
+                v = GetItogValue(itog, iAttr._subtype, p, w);
             return v == null ? null : new InSAT.OPC.OpcValue(v, InSAT.OPC.OpcQuality.Good, DateTime.Now);
         }
 
-        private InSAT.OPC.OpcValue GetOpcValue_Value_Archive(CItemProperties iAttr, byte[] buffer)
+        /// <summary>A value of the totals layout: the current totals and the totals archive records.</summary>
+        private static unsafe object GetItogValue(TSizeGaz* itog, int subtype, int p, int w)
         {
-            throw new NotSupportedException("TV7: архивы - issue 5");
+            object v = null;
+            switch ((CItemProperties.Values)subtype)
+            {
+                case CItemProperties.Values.ExtPar: v = itog->m_ExtPar; break;
+                case CItemProperties.Values.V: v = itog->m_V[p]; break;
+                case CItemProperties.Values.M: v = itog->m_M[p]; break;
+                case CItemProperties.Values.dM: v = itog->m_dM[w]; break;
+                case CItemProperties.Values.Qwi: v = itog->m_Qwi[w]; break;
+                case CItemProperties.Values.Q12: v = itog->m_Q12[w]; break;
+                case CItemProperties.Values.Qg: v = itog->m_Qg[w]; break;
+                case CItemProperties.Values.Si: v = itog->m_Si[w]; break;
+                case CItemProperties.Values.T3: v = itog->m_T3[w]; break;
+                case CItemProperties.Values.Ft: v = itog->m_Ft[w]; break;
+                case CItemProperties.Values.VNR: v = itog->m_VNR[w]; break;
+                case CItemProperties.Values.VOS: v = itog->m_VOS[w]; break;
+                case CItemProperties.Values.TVmin: v = itog->m_TVmin[w]; break;
+                case CItemProperties.Values.TVmax: v = itog->m_TVmax[w]; break;
+                case CItemProperties.Values.Tdt: v = itog->m_Tdt[w]; break;
+                case CItemProperties.Values.Tnopwr: v = itog->m_Tnopwr[w]; break;
+                case CItemProperties.Values.Terr: v = itog->m_Terr[w]; break;
+                case CItemProperties.Values.Events: v = itog->m_Events; break;
+                case CItemProperties.Values.ActiveBd: v = itog->m_ActiveBd; break;
+                case CItemProperties.Values.ModbusTotalCounter: v = itog->m_ModbusTotalCounter; break;
+                case CItemProperties.Values.DisplayTotalCounter: v = itog->m_DisplayTotalCounter; break;
+                case CItemProperties.Values.NoPwrCnt: v = itog->m_NoPwrCnt; break;
+                case CItemProperties.Values.Qsum: v = itog->m_Qsum; break;
+            };
+            return v;
         }
 
-        public void FillModbusValueType(CItemProperties.Type type, CArchProp date, byte[] buffer, RefInt iAddr)
+        /// <summary>
+        /// Hour, daily and month records have the hour record layout, totals records the totals
+        /// layout; each value carries the record's own date.
+        /// </summary>
+        private unsafe InSAT.OPC.OpcValue GetOpcValue_Value_Archive(CItemProperties iAttr, byte[] buffer)
         {
-            throw new NotSupportedException("TV7: архивы - issue 5");
+            object v = null;
+            DateTime? date;
+            int p = PipeSlot(iAttr._unit), w = iAttr._unit;
+
+            fixed (byte* b = buffer)
+            {
+                if (iAttr._type == CItemProperties.Type.ItogoArchive)
+                {
+                    date = ToDateTime(((TSizeGaz*)b)->m_chrono);
+                    v = GetItogValue((TSizeGaz*)b, iAttr._subtype, p, w);
+                }
+                else
+                {
+                    TCdbArch* rec = (TCdbArch*)b;
+                    date = ToDateTime(rec->m_chrono);
+                    switch ((CItemProperties.Values)iAttr._subtype)
+                    {
+                        case CItemProperties.Values.ExtPar: v = rec->m_ExtPar; break;
+                        case CItemProperties.Values.NSExtPar: v = rec->m_NSExtPar; break;
+                        case CItemProperties.Values.t: v = rec->m_t[p]; break;
+                        case CItemProperties.Values.P: v = rec->m_P[p]; break;
+                        case CItemProperties.Values.V: v = rec->m_V[p]; break;
+                        case CItemProperties.Values.M: v = rec->m_M[p]; break;
+                        case CItemProperties.Values.NS: v = rec->m_NS[p]; break;
+                        case CItemProperties.Values.dt: v = rec->m_dt[w]; break;
+                        case CItemProperties.Values.tx: v = rec->m_tx[w]; break;
+                        case CItemProperties.Values.Px: v = rec->m_Px[w]; break;
+                        case CItemProperties.Values.ta: v = rec->m_ta[w]; break;
+                        case CItemProperties.Values.dM: v = rec->m_dM[w]; break;
+                        case CItemProperties.Values.Qwi: v = rec->m_Qwi[w]; break;
+                        case CItemProperties.Values.Q12: v = rec->m_Q12[w]; break;
+                        case CItemProperties.Values.Qg: v = rec->m_Qg[w]; break;
+                        case CItemProperties.Values.NSwi: v = rec->m_NSwi[w]; break;
+                        case CItemProperties.Values.Si: v = rec->m_Si[w]; break;
+                        case CItemProperties.Values.T3: v = rec->m_T3[w]; break;
+                        case CItemProperties.Values.Ft: v = rec->m_Ft[w]; break;
+                        case CItemProperties.Values.VNR: v = rec->m_VNR[w]; break;
+                        case CItemProperties.Values.VOS: v = rec->m_VOS[w]; break;
+                        case CItemProperties.Values.Events: v = rec->m_Events; break;
+                        case CItemProperties.Values.ActiveBd: v = rec->m_ActiveBd; break;
+                        case CItemProperties.Values.HardErrors: v = rec->m_HardErrors; break;
+                        case CItemProperties.Values.EPipeEvent: v = rec->m_EPipeEvent; break;
+                        case CItemProperties.Values.RPipeEvent: v = rec->m_RPipeEvent; break;
+                        case CItemProperties.Values.NsReverse: v = rec->m_NsReverse; break;
+                        case CItemProperties.Values.ModbusTotalCounter: v = rec->m_ModbusTotalCounter; break;
+                        case CItemProperties.Values.DisplayTotalCounter: v = rec->m_DisplayTotalCounter; break;
+                        case CItemProperties.Values.NoPwrCnt: v = rec->m_NoPwrCnt; break;
+                        case CItemProperties.Values.Qsum: v = rec->m_Qsum; break;
+                    };
+                }
+            }
+            if (v == null || date == null)
+                return null;
+            return new InSAT.OPC.OpcValue(v, InSAT.OPC.OpcQuality.Good, date.Value);
         }
 
-        public void FillModbusValueTypeAsync(CItemProperties.Async type, int startIdx, byte[] buffer, RefInt iAddr)
+        /// <summary>
+        /// The request in the archive-request block: byte 2 the archive (hour, daily, month,
+        /// totals in the order of CItemProperties.ArchRange), bytes 3-8 the record's date.
+        /// </summary>
+        public unsafe void FillModbusValueType(CItemProperties.Type type, CArchProp date, byte[] buffer, RefInt iAddr)
         {
-            throw new NotSupportedException("TV7: архивы событий - issue 5");
+            Array.Clear(buffer, 0, sizeof(TVariablesTypes));
+            switch (type)
+            {
+                case CItemProperties.Type.HourArchive: buffer[2] = (byte)CItemProperties.ArchRange.hour; break;
+                case CItemProperties.Type.DailyArchive: buffer[2] = (byte)CItemProperties.ArchRange.daily; break;
+                case CItemProperties.Type.MonthArchive: buffer[2] = (byte)CItemProperties.ArchRange.month; break;
+                case CItemProperties.Type.ItogoArchive: buffer[2] = (byte)CItemProperties.ArchRange.itog; break;
+            };
+            buffer[3] = date.day;
+            buffer[4] = date.mon;
+            buffer[5] = date.year;
+            buffer[6] = date.hour;
+            buffer[7] = date.min;
+            buffer[8] = date.sec;
         }
 
-        public bool GetAsyncArchiveRecord(CItemProperties.Async type, byte[] buffer, int offset, CAsyncArchRec rec)
+        /// <summary>
+        /// The request in the archive-request block: byte 2 the event archive (4 + its
+        /// CItemProperties.Async), bytes 3-4 the index of its first record.
+        /// </summary>
+        public unsafe void FillModbusValueTypeAsync(CItemProperties.Async type, int startIdx, byte[] buffer, RefInt iAddr)
         {
-            throw new NotSupportedException("TV7: архивы событий - issue 5");
+            Array.Clear(buffer, 0, sizeof(TVariablesTypes));
+            buffer[2] = (byte)(4 + (int)type);
+            buffer[3] = (byte)startIdx;
+            buffer[4] = (byte)(startIdx >> 8);
         }
+
+        /// <summary>
+        /// Reads one event record at offset (below 5.00 TArchChangeBd_Less0500, from 5.00
+        /// TArchChangeBd_AgroL, which begins with the same fields); false for one without a valid
+        /// date.
+        /// </summary>
+        public unsafe bool GetAsyncArchiveRecord(CItemProperties.Async type, byte[] buffer, int offset, CAsyncArchRec rec)
+        {
+            rec.Clear();
+            fixed (byte* b = &buffer[offset])
+            {
+                TArchChangeBd_Less0500* prec = (TArchChangeBd_Less0500*)b;
+                if (ToDateTime(prec->m_time) == null)
+                    return false;
+                rec.day = prec->m_time.day;
+                rec.mon = prec->m_time.mon;
+                rec.year = prec->m_time.year;
+                rec.hour = prec->m_time.hour;
+                rec.min = prec->m_time.min;
+                rec.sec = prec->m_time.sec;
+                switch (type)
+                {
+                    case CItemProperties.Async.CBD:
+                        GetAsyncArchiveRecord_CBD(rec, prec);
+                        break;
+                    case CItemProperties.Async.Admin:
+                        rec.strDescr = string.Format("Событие ({0})", prec->m_change_mo);
+                        rec.strValue[0] = prec->m_mo_v[0].ToString();
+                        break;
+                    case CItemProperties.Async.Diagn:
+                        rec.strDescr = string.Format("Диагностика ({0})", prec->m_change_mo);
+                        rec.strValue[0] = prec->m_mo_v[0].ToString();
+                        break;
+                };
+            }
+            return true;
+        }
+
+        // The tree names no parameter behind a change code: each range shows its group and the
+        // code; settings of databases and the system are codes, those of pipes, Wi and the extra
+        // input are values.
 
         private unsafe void CBD_UseBd(CAsyncArchRec par, TArchChangeBd_Less0500* prec)
         {
-            throw new NotSupportedException("TV7: архивы событий - issue 5");
+            par.strDescr = string.Format("Управление БД ({0})", prec->m_change_mo & 0x1FF);
+            GetByteValue(par, prec);
         }
 
         private unsafe void CBD_System(CAsyncArchRec par, TArchChangeBd_Less0500* prec)
         {
-            throw new NotSupportedException("TV7: архивы событий - issue 5");
+            par.strDescr = string.Format("Системные ({0})", prec->m_change_mo & 0x1FF);
+            GetByteValue(par, prec);
         }
 
         private unsafe void CBD_Pipe(CAsyncArchRec par, TArchChangeBd_Less0500* prec)
         {
-            throw new NotSupportedException("TV7: архивы событий - issue 5");
+            par.strDescr = string.Format("Труба ({0})", prec->m_change_mo & 0x1FF);
+            GetFloatValue(par, prec);
         }
 
         private unsafe void CBD_Wi(CAsyncArchRec par, TArchChangeBd_Less0500* prec)
         {
-            throw new NotSupportedException("TV7: архивы событий - issue 5");
+            par.strDescr = string.Format("ТВ ({0})", prec->m_change_mo & 0x1FF);
+            GetFloatValue(par, prec);
         }
 
         private unsafe void CBD_ExtInp(CAsyncArchRec par, TArchChangeBd_Less0500* prec)
         {
-            throw new NotSupportedException("TV7: архивы событий - issue 5");
+            par.strDescr = string.Format("Доп.имп.вход ({0})", prec->m_change_mo & 0x1FF);
+            GetFloatValue(par, prec);
         }
     }
 }

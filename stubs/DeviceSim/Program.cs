@@ -268,17 +268,30 @@ namespace DeviceSim
         /// <summary>Archive files by number: record 0 is the descriptor, then the records.</summary>
         private readonly Dictionary<int, List<byte[]>> _files = new Dictionary<int, List<byte[]>>();
         private static readonly string[] FileTypes = { "events", "hour", "daily", "month" };
+        /// <summary>Request registers (a 0x48 that writes there and reads) and the exception for a request no answer fits.</summary>
+        private readonly Dictionary<int, byte> _requests = new Dictionary<int, byte>();
+        private readonly List<KeyedAnswer> _answers = new List<KeyedAnswer>();
+
+        /// <summary>The image values that answer a request whose written bytes start with the key.</summary>
+        class KeyedAnswer
+        {
+            public int Register;
+            public byte[] Key;
+            public List<KeyValuePair<int, byte[]>> Values = new List<KeyValuePair<int, byte[]>>();
+        }
 
         /// <summary>
         /// Lines "[input] TYPE REGISTER VALUE" (or "@BYTE" for a byte offset in the image) with TYPE u8 (one byte at the register's low byte),
         /// u16, i16, u32, i32, float, double, or "bytes REGISTER HEX..." (raw image bytes), or
         /// "zero REGISTER COUNT", "readonly REGISTER COUNT" (holding registers that refuse writes);
-        /// '#' starts a comment.
+        /// "requests", "answer", "end" for answers keyed on a written request, "file", "record" for
+        /// archive files; '#' starts a comment.
         /// </summary>
         public static Device Load(IEnumerable<string> lines)
         {
             Device device = new Device();
-            int file = 0;
+            int file = 0, request = 0;
+            KeyedAnswer answer = null;
             foreach (string raw in lines)
             {
                 string[] w = raw.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
@@ -296,6 +309,21 @@ namespace DeviceSim
                     device.AddRecord(file, w.Skip(1).ToArray(), w[0] == "badrecord");
                     continue;
                 }
+                if (w[0] == "requests")
+                {
+                    // requests REGISTER CODE: the answers that follow are keyed on what is written there
+                    request = (int)Parse(w[1]);
+                    device._requests[request] = (byte)Parse(w[2]);
+                    continue;
+                }
+                if (w[0] == "answer" || w[0] == "end")
+                {
+                    // answer HEX...: the value lines up to "end" answer a request that writes these bytes
+                    answer = w[0] == "end" ? null : new KeyedAnswer { Register = request, Key = Value("bytes", w.Skip(1).ToArray()) };
+                    if (answer != null)
+                        device._answers.Add(answer);
+                    continue;
+                }
                 if (w[0] == "readonly")
                 {
                     // readonly REGISTER COUNT: holding registers that refuse writes
@@ -307,7 +335,10 @@ namespace DeviceSim
                 w = w.Skip(space).ToArray();
                 int offset = w[1].StartsWith("@") ? (int)Parse(w[1].Substring(1)) : (int)Parse(w[1]) * 2;
                 byte[] bytes = Value(w[0], w.Skip(2).ToArray());
-                Array.Copy(bytes, 0, device._image[space], offset, bytes.Length);
+                if (answer != null)
+                    answer.Values.Add(new KeyValuePair<int, byte[]>(offset, bytes));
+                else
+                    Array.Copy(bytes, 0, device._image[space], offset, bytes.Length);
                 for (int r = offset / 2; r <= (offset + bytes.Length - 1) / 2; r++)
                     device._mapped[space][r] = true;
             }
@@ -405,6 +436,16 @@ namespace DeviceSim
                             if ((writeCount > 0 && (!Mapped(0, write, writeCount) || !Writable(write, writeCount))) || (readCount > 0 && !Mapped(0, read, readCount)))
                                 return new[] { unit, (byte)0xC8, (byte)2, (byte)0, request[12], request[13] };
                             Store(write, writeCount, request, 14);
+                            byte code;
+                            if (readCount > 0 && _requests.TryGetValue(write, out code))
+                            {
+                                byte[] written = _image[0].Skip(write * 2).Take(writeCount * 2).ToArray();
+                                KeyedAnswer answer = _answers.FirstOrDefault(a => a.Register == write && written.Take(a.Key.Length).SequenceEqual(a.Key));
+                                if (answer == null)
+                                    return new[] { unit, (byte)0xC8, code, (byte)0, request[12], request[13] };
+                                foreach (KeyValuePair<int, byte[]> value in answer.Values)
+                                    Array.Copy(value.Value, 0, _image[0], value.Key, value.Value.Length);
+                            }
                             List<byte> reply = new List<byte> { unit, function, (byte)(readCount * 2 >> 8), (byte)(readCount * 2), request[12], request[13] };
                             reply.AddRange(Registers(0, read, readCount));
                             return reply.ToArray();

@@ -30,7 +30,7 @@ namespace LanvoTia.Tests
             string output = Run(5, Reads(names.Select(n => "ArchRange_" + n).ToArray()));
 
             Assert.Equal(new[] { "2026-12-01 00:00:00", "2026-12-14 10:00:00", "2026-11-01 09:00:00", "2026-12-14 09:00:00",
-                "2026-01-01 09:00:00", "2026-12-01 09:00:00", "2026-12-01 00:00:00", "2026-12-14 00:00:00", "2026-01-01 00:00:00" },
+                "2026-01-01 09:00:00", "2026-12-01 09:00:00", "2026-12-13 09:00:00", "2026-12-14 09:00:00", "2026-01-01 00:00:00" },
                 names.SelectMany(n => HostTests.Reads(output, "DriverItem_ArchRange_" + n)));
         }
 
@@ -67,9 +67,9 @@ namespace LanvoTia.Tests
                 "<Write item=\"DriverItem_Current_ActiveBd\" value=\"2\" at=\"4.5\" />");
 
             Assert.Equal(new[] { "1234" }, HostTests.Reads(output, "DriverItem_Service_Password"));
-            // 0x48 writes (no read part) to the password block (register 510, 16 registers) and the
-            // command block (register 526, 3 registers): the data after the transaction id
-            string[] writes = Regex.Matches(output, "01 48 00 00 00 00 (01 FE 00 10 00 20|02 0E 00 03 00 06) .. .. ((?:.. ){5}..)")
+            // 0x48 writes (no read part) to the password block (register 513, 16 registers) and the
+            // command block (register 529, 3 registers): the data after the transaction id
+            string[] writes = Regex.Matches(output, "01 48 00 00 00 00 (02 01 00 10 00 20|02 11 00 03 00 06) .. .. ((?:.. ){5}..)")
                 .Cast<Match>().Select(m => m.Groups[2].Value).ToArray();
             Assert.Equal(new[] { "00 00 00 00 3F C0", "32 31 34 33 00 00", "00 03 00 00 40 F0", "32 31 34 33 00 00", "00 08 00 00 00 00" }, writes);
             Assert.Equal(4, Regex.Matches(output, "write result 0x00000000").Count);
@@ -78,21 +78,81 @@ namespace LanvoTia.Tests
         [Fact]
         public void AWriteTheDeviceRefusesAnswersAnErrorAndTheConnectionStays()
         {
-            // the command block (registers 526-528) refuses writes
+            // the command block (registers 529-531) refuses writes
             string output = Run(6, "<Write item=\"DriverItem_Service_TimeCorrection\" value=\"1.5\" at=\"3\" /><Read item=\"Connection\" at=\"5\" />",
-                "", "readonly 526 3");
+                "", "readonly 529 3");
 
             Assert.Contains("DriverItem_Service_TimeCorrection write result 0x80004005", output);
             Assert.Equal(new[] { "True" }, HostTests.Reads(output, "Connection"));
+            Assert.Single(Regex.Matches(output, "Чтение информации о приборе\n"));
+        }
+
+        [Fact]
+        public void ArchivesGiveOneValuePerRecordTheDeviceHoldsAndStepPastDatesWithout()
+        {
+            string output = Run(10,
+                "<HistoryRead item=\"DriverItem_ArchHour_Pipe_1_V\" start=\"2026-12-14 08:00:00\" end=\"2026-12-14 10:00:00\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_ArchDaily_Pipe_1_V\" start=\"2026-12-13 00:00:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_ArchMonth_Pipe_1_V\" start=\"2026-11-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_ArchItog_Pipe_1_V\" start=\"2026-12-13 00:00:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
+                "<Advise item=\"DriverItem_ArchHour_Pipe_1_t\" start=\"2026-12-14 08:00:00\" at=\"3\" /><Read item=\"Connection\" at=\"9\" />");
+
+            Assert.Equal(new[] { "1.25 (q=0xC0, 2026-12-14 08:00:00)", "1.5 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchHour_Pipe_1_V"));
+            Assert.Equal(new[] { "30.5 (q=0xC0, 2026-12-13 09:00:00)", "31.5 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchDaily_Pipe_1_V"));
+            Assert.Equal(new[] { "900 (q=0xC0, 2026-12-01 09:00:00)" }, History(output, "DriverItem_ArchMonth_Pipe_1_V"));
+            Assert.Equal(new[] { "12300.25 (q=0xC0, 2026-12-13 09:00:00)", "12345.5 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchItog_Pipe_1_V"));
+            Assert.Equal(new[] { "64 (q=0xC0, 2026-12-14 08:00:00)", "65 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchHour_Pipe_1_t"));
+            Assert.Equal(new[] { "True" }, HostTests.Reads(output, "Connection"));
+            Assert.Single(Regex.Matches(output, "Чтение информации о приборе\n"));
+        }
+
+        [Fact]
+        public void EventArchivesGiveOneTextPerRecordInTimeOrder()
+        {
+            string output = Run(6,
+                "<HistoryRead item=\"DriverItem_ArchAsync_CBD\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_ArchAsync_Admin\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
+                "<Advise item=\"DriverItem_ArchAsync_Diagnostic\" start=\"2026-12-01 00:00:00\" at=\"3\" />");
+
+            Assert.Equal(new[] { "Труба (40): с 10 на 12.5 (q=0xC0, 2026-12-14 08:05:00)", "Системные (20): с 0 на 1 (q=0xC0, 2026-12-14 09:10:00)" },
+                History(output, "DriverItem_ArchAsync_CBD"));
+            Assert.Equal(new[] { "Событие (3): 1 (q=0xC0, 2026-12-14 07:00:00)" }, History(output, "DriverItem_ArchAsync_Admin"));
+            Assert.Equal(new[] { "Диагностика (2): 5 (q=0xC0, 2026-12-14 07:30:00)" }, History(output, "DriverItem_ArchAsync_Diagnostic"));
         }
 
         [Theory]
-        [InlineData(0x0150, 140, 154, 299, 141, 234)]
-        [InlineData(0x0201, 142, 154, 301, 141, 450)]
-        [InlineData(0x0300, 142, 154, 311, 153, 450)]
-        [InlineData(0x0408, 142, 315, 315, 161, 450)]
-        [InlineData(0x0500, 140, 315, 315, 161, 450)]
-        [InlineData(0x0501, 140, 317, 317, 163, 450)]
+        [InlineData(15, "Управление БД (15): с 1 на 2")]
+        [InlineData(36, "Системные (36): с 1 на 2")]
+        [InlineData(37, "Труба (37): с 1.5 на 2.5")]
+        [InlineData(81, "ТВ (81): с 1.5 на 2.5")]
+        [InlineData(98, "Доп.имп.вход (98): с 1.5 на 2.5")]
+        [InlineData(99, "Неизв.тип измен. знач.(99): с --- на ---")]
+        [InlineData(0x200 | 40, "Труба (40): с 1.5 на 2.5")]
+        public void ChangeCodeRangesChooseTheDecoding(int code, string text)
+        {
+            // date, change code, old and new value (floats for pipe, Wi and extra-input codes)
+            bool floats = (code & 0x1FF) > 36 && (code & 0x1FF) < 99;
+            byte[] record = new byte[] { 14, 12, 26, 8, 0, 0, (byte)code, (byte)(code >> 8) }
+                .Concat(floats ? System.BitConverter.GetBytes(1.5f).Concat(System.BitConverter.GetBytes(2.5f)) : new byte[] { 1, 0, 0, 0, 2, 0, 0, 0 }).ToArray();
+            CAsyncArchRec rec = new CAsyncArchRec();
+
+            Assert.True(new TV7Class().GetAsyncArchiveRecord(CItemProperties.Async.CBD, record, 0, rec));
+            Assert.Equal(text, string.Format("{0}: с {1} на {2}", rec.strDescr, rec.strValue[0], rec.strValue[1]));
+        }
+
+        [Fact]
+        public void AnEventRecordWithoutAValidDateIsSkipped()
+        {
+            Assert.False(new TV7Class().GetAsyncArchiveRecord(CItemProperties.Async.Admin, new byte[] { 31, 2, 26, 8, 0, 0, 3, 0, 1, 0, 0, 0, 0, 0, 0, 0 }, 0, new CAsyncArchRec()));
+        }
+
+        [Theory]
+        [InlineData(0x0150, 140, 154, 302, 144, 234)]
+        [InlineData(0x0201, 142, 154, 304, 144, 450)]
+        [InlineData(0x0300, 142, 154, 314, 156, 450)]
+        [InlineData(0x0408, 142, 318, 318, 164, 450)]
+        [InlineData(0x0500, 140, 318, 318, 164, 450)]
+        [InlineData(0x0501, 140, 320, 320, 166, 450)]
         public void RegisterBlockSizesFollowTheFirmware(int version, int current, int totals, int record, int recordTotals, int tunes)
         {
             TV7Class tv7 = new TV7Class();
@@ -107,6 +167,13 @@ namespace LanvoTia.Tests
                 TV7Class.TVarProperties.ArchiveRecordItogi, TV7Class.TVarProperties.Tunes }
                 .Select(t => { tv7.GetModbusVarProperties(t, par); return (int)par.m_size; }).ToArray();
             Assert.Equal(new[] { current, totals, record, recordTotals, tunes }, sizes);
+        }
+
+        /// <summary>The values of an item's history and advise answers, in order.</summary>
+        static string[] History(string output, string item)
+        {
+            return Regex.Matches(output.Replace("\r", ""), "^" + item + " (?:history|advise): .*\n((?:  .*\n)*)", RegexOptions.Multiline).Cast<Match>()
+                .SelectMany(m => m.Groups[1].Value.Split('\n')).Where(l => l != "").Select(l => l.Trim()).ToArray();
         }
 
         static string Reads(params string[] names)

@@ -895,9 +895,13 @@ namespace LanvoTia.TV7
                 if ((record = SearchArchRecordInCash(cmd._hdaLastDate, type)) != null)					
                 {
                     attr = (ItemProperties_TV7)cmd._iAttr;
-                    value = _tv7.GetOpcValueArchive(attr._data, record._data);
-
-                    cmd._OPC_HDA_Values.Add(DriverItem.CheckOpcValue(value, _driver.Services));
+                    // A date the device has no record for (cached with its error code) gives no
+                    // value; the walk only steps past it.
+                    if (record._error == 0)
+                    {
+                        value = _tv7.GetOpcValueArchive(attr._data, record._data);
+                        cmd._OPC_HDA_Values.Add(DriverItem.CheckOpcValue(value, _driver.Services));
+                    }
                     cmd._resultcode = (int)SharedHelpers.ResultCodes.S_OK;
                     cmd._isready = true;
 
@@ -2716,6 +2720,8 @@ namespace LanvoTia.TV7
                                 throw new ExceptionEx(string.Format("Device_TV7::ReadSyncArchive " +
                                     "Необрабатываемый тип команды для обработки {0}", type.ToString()), _driver.Services);
                         }
+                        // A date without a record is no failure of the connection.
+                        return TypeError.no_error;
                     }
 
                     return err;
@@ -2816,10 +2822,8 @@ namespace LanvoTia.TV7
                 if (_tv7.GetModbusVarProperties(tvprop, _varPropr))		
                 {
                     size = _varPropr.m_size;
-                    // The read size is one record times cnt. _varPropr.m_size is overwritten here
-                    // and is set again from the table at the next GetModbusVarProperties. The
-                    // original record size kept in size is used as the record stride when parsing:
-                    // size * 2 bytes per record.
+                    // The read size is one record times cnt. The original record size kept in size
+                    // is used as the record stride when parsing: size * 2 bytes per record.
                     _varPropr.m_size = (ushort)(_varPropr.m_size * cnt);
 
                     if ((err = ModbusProtocol.ReadWriteModbus_48(_transmitChanel._worker._transmitProtocol, _protoType, _repeatTout,
@@ -2828,6 +2832,8 @@ namespace LanvoTia.TV7
                         ref errcode, _transmitChanel, _extErrors, GetExtendedModbusSize())
                         ) == TypeError.no_error)					
                     {
+                        // Only the first record goes into the image: its slot holds one record.
+                        _varPropr.m_size = size;
                         _tv7.CopyData(_varPropr, _bufferr, TV7Class.Direction.In);
 
                         for (i = 0; i < cnt; i++)
