@@ -134,7 +134,8 @@ namespace Device_PC_Internal
                         break;
                     case TVarProperties.RwPass:
                         par.m_addr = unchecked((ushort)(((int)((byte*)m_pAll + 800) - (int)m_pAll) / 2)); 
-                        par.m_size = 41; 
+                        // Up to SetComparatorF2, the float at bytes 880..883.
+                        par.m_size = 42; 
                         break;
                     case TVarProperties.RwKey:
                         par.m_addr = unchecked((ushort)(((int)((byte*)m_pAll + 1000) - (int)m_pAll) / 2)); 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Xunit;
@@ -53,8 +54,6 @@ namespace LanvoTia.Tests
                 string output = Run(device.Connection("авто"), "Modbus TCP", 5,
                     "<Read item=\"DriverItem_Common_Serial\" at=\"3\" /><Read item=\"DriverItem_Common_SoftwareVersion\" at=\"3\" />" +
                     "<Read item=\"DriverItem_Tunes_Weight2\" at=\"3\" /><Read item=\"DriverItem_Current_Date\" at=\"3\" />",
-                    "<Element kind=\"DriverItem_Common_Serial\" /><Element kind=\"DriverItem_Common_SoftwareVersion\" />" +
-                    "<Element kind=\"DriverItem_Tunes_Weight2\" /><Element kind=\"DriverItem_Current_Date\" />" +
                     "<Element kind=\"DriverItem_Current_Discharge_LIN\"><Property name=\"Interval\" value=\"00:00:01\" /></Element>");
 
                 Assert.Equal(new[] { "123456" }, Reads(output, "DriverItem_Common_Serial"));
@@ -74,9 +73,7 @@ namespace LanvoTia.Tests
                     "<HistoryRead item=\"DriverItem_ArchSync_Hour_Pmid1\" start=\"2026-12-14 08:30:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
                     "<HistoryRead item=\"DriverItem_ArchSync_Daily_Pmid1\" start=\"2026-12-15 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
                     "<HistoryRead item=\"DriverItem_ArchSync_Month_Pmid1\" start=\"2026-01-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
-                    "<Advise item=\"DriverItem_ArchSync_Hour_Pmid2\" start=\"2026-12-14 00:00:00\" at=\"3\" />",
-                    "<Element kind=\"DriverItem_ArchSync_Hour_Pmid1\" /><Element kind=\"DriverItem_ArchSync_Daily_Pmid1\" />" +
-                    "<Element kind=\"DriverItem_ArchSync_Month_Pmid1\" /><Element kind=\"DriverItem_ArchSync_Hour_Pmid2\" />").Replace("\r", "");
+                    "<Advise item=\"DriverItem_ArchSync_Hour_Pmid2\" start=\"2026-12-14 00:00:00\" at=\"3\" />").Replace("\r", "");
 
                 Assert.Contains("DriverItem_ArchSync_Hour_Pmid1 history: 1 values\n  12 (q=0xC0, 2026-12-14 09:00:00)\n", output);
                 Assert.Contains("DriverItem_ArchSync_Daily_Pmid1 history: 1 values\n  5.5 (q=0xC0, 2026-12-15 09:00:00)\n", output);
@@ -91,8 +88,7 @@ namespace LanvoTia.Tests
             using (Device device = new Device("mbap"))
             {
                 string output = Run(device.Connection("авто"), "Modbus TCP", 5,
-                    "<HistoryRead item=\"DriverItem_ArchAsync_Events_Record\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />",
-                    "<Element kind=\"DriverItem_ArchAsync_Events_Record\" />").Replace("\r", "");
+                    "<HistoryRead item=\"DriverItem_ArchAsync_Events_Record\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />").Replace("\r", "");
 
                 Assert.Contains("DriverItem_ArchAsync_Events_Record history: 2 values\n" +
                     "  14.12.26 08:15:00;0ч:0мин;---;Вкл.пит.;;;;; (q=0xC0, 2026-12-14 08:15:00)\n" +
@@ -113,8 +109,7 @@ namespace LanvoTia.Tests
             {
                 string connection = line == "tcp" ? device.Connection("авто") : device.SerialConnection(line == "modem");
                 string output = Run(connection, protocol, line == "modem" ? 10 : 6,
-                    "<Read item=\"DriverItem_Current_V1\" at=\"" + (line == "modem" ? 7 : 4) + "\" />",
-                    "<Element kind=\"DriverItem_Current_V1\" />");
+                    "<Read item=\"DriverItem_Current_V1\" at=\"" + (line == "modem" ? 7 : 4) + "\" />");
 
                 Assert.Equal(new[] { "111.5" }, Reads(output, "DriverItem_Current_V1"));
                 if (line == "modem")
@@ -174,8 +169,11 @@ namespace LanvoTia.Tests
             return output.Split('\n').Where(l => l.StartsWith(item + " read = ")).Select(l => l.Substring(item.Length + 8, l.IndexOf(" (q=") - item.Length - 8)).ToArray();
         }
 
+        /// <summary>Runs the host on one device; its items are those given and those the actions name.</summary>
         internal static string Run(string connection, string protocol, double seconds, string actions, string items = "", string group = "Group_ADI", int netAddress = 240)
         {
+            items += string.Concat(Regex.Matches(actions, "item=\"(DriverItem_[^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).Distinct()
+                .Where(k => !items.Contains("\"" + k + "\"")).Select(k => "<Element kind=\"" + k + "\" />"));
             string config = Path.GetTempFileName();
             File.WriteAllText(config,
                 "<Configuration><Element kind=\"Group_Chanel\"><Element kind=\"Connection\">" + connection +

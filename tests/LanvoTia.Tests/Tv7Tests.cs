@@ -181,13 +181,11 @@ namespace LanvoTia.Tests
             return string.Concat(names.Select(n => "<Read item=\"DriverItem_" + n + "\" at=\"3\" />"));
         }
 
-        /// <summary>Runs the host on a TV7 over Modbus TCP; the items are those the actions name plus extra ones.</summary>
+        /// <summary>Runs the host on a TV7 over Modbus TCP.</summary>
         static string Run(double seconds, string actions, string items = "", string data = "")
         {
             using (HostTests.Device device = new HostTests.Device("mbap", false, File.ReadAllLines("tv7.dat").Concat(new[] { data })))
             {
-                items += string.Concat(Regex.Matches(actions, "item=\"(DriverItem_[^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).Distinct()
-                    .Where(k => !items.Contains("\"" + k + "\"")).Select(k => "<Element kind=\"" + k + "\" />"));
                 return HostTests.Run(device.Connection("авто"), "Modbus TCP", seconds, actions, items, "Group_TV7HEATMETER", 1);
             }
         }
