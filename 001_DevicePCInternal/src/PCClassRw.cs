@@ -72,7 +72,7 @@ namespace Device_PC_Internal
         }
 
         /// <summary>The tree names no error bit, so the error word shows as its code.</summary>
-        private string PrintSysError(uint error)
+        public static string PrintSysError(uint error)
         {
             return string.Format("0x{0:X8}", error);
         }

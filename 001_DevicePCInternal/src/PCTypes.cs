@@ -24,6 +24,10 @@ namespace Device_PC_Internal
             RwButton,
             RwPass,
             RwKey,
+            ArchSyncMin,
+            ArchSyncHour,
+            ArchSyncDaily,
+            ArchAsyncEvents,
             Size
         }
     }

@@ -267,7 +267,7 @@ namespace DeviceSim
         private readonly bool[] _readonly = new bool[65536];
         /// <summary>Archive files by number: record 0 is the descriptor, then the records.</summary>
         private readonly Dictionary<int, List<byte[]>> _files = new Dictionary<int, List<byte[]>>();
-        private static readonly string[] FileTypes = { "events", "hour", "daily", "month" };
+        private static readonly string[] FileTypes = { "events", "hour", "daily", "month", "min" };
         /// <summary>Request registers (a 0x48 that writes there and reads) and the exception for a request no answer fits.</summary>
         private readonly Dictionary<int, byte> _requests = new Dictionary<int, byte>();
         private readonly List<KeyedAnswer> _answers = new List<KeyedAnswer>();

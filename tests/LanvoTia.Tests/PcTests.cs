@@ -47,6 +47,31 @@ namespace LanvoTia.Tests
             Assert.Equal(new[] { "True" }, HostTests.Reads(output, "Connection"));
         }
 
+        [Fact]
+        public void ArchivesGiveOneValuePerRecordOfTheRangeAndSkipABadCrc()
+        {
+            string output = Run("tcp", "mbap", "Modbus TCP", 10,
+                "<HistoryRead item=\"DriverItem_ArchSync_Min_Vplus\" start=\"2026-12-14 10:30:00\" end=\"2026-12-14 11:00:00\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_ArchSync_Hour_Errors\" start=\"2026-12-14 00:00:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_ArchSync_Daily_Narabotka\" start=\"2026-12-01 00:00:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
+                "<Advise item=\"DriverItem_ArchSync_Hour_Flow\" start=\"2026-12-14 09:00:00\" at=\"3\" />").Replace("\r", "");
+
+            Assert.Contains("DriverItem_ArchSync_Min_Vplus history: 1 values\n  1000.5 (q=0xC0, 2026-12-14 10:30:00)\n", output);
+            Assert.Contains("DriverItem_ArchSync_Hour_Errors history: 2 values\n  0x00000000 (q=0xC0, 2026-12-14 08:00:00)\n  0x00000011 (q=0xC0, 2026-12-14 10:00:00)\n", output);
+            Assert.Contains("DriverItem_ArchSync_Daily_Narabotka history: 1 values\n  0 (q=0xC0, 2026-12-14 00:00:00)\n", output);
+            Assert.Contains("DriverItem_ArchSync_Hour_Flow advise: 1 values\n  12 (q=0xC0, 2026-12-14 10:00:00)\n", output);
+        }
+
+        [Fact]
+        public void EventArchiveGivesOneTextPerRecordInTimeOrder()
+        {
+            string output = Run("tcp", "mbap", "Modbus TCP", 8,
+                "<HistoryRead item=\"DriverItem_ArchAsync_Events_Record\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />").Replace("\r", "");
+
+            Assert.Contains("DriverItem_ArchAsync_Events_Record history: 2 values\n" +
+                "  Событие 4: с 0 на 0 (q=0xC0, 2026-12-14 07:00:00)\n  Событие 2: с 2 на 3 (q=0xC0, 2026-12-14 08:00:00)\n", output);
+        }
+
         [Theory]
         [InlineData(0, "нет")]
         [InlineData(5, "пароль, кнопка")]

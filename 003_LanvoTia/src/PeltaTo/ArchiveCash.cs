@@ -52,7 +52,7 @@ namespace PeltaTo
 		/// buffer the exception is logged and the partial length returned, leaving later fields
 		/// from before.
 		/// </summary>
-		public int GetFromBuffer(Byte [] buffer, int offset, ILogger logger)
+		public virtual int GetFromBuffer(Byte [] buffer, int offset, ILogger logger)
 		{
 			int i;
 			int getLen = 0;

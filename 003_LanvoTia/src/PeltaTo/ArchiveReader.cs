@@ -12,14 +12,14 @@ namespace PeltaTo
 	{
 		private bool						_isbusy;
 		private bool						_completed;
-		private Device_ADI				_adi;
-		private Device_ADI_ItemData.Type	_archType;
+		private IArchiveDevice			_adi;
+		private int						_archType;
 
 		List<FileReader>	_readers	= new List<FileReader>();
 
 		private DateTime			_lastUpdateTime = new DateTime(0);
 		//---------------------
-		public ArchiveReader(Device_ADI adi, Device_ADI_ItemData.Type archType)
+		public ArchiveReader(IArchiveDevice adi, int archType)
 		{
 			_adi		= adi;
 			_archType	= archType;
@@ -46,7 +46,7 @@ namespace PeltaTo
 			set	{ _lastUpdateTime = value;	}
 		}
 		//---------------------
-		public Device_ADI_ItemData.Type ArchType
+		public int ArchType
 		{
 			get	{ return _archType;			}
 		}

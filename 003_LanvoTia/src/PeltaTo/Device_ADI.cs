@@ -13,7 +13,7 @@ namespace PeltaTo
 	/// <summary>
 	/// Прибор АДИ
 	/// </summary>
-	internal class Device_ADI : BasicDevice
+	internal class Device_ADI : BasicDevice, IArchiveDevice
 	{
         #region Параметры
         /// <summary>
@@ -627,6 +627,8 @@ namespace PeltaTo
         }
 
         public byte[] BufferArch { get { return _bufferr; } }
+        TransmitChanel IArchiveDevice._transmitChanel { get { return _transmitChanel; } }
+        public ArchiveCashRecord NewRecord() { return new ArchiveCashRecord(); }
 		#endregion
 		
         #region Создание объекта
@@ -1881,7 +1883,7 @@ namespace PeltaTo
         /// <summary>
         /// Reads one archive record of a file into _bufferr.
         /// </summary>
-        internal TypeError ReadArchive(FileDescriptor fd, int recNumber)
+        public TypeError ReadArchive(FileDescriptor fd, int recNumber)
         {
             byte errorcode = 0;
             // Record length is rounded up to an even byte count so it maps to whole 16-bit
@@ -1915,10 +1917,10 @@ namespace PeltaTo
             _addChild = new Group.DelegateAddChild(this.AddChildItem);
             _removeChild = new Group.DelegateRemoveChild(this.RemoveChildItem);
 
-            _hourReader = new ArchiveReader(this, Device_ADI_ItemData.Type.ArchSyncHour);
-            _dailyReader = new ArchiveReader(this, Device_ADI_ItemData.Type.ArchSyncDaily);
-            _monthReader = new ArchiveReader(this, Device_ADI_ItemData.Type.ArchSyncMonth);
-            _eventsReader = new ArchiveReader(this, Device_ADI_ItemData.Type.ArchAsyncEvents);
+            _hourReader = new ArchiveReader(this, (int)Device_ADI_ItemData.Type.ArchSyncHour);
+            _dailyReader = new ArchiveReader(this, (int)Device_ADI_ItemData.Type.ArchSyncDaily);
+            _monthReader = new ArchiveReader(this, (int)Device_ADI_ItemData.Type.ArchSyncMonth);
+            _eventsReader = new ArchiveReader(this, (int)Device_ADI_ItemData.Type.ArchAsyncEvents);
             _readers.Add(_hourReader);
             _readers.Add(_dailyReader);
             _readers.Add(_monthReader);

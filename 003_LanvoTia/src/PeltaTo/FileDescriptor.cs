@@ -14,6 +14,7 @@ namespace PeltaTo
 			Hour_Arch,
 			Daily_Arch,
 			Month_Arch,
+			Min_Arch,
 			Size_Arch
 		}
 		

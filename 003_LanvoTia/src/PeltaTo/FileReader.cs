@@ -28,11 +28,11 @@ namespace PeltaTo
 		//-----------
 		private FileDescriptor				_fdLast;
 		private ReadState					_readState;
-		private Device_ADI				_adi;
+		private IArchiveDevice			_adi;
 		private TimeSpan			_timediscrete = new TimeSpan(0, 5, 0);
 		private DateTime					_lastReadDescrTime = new DateTime(0);
 		//--------------------------------
-		public FileReader(Device_ADI adi)
+		public FileReader(IArchiveDevice adi)
 		{
 			_adi			= adi;
 			_completed		= false;
@@ -192,7 +192,7 @@ namespace PeltaTo
 			bool		completed = false;
 			TypeError	result = TypeError.no_error;
 			//---------------------
-			ArchiveCashRecord rec = new ArchiveCashRecord();
+			ArchiveCashRecord rec = _adi.NewRecord();
 			ArchiveAsyncCashRecord arec = new ArchiveAsyncCashRecord(0);
 			if(!_issync)
 				arec._fileno = _fd._fileno;

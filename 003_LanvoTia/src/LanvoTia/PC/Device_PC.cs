@@ -4,13 +4,14 @@ using InSAT.MasterOpc.Common;
 using InSAT.OPC;
 using CommonNamespace;
 using Device_PC_Internal;
+using PeltaTo;
 
 namespace LanvoTia.PC
 {
     /// <summary>
     /// Расходомер ПК.
     /// </summary>
-    internal class Device_PC : BasicDevice
+    internal class Device_PC : BasicDevice, IArchiveDevice
     {
         #region Параметры
         private SubscribeProperties[] _subscribeProperties;
@@ -22,6 +23,17 @@ namespace LanvoTia.PC
 
         private ClientCommandArray[] _cmdArray_Read = new ClientCommandArray[(int)CItemProperties.Type.Size];
         private ClientCommandArray[] _cmdArray_Write = new ClientCommandArray[(int)CItemProperties.Type.Size];
+        private ClientCommandArray[] _cmdArray_HistoryRead = new ClientCommandArray[(int)CItemProperties.Type.Size];
+
+        /// <summary>
+        /// The archives are files (function 0x14) read by FileReader, one ArchiveReader and cache
+        /// per archive type, indexed by the item type.
+        /// </summary>
+        private ArchiveReader[] _readers = new ArchiveReader[(int)CItemProperties.Type.Size];
+        private ArchiveCash[] _archiveCash = new ArchiveCash[(int)CItemProperties.Type.Size];
+        private ArchiveAsyncCash _eventsArchiveCash = new ArchiveAsyncCash();
+        private TimeSpan _readerUpdatePeriod = new TimeSpan(0, 0, 5);
+        private int _connectionCnt = 0;
 
         private ModbusExtendErrors _extErrors = new ModbusExtendErrors();
 
@@ -62,6 +74,12 @@ namespace LanvoTia.PC
                 _subscribeProperties[i] = new SubscribeProperties();
                 _cmdArray_Read[i] = new ClientCommandArray();
                 _cmdArray_Write[i] = new ClientCommandArray();
+                _cmdArray_HistoryRead[i] = new ClientCommandArray();
+            }
+            for (int i = (int)CItemProperties.Type.ArchSyncMin; i <= (int)CItemProperties.Type.ArchAsyncEvents; i++)
+            {
+                _readers[i] = new ArchiveReader(this, i);
+                _archiveCash[i] = new ArchiveCash();
             }
         }
 
@@ -187,16 +205,54 @@ namespace LanvoTia.PC
             }
         }
 
-        /// <summary>The archives are not read yet (issue 7): history requests fail at once.</summary>
         public IHistoricAdvising Advise(ItemProperties iAttr, DateTime startTime, IHistoricAdviseAnswer answer)
         {
-            answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
-            return null;
+            ClientCommand cmd = new ClientCommand(iAttr);
+
+            cmd._type = ClientCommand.Type.Advise;
+            cmd._adviseanswer = answer;
+            if (!QueueHistoryCmd(cmd, startTime, DateTime.Now.ToUniversalTime()))
+            {
+                answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
+                return null;
+            }
+            return new Advising(cmd, new Advising.DelegateOnChange(Cancel));
         }
 
         public void HistoryRead(ItemProperties iAttr, DateTime startTime, DateTime endTime, IHistorianReadAnswer answer)
         {
-            answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
+            ClientCommand cmd = new ClientCommand(iAttr);
+
+            cmd._type = ClientCommand.Type.HistoryRead;
+            cmd._historyreadanswer = answer;
+            if (!QueueHistoryCmd(cmd, startTime, endTime))
+                answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
+        }
+
+        /// <summary>Archive times are the device's local time; an empty range is refused.</summary>
+        private bool QueueHistoryCmd(ClientCommand cmd, DateTime startTime, DateTime endTime)
+        {
+            ItemProperties_PC attr = (ItemProperties_PC)cmd._iAttr;
+
+            cmd._startTime = startTime.ToLocalTime();
+            cmd._endTime = endTime.ToLocalTime();
+            if (!attr._isarchive || cmd._startTime >= cmd._endTime)
+                return false;
+            lock (_sync)
+            {
+                attr._clientCmd.Add(cmd);
+                _cmdArray_HistoryRead[(int)attr._data._type].Add(cmd);
+                _itemEvents._archiveCmd = true;
+            }
+            return true;
+        }
+
+        public void Cancel(ClientCommand cmd)
+        {
+            lock (_sync)
+            {
+                cmd._iscancelled = true;
+            }
         }
 
         public OpcValue GetOpcValue(ItemProperties iAttr)
@@ -256,10 +312,35 @@ namespace LanvoTia.PC
                             else
                                 cmd._readinganswer.OnRead(cmd._resultcode);
                         }
-                        else
+                        else if (cmd._type == ClientCommand.Type.DirectWrite)
                         {
                             iAttr._item._lastVal = GetOpcValue(iAttr);
                             cmd._writinganswer.OnWrite(cmd._resultcode);
+                        }
+                        else
+                        {
+                            // history: the values found so far; a HistoryRead ends with them, an
+                            // advise stays for the records still to come
+                            OpcValue[] values = new OpcValue[cmd._OPC_HDA_Values.Count];
+                            for (int j = 0; j < values.Length; j++)
+                            {
+                                value = (OpcValue)cmd._OPC_HDA_Values[j];
+                                values[j] = new OpcValue(value.Value, value.Quality, value.Time.ToUniversalTime());
+                            }
+                            cmd._OPC_HDA_Values.Clear();
+                            if (cmd._type == ClientCommand.Type.HistoryRead)
+                            {
+                                if (cmd._resultcode == (int)SharedHelpers.ResultCodes.S_OK)
+                                    cmd._historyreadanswer.OnRead(values, false);
+                                else
+                                    cmd._historyreadanswer.OnRead(cmd._resultcode);
+                            }
+                            else
+                            {
+                                cmd._isready = false;
+                                if (values.Length > 0)
+                                    cmd._adviseanswer.OnRead(values);
+                            }
                         }
                     }
                     if (cmd._isready || cmd._iscancelled)
@@ -278,6 +359,7 @@ namespace LanvoTia.PC
             int t = (int)((ItemProperties_PC)cmd._iAttr)._data._type;
             _cmdArray_Read[t].Remove(cmd);
             _cmdArray_Write[t].Remove(cmd);
+            _cmdArray_HistoryRead[t].Remove(cmd);
         }
 
         #region Обработчики событий
@@ -315,11 +397,14 @@ namespace LanvoTia.PC
                 Parse(kind.Replace("RwKey_", ""), attr, CItemProperties.Type.RwKey, false, "OutputTypeF1", "OutputTypeF2", "WeightImpulseF1", "Du", "PrecisionClass", "MaxFlow", "OtsechkaLevel", "Clock");
             else if (kind.StartsWith("Access_"))
                 Parse(kind.Replace("Access_", ""), attr, CItemProperties.Type.Access, true, "Level", "Password");
-            else if (kind.StartsWith("ArchSync_") || kind.StartsWith("ArchAsync_"))
-            {
-                attr._isarchive = true;
-                attr._data._type = CItemProperties.Type.Connection;
-            }
+            else if (kind.StartsWith("ArchSync_Min_"))
+                Parse(kind.Replace("ArchSync_Min_", ""), attr, CItemProperties.Type.ArchSyncMin, false, ArchSyncNames);
+            else if (kind.StartsWith("ArchSync_Hour_"))
+                Parse(kind.Replace("ArchSync_Hour_", ""), attr, CItemProperties.Type.ArchSyncHour, false, ArchSyncNames);
+            else if (kind.StartsWith("ArchSync_Daily_"))
+                Parse(kind.Replace("ArchSync_Daily_", ""), attr, CItemProperties.Type.ArchSyncDaily, false, ArchSyncNames);
+            else if (kind.StartsWith("ArchAsync_Events_"))
+                Parse(kind.Replace("ArchAsync_Events_", ""), attr, CItemProperties.Type.ArchAsyncEvents, false, "Record");
             else
                 throw new ExceptionEx(string.Format("Device_PC::GetItemProperties Необрабатываемое kind для {0}", _options.Kind), _driver.Services);
 
@@ -334,6 +419,8 @@ namespace LanvoTia.PC
             return attr;
         }
 
+        private static readonly string[] ArchSyncNames = { "Narabotka", "NarabotkaError", "Vplus", "Vminus", "Flow", "FlowMin", "FlowMax", "Errors" };
+
         /// <summary>The subtype of an item is the place of its name in the group, as PCClass decodes it.</summary>
         private void Parse(string kind, ItemProperties_PC iAttr, CItemProperties.Type type, bool writable, params string[] names)
         {
@@ -342,6 +429,8 @@ namespace LanvoTia.PC
             iAttr._iswritable = writable;
             // Common values, settings and access change only by a write; only the current values are polled
             iAttr._issubscribeable = type == CItemProperties.Type.Current;
+            iAttr._isarchive = type >= CItemProperties.Type.ArchSyncMin;
+            iAttr._isasyncarchive = type == CItemProperties.Type.ArchAsyncEvents;
             if (iAttr._data._subtype < 0)
                 throw new ExceptionEx(string.Format("Device_PC::Parse Необрабатываемое kind для {0}", _options.Kind), _driver.Services);
         }
@@ -585,6 +674,178 @@ namespace LanvoTia.PC
             return err;
         }
 
+        #region Архивы
+        public byte[] BufferArch { get { return _bufferr; } }
+        TransmitChanel IArchiveDevice._transmitChanel { get { return _transmitChanel; } }
+        public ArchiveCashRecord NewRecord() { return new ArchiveCashRecord_PC(); }
+
+        /// <summary>
+        /// Lists the archive files (1, 2, ... until exception 02) and gives each to the reader of
+        /// its file type.
+        /// </summary>
+        private TypeError ReadFileDescriptors()
+        {
+            TypeError err;
+            byte errorcode = 0;
+            FileDescriptor fd;
+
+            for (int i = 0; true; i++)
+            {
+                if ((err = ReadFileDescriptor(i, fd = new FileDescriptor(), ref errorcode)) != TypeError.no_error)
+                {
+                    if (errorcode != 2)
+                        return err;
+                    _transmitChanel.AddMessage(ClassError.infomessage_error, 0, "Файлов больше нет...");
+                    return TypeError.no_error;
+                }
+                FileReader reader = new FileReader(this);
+                reader.FileDescr = fd;
+                reader.TimeDiscrete = new TimeSpan(1, 0, 0);
+                reader.IsSync = (FileDescriptor.Type)fd._filetype != FileDescriptor.Type.Events_Arch;
+                reader.AsyncCash = _eventsArchiveCash;
+                CItemProperties.Type type = CItemProperties.Type.Size;
+                switch ((FileDescriptor.Type)fd._filetype)
+                {
+                    case FileDescriptor.Type.Min_Arch: type = CItemProperties.Type.ArchSyncMin; break;
+                    case FileDescriptor.Type.Hour_Arch: type = CItemProperties.Type.ArchSyncHour; break;
+                    case FileDescriptor.Type.Daily_Arch: type = CItemProperties.Type.ArchSyncDaily; break;
+                    case FileDescriptor.Type.Events_Arch: type = CItemProperties.Type.ArchAsyncEvents; break;
+                }
+                if (type != CItemProperties.Type.Size)
+                {
+                    reader.SyncCash = _archiveCash[(int)type];
+                    _readers[(int)type].Readers.Add(reader);
+                }
+            }
+        }
+
+        public TypeError ReadFileDescriptor(int file, FileDescriptor fd, ref byte errorcode)
+        {
+            TypeError result;
+
+            if ((result = ModbusProtocol.ReadModbus_14(_transmitChanel._worker._transmitProtocol, _protoType, _repeatTout, _repeatCnt,
+                _transmitChanel._worker._buf, _netAddr, (ushort)(file + 1), 0, 8, _bufferr, ref errorcode, _transmitChanel, _extErrors)) == TypeError.no_error)
+            {
+                fd._fileno = (ushort)(file + 1);
+                fd._descrlength = BitConverter.ToUInt16(_bufferr, 0);
+                fd._rectype = BitConverter.ToUInt16(_bufferr, 2);
+                fd._reccount = BitConverter.ToUInt16(_bufferr, 4);
+                fd._reclength = BitConverter.ToUInt16(_bufferr, 6);
+                fd._filetype = BitConverter.ToUInt16(_bufferr, 8);
+                fd._nextidx = BitConverter.ToUInt16(_bufferr, 10);
+                fd._totalCounter = BitConverter.ToUInt32(_bufferr, 12);
+            }
+            return result;
+        }
+
+        public TypeError ReadArchive(FileDescriptor fd, int recNumber)
+        {
+            byte errorcode = 0;
+
+            _driver.Services.Logger.AddMessage(string.Format("Чтение архива (Файл {0}, запись {1})", fd._fileno, recNumber));
+            return ModbusProtocol.ReadModbus_14(_transmitChanel._worker._transmitProtocol, _protoType, _repeatTout, _repeatCnt,
+                _transmitChanel._worker._buf, _netAddr, fd._fileno, (ushort)recNumber, (ushort)((fd._reclength + 1) / 2), _bufferr,
+                ref errorcode, _transmitChanel, _extErrors);
+        }
+
+        /// <summary>
+        /// Lets the readers read (one record a pass) and hands the cached records to the history
+        /// commands once a reader has finished a pass.
+        /// </summary>
+        private TypeError ExecuteHDAReadCommands()
+        {
+            TypeError result;
+            bool archcmd;
+
+            lock (_sync)
+            {
+                archcmd = _itemEvents._archiveCmd;
+                _itemEvents._archiveCmd = false;
+            }
+            for (int t = (int)CItemProperties.Type.ArchSyncMin; t <= (int)CItemProperties.Type.ArchAsyncEvents; t++)
+            {
+                if (_cmdArray_HistoryRead[t].GetCount() == 0)
+                    continue;
+                if ((result = _readers[t].Handle(archcmd)) != TypeError.no_error && result != TypeError.timeout_error)
+                    return result;
+                if (!_readers[t].IsBusy && _readers[t].Completed && DateTime.Now - _readers[t].LastUpdateTime >= _readerUpdatePeriod)
+                {
+                    _readers[t].LastUpdateTime = DateTime.Now;
+                    UpdateHDAVariables(_cmdArray_HistoryRead[t], t);
+                }
+            }
+            for (int t = (int)CItemProperties.Type.ArchSyncMin; t <= (int)CItemProperties.Type.ArchAsyncEvents; t++)
+            {
+                FileReader reader = _readers[t].GetBusy();
+                if (reader != null)
+                    return reader.ReadArchive();
+            }
+            return TypeError.no_error;
+        }
+
+        /// <summary>
+        /// Gives each command the records newer than those it has: within its range until it is
+        /// first answered, then every new one (an advise). A HistoryRead with none fails.
+        /// </summary>
+        private void UpdateHDAVariables(ClientCommandArray cmdarray, int type)
+        {
+            lock (_sync)
+            {
+                for (int i = 0; i < cmdarray.GetCount(); i++)
+                {
+                    ClientCommand cmd = cmdarray.GetAt(i);
+                    int count = 0;
+
+                    if (cmd._iscancelled || cmd._isready)
+                        continue;
+                    int n = type == (int)CItemProperties.Type.ArchAsyncEvents ? _eventsArchiveCash.GetTotalCount() : _archiveCash[type].GetCount();
+                    for (int j = 0; j < n; j++)
+                    {
+                        ulong counter;
+                        RTC chrono;
+                        object value;
+                        if (type == (int)CItemProperties.Type.ArchAsyncEvents)
+                        {
+                            ArchiveAsyncCashRecord rec = _eventsArchiveCash.GetAt(j);
+                            counter = rec._RecordCounterGlob;
+                            chrono = rec._FEVS_Sys_RTC;
+                            value = string.Format("Событие {0}: с {1} на {2}", rec._FEVS_event,
+                                BitConverter.ToUInt32(rec._FEVS_OldVal, 0), BitConverter.ToUInt32(rec._FEVS_NewVal, 0));
+                        }
+                        else
+                        {
+                            ArchiveCashRecord_PC rec = (ArchiveCashRecord_PC)_archiveCash[type].GetAt(j);
+                            counter = rec._RecordCounter;
+                            chrono = rec._chrono;
+                            value = rec.GetValue(((ItemProperties_PC)cmd._iAttr)._data._subtype);
+                        }
+                        if (cmd._recCounter >= counter)
+                            continue;
+                        try
+                        {
+                            DateTime date = chrono.ToDateTime();
+                            if (cmd._hdareadcompleted || (date >= cmd._startTime && date <= cmd._endTime))
+                            {
+                                cmd._OPC_HDA_Values.Add(new OpcValue(value, OpcQuality.Good, date));
+                                cmd._recCounter = counter;
+                                count++;
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    if (count > 0 || cmd._type == ClientCommand.Type.HistoryRead)
+                    {
+                        cmd._hdareadcompleted = true;
+                        cmd._resultcode = count > 0 ? (int)SharedHelpers.ResultCodes.S_OK : (int)SharedHelpers.ResultCodes.E_FAIL;
+                        cmd._isready = true;
+                    }
+                }
+            }
+        }
+        #endregion
+
         public override TypeError GetConnect()
         {
             TypeError err;
@@ -595,6 +856,19 @@ namespace LanvoTia.PC
             {
                 if ((err = ReadData(type)) != TypeError.no_error)
                     return err;
+            }
+            // the archive files are listed once; a reconnect rereads their descriptors
+            if (_connectionCnt++ == 0)
+            {
+                if ((err = ReadFileDescriptors()) != TypeError.no_error)
+                    return err;
+            }
+            else
+            {
+                foreach (ArchiveReader reader in _readers)
+                    if (reader != null)
+                        foreach (FileReader file in reader.Readers)
+                            file.LastReadDescrTime = new DateTime(0);
             }
             _connection = true;
             return TypeError.no_error;
@@ -607,7 +881,7 @@ namespace LanvoTia.PC
             try
             {
                 if ((err = ExecuteDAWriteCommands()) != TypeError.no_error || (err = ExecuteDAReadCommands()) != TypeError.no_error
-                    || (err = GetSubscribeValues()) != TypeError.no_error)
+                    || (err = ExecuteHDAReadCommands()) != TypeError.no_error || (err = GetSubscribeValues()) != TypeError.no_error)
                 {
                     _connection = false;
                     return err;
