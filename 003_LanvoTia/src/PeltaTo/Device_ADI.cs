@@ -1866,16 +1866,7 @@ namespace PeltaTo
             {
                 // File numbers on the wire are 1-based while the loop index is 0-based: loop index
                 // 0 reads file 1.
-                fd._fileno = (ushort)(file + 1);
-                // Fields are taken with BitConverter, so the byte order of each word follows the
-                // host (little-endian on Windows) as the buffer is filled by ReadModbus_14.
-                fd._descrlength = BitConverter.ToUInt16(_bufferr, 0);
-                fd._rectype = BitConverter.ToUInt16(_bufferr, 2);
-                fd._reccount = BitConverter.ToUInt16(_bufferr, 4);
-                fd._reclength = BitConverter.ToUInt16(_bufferr, 6);
-                fd._filetype = BitConverter.ToUInt16(_bufferr, 8);
-                fd._nextidx = BitConverter.ToUInt16(_bufferr, 10);
-                fd._totalCounter = BitConverter.ToUInt32(_bufferr, 12);
+                fd.FromBuffer((ushort)(file + 1), _bufferr);
             }
             return result;
         }

@@ -42,6 +42,23 @@ namespace PeltaTo
 			_totalCounter = 0;
 		}
 		
+		/// <summary>
+		/// Record 0 of file fileno as ReadModbus_14 leaves it: seven words, then the 32-bit total.
+		/// Fields are taken with BitConverter, so the byte order of each word follows the host
+		/// (little-endian on Windows) as the buffer is filled by ReadModbus_14.
+		/// </summary>
+		public void FromBuffer(ushort fileno, byte[] buffer)
+		{
+			_fileno = fileno;
+			_descrlength = BitConverter.ToUInt16(buffer, 0);
+			_rectype = BitConverter.ToUInt16(buffer, 2);
+			_reccount = BitConverter.ToUInt16(buffer, 4);
+			_reclength = BitConverter.ToUInt16(buffer, 6);
+			_filetype = BitConverter.ToUInt16(buffer, 8);
+			_nextidx = BitConverter.ToUInt16(buffer, 10);
+			_totalCounter = BitConverter.ToUInt32(buffer, 12);
+		}
+
 		public void CopyFrom(FileDescriptor src)
 		{
 			_fileno = src._fileno;

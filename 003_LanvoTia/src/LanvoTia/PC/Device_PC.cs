@@ -17,7 +17,6 @@ namespace LanvoTia.PC
         private SubscribeProperties[] _subscribeProperties;
         private bool _connection;
         private ArrayList _currentItems = new ArrayList();
-        private ArrayList _archiveItems = new ArrayList();
         private TimeSpan _minSubscribeInterval = new TimeSpan(0, 0, 5);
         private ItemEvents _itemEvents = new ItemEvents();
 
@@ -130,7 +129,6 @@ namespace LanvoTia.PC
                         ItemProperties_PC iAttr = (ItemProperties_PC)item._iAttr;
 
                         _currentItems.Remove(element);
-                        _archiveItems.Remove(element);
                         _itemEvents._onRemoveChildEvent = true;
 
                         for (int i = 0; i < iAttr._clientCmd.GetCount(); i++)
@@ -211,7 +209,7 @@ namespace LanvoTia.PC
 
             cmd._type = ClientCommand.Type.Advise;
             cmd._adviseanswer = answer;
-            if (!QueueHistoryCmd(cmd, startTime, DateTime.Now.ToUniversalTime()))
+            if (!QueueHistoryCmd(cmd, startTime, DateTime.Now))
             {
                 answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
                 return null;
@@ -410,10 +408,9 @@ namespace LanvoTia.PC
 
             lock (_sync)
             {
+                // archive items take no part in the polling
                 if (!attr._isarchive)
                     _currentItems.Add(attr._item);
-                else
-                    _archiveItems.Add(attr._item);
                 _itemEvents._onAddChildEvent = true;
             }
             return attr;
@@ -726,14 +723,7 @@ namespace LanvoTia.PC
             if ((result = ModbusProtocol.ReadModbus_14(_transmitChanel._worker._transmitProtocol, _protoType, _repeatTout, _repeatCnt,
                 _transmitChanel._worker._buf, _netAddr, (ushort)(file + 1), 0, 8, _bufferr, ref errorcode, _transmitChanel, _extErrors)) == TypeError.no_error)
             {
-                fd._fileno = (ushort)(file + 1);
-                fd._descrlength = BitConverter.ToUInt16(_bufferr, 0);
-                fd._rectype = BitConverter.ToUInt16(_bufferr, 2);
-                fd._reccount = BitConverter.ToUInt16(_bufferr, 4);
-                fd._reclength = BitConverter.ToUInt16(_bufferr, 6);
-                fd._filetype = BitConverter.ToUInt16(_bufferr, 8);
-                fd._nextidx = BitConverter.ToUInt16(_bufferr, 10);
-                fd._totalCounter = BitConverter.ToUInt32(_bufferr, 12);
+                fd.FromBuffer((ushort)(file + 1), _bufferr);
             }
             return result;
         }
