@@ -73,12 +73,14 @@ namespace LanvoTia.Tests
                     "<HistoryRead item=\"DriverItem_ArchSync_Hour_Pmid1\" start=\"2026-12-14 08:30:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
                     "<HistoryRead item=\"DriverItem_ArchSync_Daily_Pmid1\" start=\"2026-12-15 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
                     "<HistoryRead item=\"DriverItem_ArchSync_Month_Pmid1\" start=\"2026-01-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
-                    "<Advise item=\"DriverItem_ArchSync_Hour_Pmid2\" start=\"2026-12-14 00:00:00\" at=\"3\" />").Replace("\r", "");
+                    "<Advise item=\"DriverItem_ArchSync_Hour_Pmid2\" start=\"2026-12-14 00:00:00\" at=\"3\" />" +
+                    "<Read item=\"DriverItem_ArchSync_Hour_Pmid1\" at=\"3\" />").Replace("\r", "");
 
                 Assert.Contains("DriverItem_ArchSync_Hour_Pmid1 history: 1 values\n  12 (q=0xC0, 2026-12-14 09:00:00)\n", output);
                 Assert.Contains("DriverItem_ArchSync_Daily_Pmid1 history: 1 values\n  5.5 (q=0xC0, 2026-12-15 09:00:00)\n", output);
                 Assert.Contains("DriverItem_ArchSync_Month_Pmid1 history: 1 values\n  3.25 (q=0xC0, 2026-12-01 09:00:00)\n", output);
                 Assert.Contains("DriverItem_ArchSync_Hour_Pmid2 advise: 2 values\n  11 (q=0xC0, 2026-12-14 08:00:00)\n  13 (q=0xC0, 2026-12-14 09:00:00)\n", output);
+                Assert.Equal(new[] { "Use HDA client for archive variables!" }, Reads(output, "DriverItem_ArchSync_Hour_Pmid1"));
             }
         }
 

@@ -263,7 +263,7 @@ namespace PeltaTo
         }
 
         /// <summary>
-        /// Reads one data block from the device; the connection type needs no transfer.
+        /// Reads one data block from the device; the connection and archive types need no transfer.
         /// </summary>
         private TypeError ReadCurrentValues(Device_ADI_ItemData.Type type)
         {
@@ -273,6 +273,10 @@ namespace PeltaTo
             {
                 //Условное подключение
                 case Device_ADI_ItemData.Type.Connection:
+                case Device_ADI_ItemData.Type.ArchSyncHour:
+                case Device_ADI_ItemData.Type.ArchSyncDaily:
+                case Device_ADI_ItemData.Type.ArchSyncMonth:
+                case Device_ADI_ItemData.Type.ArchAsyncEvents:
                     result = TypeError.no_error;
                     break;
 

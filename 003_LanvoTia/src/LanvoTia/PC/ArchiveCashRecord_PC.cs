@@ -23,7 +23,9 @@ namespace LanvoTia.PC
 		{
 			int getLen = 8;
 
-			_RecordCounter = BitConverter.ToUInt64(buffer, offset);
+			// kept one above what the device wrote, as the ADI record does, so that a read that starts
+			// at counter 0 takes the record that counts 0
+			_RecordCounter = BitConverter.ToUInt64(buffer, offset) + 1;
 			getLen += _chrono.FromBuffer(buffer, offset + getLen, logger);
 			_narabotkaPC = BitConverter.ToInt32(buffer, offset + getLen); getLen += 4;
 			_narabotkaError = BitConverter.ToInt32(buffer, offset + getLen); getLen += 4;

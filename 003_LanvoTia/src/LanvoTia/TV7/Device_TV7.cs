@@ -2107,8 +2107,14 @@ namespace LanvoTia.TV7
 
             switch (type)
             {
-                // The connection and service types have no device data. They succeed without I/O.
+                // The connection, service and archive types have no current data. They succeed
+                // without I/O.
                 case CItemProperties.Type.Connection:	
+                case CItemProperties.Type.HourArchive:
+                case CItemProperties.Type.DailyArchive:
+                case CItemProperties.Type.MonthArchive:
+                case CItemProperties.Type.ItogoArchive:
+                case CItemProperties.Type.AsyncArchive:
                     err = TypeError.no_error;
                     break;
                 case CItemProperties.Type.Common:		
