@@ -150,7 +150,7 @@ namespace Device_TV7_Internal
 
         /// <summary>
         /// Current items read the current block; totals (CurrentItogi) the totals part of the
-        /// current-hour block, which firmware from 4.08 sends.
+        /// current-hour block, which firmware from 4.08 sends: below it they give no value.
         /// </summary>
         private unsafe InSAT.OPC.OpcValue GetOpcValue_Value(CItemProperties iAttr)
         {
@@ -189,7 +189,7 @@ namespace Device_TV7_Internal
                     case CItemProperties.Values.NsReverse: v = cdb->m_NsReverse; break;
                 };
             }
-            else
+            else if (!less0500 || m_pAll->m_stInfoValue.m_SoftwareVersion >= 1032)
                 v = GetItogValue(itog, iAttr._subtype, p, w);
             return v == null ? null : new InSAT.OPC.OpcValue(v, InSAT.OPC.OpcQuality.Good, DateTime.Now);
         }

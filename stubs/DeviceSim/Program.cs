@@ -272,11 +272,11 @@ namespace DeviceSim
         private readonly Dictionary<int, byte> _requests = new Dictionary<int, byte>();
         private readonly List<KeyedAnswer> _answers = new List<KeyedAnswer>();
 
-        /// <summary>The image values that answer a request whose written bytes start with the key.</summary>
+        /// <summary>The image values that answer a request whose written bytes start with the key (-1 matches any byte).</summary>
         class KeyedAnswer
         {
             public int Register;
-            public byte[] Key;
+            public int[] Key;
             public List<KeyValuePair<int, byte[]>> Values = new List<KeyValuePair<int, byte[]>>();
         }
 
@@ -318,8 +318,8 @@ namespace DeviceSim
                 }
                 if (w[0] == "answer" || w[0] == "end")
                 {
-                    // answer HEX...: the value lines up to "end" answer a request that writes these bytes
-                    answer = w[0] == "end" ? null : new KeyedAnswer { Register = request, Key = Value("bytes", w.Skip(1).ToArray()) };
+                    // answer HEX...: the value lines up to "end" answer a request that writes these bytes ("..": any byte)
+                    answer = w[0] == "end" ? null : new KeyedAnswer { Register = request, Key = w.Skip(1).Select(h => h == ".." ? -1 : (int)Parse("0x" + h)).ToArray() };
                     if (answer != null)
                         device._answers.Add(answer);
                     continue;
@@ -440,7 +440,8 @@ namespace DeviceSim
                             if (readCount > 0 && _requests.TryGetValue(write, out code))
                             {
                                 byte[] written = _image[0].Skip(write * 2).Take(writeCount * 2).ToArray();
-                                KeyedAnswer answer = _answers.FirstOrDefault(a => a.Register == write && written.Take(a.Key.Length).SequenceEqual(a.Key));
+                                KeyedAnswer answer = _answers.FirstOrDefault(a => a.Register == write && a.Key.Length <= written.Length
+                                    && a.Key.Select((k, i) => k < 0 || k == written[i]).All(m => m));
                                 if (answer == null)
                                     return new[] { unit, (byte)0xC8, code, (byte)0, request[12], request[13] };
                                 foreach (KeyValuePair<int, byte[]> value in answer.Values)

@@ -58,6 +58,15 @@ namespace LanvoTia.Tests
         }
 
         [Fact]
+        public void Below408TheTotalsItemsGiveNoValueWhileTheCurrentOnesRead()
+        {
+            string output = Run(5, Reads("Current_Pipe_1_t", "Current_Pipe_1_V"), "", "u16 @18 0x0407");
+
+            Assert.Equal(new[] { "65.5" }, HostTests.Reads(output, "DriverItem_Current_Pipe_1_t"));
+            Assert.Equal(new[] { "" }, HostTests.Reads(output, "DriverItem_Current_Pipe_1_V"));
+        }
+
+        [Fact]
         public void ServiceWritesSendTheirCodesAndProtectedOnesThePasswordFirst()
         {
             string output = Run(7,
@@ -93,7 +102,7 @@ namespace LanvoTia.Tests
             string output = Run(10,
                 "<HistoryRead item=\"DriverItem_ArchHour_Pipe_1_V\" start=\"2026-12-14 08:00:00\" end=\"2026-12-14 10:00:00\" at=\"3\" />" +
                 "<HistoryRead item=\"DriverItem_ArchDaily_Pipe_1_V\" start=\"2026-12-13 00:00:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
-                "<HistoryRead item=\"DriverItem_ArchMonth_Pipe_1_V\" start=\"2026-11-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_ArchMonth_Pipe_1_V\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
                 "<HistoryRead item=\"DriverItem_ArchItog_Pipe_1_V\" start=\"2026-12-13 00:00:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
                 "<Advise item=\"DriverItem_ArchHour_Pipe_1_t\" start=\"2026-12-14 08:00:00\" at=\"3\" /><Read item=\"Connection\" at=\"9\" />" +
                 "<Read item=\"DriverItem_ArchHour_Pipe_1_V\" at=\"3\" />");
@@ -120,6 +129,15 @@ namespace LanvoTia.Tests
                 History(output, "DriverItem_ArchAsync_CBD"));
             Assert.Equal(new[] { "Событие (3): 1 (q=0xC0, 2026-12-14 07:00:00)" }, History(output, "DriverItem_ArchAsync_Admin"));
             Assert.Equal(new[] { "Диагностика (2): 5 (q=0xC0, 2026-12-14 07:30:00)" }, History(output, "DriverItem_ArchAsync_Diagnostic"));
+        }
+
+        [Fact]
+        public void AHistoryReadOfAnEmptyEventArchiveAnswersAnError()
+        {
+            // the events archive's count and write index (bytes 1010-1013) are 0
+            string output = Run(5, "<HistoryRead item=\"DriverItem_ArchAsync_Admin\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />", "", "zero 505 2");
+
+            Assert.Contains("DriverItem_ArchAsync_Admin history error 0x80004005", output);
         }
 
         [Theory]

@@ -1101,6 +1101,12 @@ namespace LanvoTia.TV7
                                 asyncRead._readstate = AsyncArchRead.State.read;
                                 needRead = true;
                             }
+                            else
+                            {
+                                // An empty archive is read through at once, so a history read
+                                // gets its answer.
+                                asyncRead._completed++;
+                            }
                         }
                         else if (asyncRead._asyncArchInfo.m_IndexToWrite != asyncRead._asyncArchInfoLast.m_IndexToWrite)	
                         {
