@@ -299,9 +299,9 @@ namespace DeviceSim
                     continue;
                 if (w[0] == "file")
                 {
-                    // file NUMBER TYPE RECORDLENGTH: the records that follow go into it
+                    // file NUMBER TYPE RECORDLENGTH [CAPACITY]: the records that follow go into it
                     file = (int)Parse(w[1]);
-                    device._files[file] = new List<byte[]> { Descriptor(0, Array.IndexOf(FileTypes, w[2]), (int)Parse(w[3])) };
+                    device._files[file] = new List<byte[]> { Descriptor(0, Array.IndexOf(FileTypes, w[2]), (int)Parse(w[3]), w.Length > 4 ? (int)Parse(w[4]) : 0) };
                     continue;
                 }
                 if (w[0] == "record" || w[0] == "badrecord")
@@ -385,13 +385,16 @@ namespace DeviceSim
             uint crc = Crc.Crc32(data) ^ (bad ? 1u : 0u);
             records.Add(data.Concat(BitConverter.GetBytes(crc)).ToArray());
             int count = records.Count - 1;
-            records[0] = Descriptor(count, BitConverter.ToUInt16(records[0], 8), length);
+            records[0] = Descriptor(count, BitConverter.ToUInt16(records[0], 8), length, BitConverter.ToUInt16(records[0], 4));
         }
 
-        /// <summary>Record 0: length, record type, record count, record length, file type, next index, total counter.</summary>
-        static byte[] Descriptor(int count, int fileType, int recordLength)
+        /// <summary>
+        /// Record 0: length, record type, record count (the file's capacity: at least the records
+        /// it holds), record length, file type, next index, total counter.
+        /// </summary>
+        static byte[] Descriptor(int count, int fileType, int recordLength, int capacity)
         {
-            return new ushort[] { 16, 0, (ushort)Math.Max(count, 1), (ushort)recordLength, (ushort)fileType, (ushort)(count + 1) }
+            return new ushort[] { 16, 0, (ushort)Math.Max(Math.Max(count, 1), capacity), (ushort)recordLength, (ushort)fileType, (ushort)(count + 1) }
                 .SelectMany(BitConverter.GetBytes).Concat(BitConverter.GetBytes((uint)count)).ToArray();
         }
 

@@ -51,14 +51,14 @@ namespace OpcHost
         public static void Run(string configPath, double seconds, TextWriter output)
         {
             IDriverFactory factory = LoadFactory(output);
-            Dictionary<string, XElement> kinds = XDocument.Parse(factory.CreateGenerator().GetDescription())
-                .Descendants("Element").GroupBy(e => (string)e.Attribute("kind")).ToDictionary(g => g.Key, g => g.First());
+            XElement description = XDocument.Parse(factory.CreateGenerator().GetDescription()).Root;
             XElement config = XDocument.Load(configPath).Root;
             IDriver driver = factory.CreateDriver();
             Dictionary<string, IDriverItem> items = new Dictionary<string, IDriverItem>();
+            Dictionary<string, XElement> descriptions = new Dictionary<string, XElement>();
 
             foreach (XElement element in config.Elements("Element"))
-                AddElement(element, (o, c) => driver.AddChild(o, c), kinds, items, output);
+                AddElement(element, (o, c) => driver.AddChild(o, c), description, items, descriptions, output);
 
             List<XElement> actions = config.Elements().Where(e => e.Name != "Element").ToList();
             DateTime start = DateTime.Now;
@@ -69,7 +69,7 @@ namespace OpcHost
                 foreach (XElement action in actions.Where(a => (double)a.Attribute("at") <= now).ToList())
                 {
                     actions.Remove(action);
-                    Execute(action, items, kinds, output);
+                    Execute(action, items, descriptions, output);
                 }
                 if (now >= seconds)
                 {
@@ -85,29 +85,37 @@ namespace OpcHost
             Application.Run();
         }
 
+        /// <summary>
+        /// Adds an element with every named property of its description (the first element of its
+        /// kind below its parent's): the configured value, else the description's default.
+        /// </summary>
         static void AddElement(XElement element, Func<IElementOptions, IItemCallback, IDriverElement> add,
-            Dictionary<string, XElement> kinds, Dictionary<string, IDriverItem> items, TextWriter output)
+            XElement scope, Dictionary<string, IDriverItem> items, Dictionary<string, XElement> descriptions, TextWriter output)
         {
             string kind = (string)element.Attribute("kind");
             string name = (string)element.Attribute("name") ?? kind;
-            XElement description;
-            kinds.TryGetValue(kind, out description);
-            Dictionary<string, object> properties = new Dictionary<string, object>();
+            XElement description = scope.Descendants("Element").FirstOrDefault(e => (string)e.Attribute("kind") == kind);
+            Dictionary<string, XElement> described = (description?.Elements("Property") ?? Enumerable.Empty<XElement>())
+                .Where(p => p.Attribute("name") != null).ToDictionary(p => (string)p.Attribute("name"));
+            Dictionary<string, object> properties = described.ToDictionary(p => p.Key,
+                p => Convert((string)p.Value.Attribute("defaultValue"), (string)p.Value.Element("Type").Attribute("valueType")));
             foreach (XElement property in element.Elements("Property"))
             {
                 string propertyName = (string)property.Attribute("name");
-                string valueType = description?.Elements("Property").Where(p => (string)p.Attribute("name") == propertyName)
-                    .Select(p => (string)p.Element("Type").Attribute("valueType")).FirstOrDefault() ?? "System.String";
+                string valueType = described.ContainsKey(propertyName) ? (string)described[propertyName].Element("Type").Attribute("valueType") : "System.String";
                 properties[propertyName] = Convert((string)property.Attribute("value"), valueType);
             }
             IDriverElement created = add(new ElementOptions(kind, properties), new ItemCallback(name, output));
             if (created is IDriverItem)
+            {
                 items[name] = (IDriverItem)created;
+                descriptions[name] = description;
+            }
             foreach (XElement child in element.Elements("Element"))
-                AddElement(child, created.AddChild, kinds, items, output);
+                AddElement(child, created.AddChild, description ?? scope, items, descriptions, output);
         }
 
-        static void Execute(XElement action, Dictionary<string, IDriverItem> items, Dictionary<string, XElement> kinds, TextWriter output)
+        static void Execute(XElement action, Dictionary<string, IDriverItem> items, Dictionary<string, XElement> descriptions, TextWriter output)
         {
             string name = (string)action.Attribute("item");
             IDriverItem item = items[name];
@@ -117,7 +125,7 @@ namespace OpcHost
                     item.Read(new Answer(name + " read", output));
                     break;
                 case "Write":
-                    string valueType = kinds[name].Elements("Property").Where(p => (string)p.Attribute("standartKind") == "ValueType")
+                    string valueType = descriptions[name].Elements("Property").Where(p => (string)p.Attribute("standartKind") == "ValueType")
                         .Select(p => (string)p.Attribute("defaultValue")).First();
                     item.Write(Convert((string)action.Attribute("value"), valueType), new Answer(name + " write", output));
                     break;

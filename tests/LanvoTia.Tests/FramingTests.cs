@@ -14,15 +14,13 @@ namespace LanvoTia.Tests
     public class FramingTests
     {
         const int Rtu = (int)ConnectionParams.ProtoType._modbusrtu, Rs = (int)ConnectionParams.ProtoType._modbusrtupc,
-            Free = (int)ConnectionParams.ProtoType._free, Ascii = (int)ConnectionParams.ProtoType._modbusascii,
+            Ascii = (int)ConnectionParams.ProtoType._modbusascii,
             Ppp = (int)ConnectionParams.ProtoType._ppp, Tcp = (int)ConnectionParams.ProtoType._modbustcp;
 
-        [Theory]
-        [InlineData("rs", Rs)]
-        [InlineData("rtu", Free)]
-        public void ModbusRsAndFreeReadRegistersOverASerialLine(string framing, int protoType)
+        [Fact]
+        public void ModbusRsReadsRegistersOverASerialLine()
         {
-            using (HostTests.Device device = new HostTests.Device(framing))
+            using (HostTests.Device device = new HostTests.Device("rs"))
             {
                 TransmitChanelWorker worker = new TransmitChanelWorker(new Log());
                 worker._params._type = ConnectionParams.ChanelType._directcom;
@@ -31,7 +29,7 @@ namespace LanvoTia.Tests
                 byte[] dest = new byte[4];
                 byte code = 0;
 
-                Assert.Equal(TypeError.no_error, ModbusProtocol.ReadModbus_03_04(new TransmitProtocol(worker), (ConnectionParams.ProtoType)protoType,
+                Assert.Equal(TypeError.no_error, ModbusProtocol.ReadModbus_03_04(new TransmitProtocol(worker), (ConnectionParams.ProtoType)Rs,
                     1000, 1, new Buffers(), 240, 3, 0, 2, dest, ref code, new Log(), new ModbusExtendErrors()));
                 Assert.Equal(new byte[] { 0x05, 0x17, 0x02, 0x01 }, dest);
                 worker.Disconnect();

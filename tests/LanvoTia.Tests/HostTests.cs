@@ -103,7 +103,6 @@ namespace LanvoTia.Tests
         [InlineData("tcp", "rtu", "Modbus RTU")]
         [InlineData("serial", "rtu", "Modbus RTU")]
         [InlineData("serial", "ascii", "Modbus ASCII")]
-        [InlineData("serial", "ppp", "Modbus PPP")]
         [InlineData("modem", "rtu", "Modbus RTU")]
         public void AdiCurrentValuesReadOverEachLineAndFraming(string line, string framing, string protocol)
         {

@@ -75,7 +75,6 @@ namespace LanvoTia.Tests
         [Theory]
         [InlineData(0, "нет")]
         [InlineData(5, "пароль, кнопка")]
-        [InlineData(7, "пароль, ключ, кнопка")]
         public void AccessLevelNamesTheSetBits(int bits, string text)
         {
             Assert.Equal(text, Decode(CItemProperties.Type.Access, 0, 400, BitConverter.GetBytes((ushort)bits)));

@@ -24,6 +24,18 @@ namespace LanvoTia.Tests
         }
 
         [Fact]
+        public void CurrentValuesReadOnASerialLineInPppFraming()
+        {
+            // PPP is offered by the TV7's description only
+            using (HostTests.Device device = new HostTests.Device("ppp", false, File.ReadAllLines("tv7.dat")))
+            {
+                string output = HostTests.Run(device.SerialConnection(false), "Modbus PPP", 6, Reads("Current_Pipe_1_t"), "", "Group_TV7HEATMETER", 1);
+
+                Assert.Equal(new[] { "65.5" }, HostTests.Reads(output, "DriverItem_Current_Pipe_1_t"));
+            }
+        }
+
+        [Fact]
         public void ArchiveRangeItemsReadTheDatesTheDeviceHolds()
         {
             string[] names = { "StartHour", "EndHour", "StartDaily", "EndDaily", "StartMonth", "EndMonth", "StartItogi", "EndItogi", "Reset" };
