@@ -25,6 +25,9 @@ namespace LanvoTia.Tests
                 TransmitChanelWorker worker = new TransmitChanelWorker(new Log());
                 worker._params._type = ConnectionParams.ChanelType._directcom;
                 worker._params._comname = device.Pty();
+                worker._params._combaudRate = 0;
+                Assert.Equal(TypeError.commerror_error, worker.Connect());
+                worker._params._combaudRate = 9600;
                 Assert.Equal(TypeError.no_error, worker.Connect());
                 byte[] dest = new byte[4];
                 byte code = 0;

@@ -39,6 +39,7 @@ namespace LanvoTia.Tests
                     "<Read item=\"Connection\" at=\"4\" /><Write item=\"Connection\" value=\"false\" at=\"4.5\" />" +
                     "<Read item=\"Connection\" at=\"6\" />");
                 Assert.Equal(new[] { "False", "True", "False" }, Reads(manual, "Connection"));
+                Assert.Equal(2, Regex.Matches(manual, "Connection write result 0x00000000").Count);
                 Assert.EndsWith("stopped", manual.Trim());
 
                 string auto = Run(device.Connection("авто"), "Modbus TCP", 4, "<Read item=\"Connection\" at=\"3\" />");
@@ -74,13 +75,15 @@ namespace LanvoTia.Tests
                     "<HistoryRead item=\"DriverItem_ArchSync_Daily_Pmid1\" start=\"2026-12-15 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
                     "<HistoryRead item=\"DriverItem_ArchSync_Month_Pmid1\" start=\"2026-01-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
                     "<Advise item=\"DriverItem_ArchSync_Hour_Pmid2\" start=\"2026-12-14 00:00:00\" at=\"3\" />" +
-                    "<Read item=\"DriverItem_ArchSync_Hour_Pmid1\" at=\"3\" />").Replace("\r", "");
+                    "<Read item=\"DriverItem_ArchSync_Hour_Pmid1\" at=\"3\" />" +
+                    "<HistoryRead item=\"DriverItem_Current_V1\" start=\"2026-12-14 08:30:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />").Replace("\r", "");
 
                 Assert.Contains("DriverItem_ArchSync_Hour_Pmid1 history: 1 values\n  12 (q=0xC0, 2026-12-14 09:00:00)\n", output);
                 Assert.Contains("DriverItem_ArchSync_Daily_Pmid1 history: 1 values\n  5.5 (q=0xC0, 2026-12-15 09:00:00)\n", output);
                 Assert.Contains("DriverItem_ArchSync_Month_Pmid1 history: 1 values\n  3.25 (q=0xC0, 2026-12-01 09:00:00)\n", output);
                 Assert.Contains("DriverItem_ArchSync_Hour_Pmid2 advise: 2 values\n  11 (q=0xC0, 2026-12-14 08:00:00)\n  13 (q=0xC0, 2026-12-14 09:00:00)\n", output);
                 Assert.Equal(new[] { "Use HDA client for archive variables!" }, Reads(output, "DriverItem_ArchSync_Hour_Pmid1"));
+                Assert.Contains("DriverItem_Current_V1 history error 0x80004005", output);
             }
         }
 

@@ -117,7 +117,8 @@ namespace LanvoTia.Tests
                 "<HistoryRead item=\"DriverItem_ArchMonth_Pipe_1_V\" start=\"2026-12-01 00:00:00\" end=\"2026-12-31 00:00:00\" at=\"3\" />" +
                 "<HistoryRead item=\"DriverItem_ArchItog_Pipe_1_V\" start=\"2026-12-13 00:00:00\" end=\"2026-12-15 00:00:00\" at=\"3\" />" +
                 "<Advise item=\"DriverItem_ArchHour_Pipe_1_t\" start=\"2026-12-14 08:00:00\" at=\"3\" /><Read item=\"Connection\" at=\"9\" />" +
-                "<Read item=\"DriverItem_ArchHour_Pipe_1_V\" at=\"3\" />");
+                "<Read item=\"DriverItem_ArchHour_Pipe_1_V\" at=\"3\" />" +
+                "<HistoryRead item=\"DriverItem_Current_Pipe_1_t\" start=\"2026-12-14 08:00:00\" end=\"2026-12-14 10:00:00\" at=\"3\" />");
 
             Assert.Equal(new[] { "1.25 (q=0xC0, 2026-12-14 08:00:00)", "1.5 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchHour_Pipe_1_V"));
             Assert.Equal(new[] { "30.5 (q=0xC0, 2026-12-13 09:00:00)", "31.5 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchDaily_Pipe_1_V"));
@@ -125,6 +126,7 @@ namespace LanvoTia.Tests
             Assert.Equal(new[] { "12300.25 (q=0xC0, 2026-12-13 09:00:00)", "12345.5 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchItog_Pipe_1_V"));
             Assert.Equal(new[] { "64 (q=0xC0, 2026-12-14 08:00:00)", "65 (q=0xC0, 2026-12-14 09:00:00)" }, History(output, "DriverItem_ArchHour_Pipe_1_t"));
             Assert.Equal(new[] { "Use HDA client for archive variables!" }, HostTests.Reads(output, "DriverItem_ArchHour_Pipe_1_V"));
+            Assert.Contains("DriverItem_Current_Pipe_1_t history error 0x80004005", output);
             Assert.Equal(new[] { "True" }, HostTests.Reads(output, "Connection"));
             Assert.Single(Regex.Matches(output, "Чтение информации о приборе\n"));
         }

@@ -176,13 +176,14 @@ namespace CommonNamespace
                 // Marshal.Copy throws and the result is null.
                 System.Runtime.InteropServices.Marshal.Copy(buffer, offset, buffIntPtr, size);
                 buf = System.Runtime.InteropServices.Marshal.PtrToStructure(buffIntPtr, type);
-                // Reached only on success; when Copy or PtrToStructure throws, the native block is
-                // not freed here.
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffIntPtr);
                 outlength = size;
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffIntPtr);
             }
             return buf;
         }
@@ -201,18 +202,20 @@ namespace CommonNamespace
 			{
 				size = System.Runtime.InteropServices.Marshal.SizeOf(structure.GetType());
 				buffIntPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
-				// The third argument true tells StructureToPtr to free old contents at the
-				// pointer, but the memory was just allocated by AllocHGlobal and holds no
-				// structure yet.
-				System.Runtime.InteropServices.Marshal.StructureToPtr(structure, buffIntPtr, true);
+				// The memory was just allocated by AllocHGlobal and holds no structure yet, so
+				// there are no old contents to free.
+				System.Runtime.InteropServices.Marshal.StructureToPtr(structure, buffIntPtr, false);
 				// The buffer must have at least size bytes from offset; otherwise the copy throws,
 				// nothing is written and outlength stays 0.
 				System.Runtime.InteropServices.Marshal.Copy(buffIntPtr, buffer, offset, size);
-				System.Runtime.InteropServices.Marshal.FreeHGlobal(buffIntPtr);
 				outlength = size;
 			}
 			catch (Exception)
 			{
+			}
+			finally
+			{
+				System.Runtime.InteropServices.Marshal.FreeHGlobal(buffIntPtr);
 			}
 		}
 

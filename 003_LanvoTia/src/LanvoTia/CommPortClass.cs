@@ -289,25 +289,27 @@ namespace LanvoTia
 			_stopbits		= stopbits;
 			_handshake		= handshake;
 
-			// настройка параметров
-			_handle.PortName			= name;
-			_handle.BaudRate			= baudRate;
-			_handle.DataBits			= dataBits;
-			_handle.Parity				= parity;
-			_handle.StopBits			= stopbits;
-			_handle.Handshake			= handshake;
-			// Short read timeout so ReadAnyData can poll repeatedly and check its stop flag
-			// between reads.
-			_handle.ReadTimeout			= 100;
-			_handle.WriteTimeout		= 10000;
-
 			try
 			{
+				// настройка параметров
+				_handle.PortName			= name;
+				_handle.BaudRate			= baudRate;
+				_handle.DataBits			= dataBits;
+				_handle.Parity				= parity;
+				_handle.StopBits			= stopbits;
+				_handle.Handshake			= handshake;
+				// Short read timeout so ReadAnyData can poll repeatedly and check its stop flag
+				// between reads.
+				_handle.ReadTimeout			= 100;
+				_handle.WriteTimeout		= 10000;
+
 				// открыть порт
 				_handle.Open();
 
                 // Must follow Open, because the base stream exists only once the port is open.
                 GetUnsafeHandle();
+				// The new handle has no timeouts yet: the next SetTimeoutsEx applies them.
+				_readIntervalTimeout = -1;
 			}
             catch (InvalidOperationException e)
             {
@@ -600,8 +602,8 @@ namespace LanvoTia
 			if (ReadTotalTimeoutConstant <= 0)
 				ReadTotalTimeoutConstant = 10;
 
-			// Cached values start at -1, so the first call always applies them; afterwards the
-			// kernel call is skipped when nothing has changed.
+			// Cached values start at -1, and OpenPort resets them, so the first call on a port
+			// always applies them; afterwards the kernel call is skipped when nothing has changed.
 			if (_readIntervalTimeout != ReadIntervalTimeout)								changed++;
 			if (_readTotalTimeoutMultiplier != ReadTotalTimeoutMultiplier)					changed++;
 			if (_readTotalTimeoutConstant != ReadTotalTimeoutConstant)						changed++;
@@ -652,6 +654,8 @@ namespace LanvoTia
 				_handle.Parity				= parity;
 				_handle.StopBits			= stopbits;
 				_handle.Handshake			= handshake;
+				_baudRate					= baudRate;
+				_dataBits					= dataBits;
 			}
 			catch (Exception exc)
 			{

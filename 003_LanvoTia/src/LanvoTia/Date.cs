@@ -514,9 +514,10 @@ namespace LanvoTia
         /// <returns>true - не ошибка</returns>
         static public bool DATE_CheckDate(Chrono pChrono)
         {
-            // Only upper bounds are checked for day and month, so day 0, month 0, and 31 February
-            // pass; years below 10 are rejected.
-            if ((pChrono.da_day > 31) || (pChrono.da_mon > 12) || (pChrono.da_year < 10))
+            // The month is checked before the day, whose bound depends on it; years below 10 are
+            // rejected.
+            if ((pChrono.da_mon == 0) || (pChrono.da_mon > 12) || (pChrono.da_day == 0) ||
+                (pChrono.da_day > DATE_DaysInMonth(pChrono.da_mon, pChrono.da_year)) || (pChrono.da_year < 10))
             {
                 return false;
             }

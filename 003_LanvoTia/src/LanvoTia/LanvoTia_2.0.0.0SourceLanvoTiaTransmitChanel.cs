@@ -131,6 +131,8 @@ namespace LanvoTia
         }
         public void RemoveChildItem(InSAT.MasterOpc.Common.IDriverElement element)
         {
+            if (element == _connectionProperties)
+                _connectionProperties = null;
             if ((element != null) && (element.GetType() == typeof(DriverItem)))
             {
                 DriverItem driverItem = (DriverItem)element;
@@ -275,8 +277,8 @@ namespace LanvoTia
         }
 
         /// <summary>
-        /// A write only queues a command; MainThread carries out the actual connect or disconnect
-        /// later.
+        /// A write only queues a command and is answered at once; MainThread carries out the
+        /// actual connect or disconnect later.
         /// </summary>
         public void Write(ItemProperties iAttr, object value, InSAT.MasterOpc.Common.IWriteAnswer writing)
         {
@@ -294,6 +296,7 @@ namespace LanvoTia
                             else
                                 _cmd = State.disconnect;
                         }
+                        writing.OnWrite((int)SharedHelpers.ResultCodes.S_OK);
                     }
                     break;
 

@@ -123,14 +123,13 @@ namespace PeltaTo
 			_sort = false;
 		}
 		/// <summary>
-		/// If no record matches the file, or all matches have counter 0, index 0 is returned, which
-		/// may belong to another file.
+		/// If no record matches the file, or all matches have counter 0, null is returned.
 		/// </summary>
 		public ArchiveAsyncCashRecord GetLast(ushort file)
 		{
 			if(_records.Count > 0)
 			{
-				int idx = 0;
+				int idx = -1;
 				ulong max = 0;
 				for(int i = 0 ; i < _records.Count; i++)
 				{
@@ -141,7 +140,7 @@ namespace PeltaTo
 						max = r._RecordCounterGlob;
 					}
 				}
-				return (ArchiveAsyncCashRecord)_records[idx];
+				return idx < 0 ? null : (ArchiveAsyncCashRecord)_records[idx];
 			}
 			return null;
 		}

@@ -109,8 +109,8 @@ namespace PeltaTo
 
 
         /// <summary>
-        /// Returns the byte count reported by the last UInt16ToBuffer or UInt32ToBuffer call, which
-        /// is compared with Size.
+        /// Returns the byte count that the UInt16ToBuffer and UInt32ToBuffer calls add up, which is
+        /// compared with Size.
         /// </summary>
         public int ToBuffer(byte[] buffer, int offset, ILogger logger)
         {

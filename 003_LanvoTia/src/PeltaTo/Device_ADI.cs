@@ -2099,8 +2099,9 @@ namespace PeltaTo
                 // the completed flag lets newer records through regardless of this end time.
                 cmd._endTime = System.DateTime.Now;
 
-                // An empty or reversed range is refused before the command is queued.
-                if (cmd._startTime >= cmd._endTime)
+                // An item with no archive, or an empty or reversed range, is refused before the
+                // command is queued.
+                if (!_iAttr._isarchive || cmd._startTime >= cmd._endTime)
                 {
                     answer.OnRead(E_FAIL);
                     return null;
@@ -2141,7 +2142,7 @@ namespace PeltaTo
                 cmd._startTime = startTime.ToLocalTime();
                 cmd._endTime = endTime.ToLocalTime();
 
-                if (cmd._startTime >= cmd._endTime)
+                if (!_iAttr._isarchive || cmd._startTime >= cmd._endTime)
                 {
                     answer.OnRead(E_FAIL);
                     return;

@@ -349,8 +349,9 @@ namespace LanvoTia.TV7
                 // An advise covers the period from startTime up to now. A start in the future is
                 // rejected.
                 cmd._endTime = System.DateTime.Now;								
-                // An empty or reversed interval is refused at once, without queueing.
-                if (cmd._startTime >= cmd._endTime)								
+                // An item with no archive, or an empty or reversed interval, is refused at once,
+                // without queueing.
+                if (!attr._isarchive || cmd._startTime >= cmd._endTime)								
                 {
                     answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
                     return null;
@@ -391,7 +392,7 @@ namespace LanvoTia.TV7
                 cmd._historyreadanswer = answer;								
                 cmd._startTime = startTime.ToLocalTime();						
                 cmd._endTime = endTime.ToLocalTime();							
-                if (cmd._startTime >= cmd._endTime)								
+                if (!attr._isarchive || cmd._startTime >= cmd._endTime)								
                 {
                     answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
                     return;
