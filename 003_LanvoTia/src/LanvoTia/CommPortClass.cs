@@ -602,8 +602,9 @@ namespace LanvoTia
 			if (ReadTotalTimeoutConstant <= 0)
 				ReadTotalTimeoutConstant = 10;
 
-			// Cached values start at -1, and OpenPort resets them, so the first call on a port
-			// always applies them; afterwards the kernel call is skipped when nothing has changed.
+			// Cached values start at -1, and OpenPort sets the interval back to -1, so the first
+			// call on a port always applies them; afterwards the kernel call is skipped when nothing
+			// has changed.
 			if (_readIntervalTimeout != ReadIntervalTimeout)								changed++;
 			if (_readTotalTimeoutMultiplier != ReadTotalTimeoutMultiplier)					changed++;
 			if (_readTotalTimeoutConstant != ReadTotalTimeoutConstant)						changed++;
