@@ -19,7 +19,7 @@ namespace Device_PC_Internal
         public System.Collections.ArrayList _duTypeName  = new ArrayList();
         //класс точности
         public System.Collections.ArrayList _precisionClassTypeValue  = new ArrayList(); 
-        public System.Collections.ArrayList _precisionClassuTypeName  = new ArrayList();
+        public System.Collections.ArrayList _precisionClassTypeName  = new ArrayList();
         //тип фильтра
         public System.Collections.ArrayList _filterTypeValue = new ArrayList();
         public System.Collections.ArrayList _filterTypeName = new ArrayList();
@@ -267,9 +267,9 @@ namespace Device_PC_Internal
             return Value;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (t)
+            if (disposing)
             {
                 // The unmanaged block is released only on an explicit Dispose. There is no
                 // finalizer, so a PCClass that is never disposed keeps the block allocated.

@@ -57,7 +57,7 @@ namespace Device_PC_Internal
                 case 1: v = GetListName(_outputTypeValue, _outputTypeName, *(ushort*)(p + 1020)); break;
                 case 2: v = *(float*)(p + 1040); break;
                 case 3: v = *(ushort*)(p + 1080); break;
-                case 4: v = GetListName(_precisionClassTypeValue, _precisionClassuTypeName, *(ushort*)(p + 1100)); break;
+                case 4: v = GetListName(_precisionClassTypeValue, _precisionClassTypeName, *(ushort*)(p + 1100)); break;
                 case 5: v = *(ushort*)(p + 1120); break;
                 case 6: v = *(float*)(p + 1160); break;
                 case 7:
