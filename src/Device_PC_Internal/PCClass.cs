@@ -103,7 +103,6 @@ namespace Device_PC_Internal
             Size
         };
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool GetModbusVarProperties(TVarProperties type, CModbusVarProperties par)
         {
             unsafe
@@ -113,35 +112,34 @@ namespace Device_PC_Internal
                     case TVarProperties.Version:
                         // Register addresses count 16-bit words from the start of the block, so
                         // each byte offset is halved: Current at byte 200 becomes register 100,
-                        // RwKey at byte 1000 becomes register 500. The unchecked cast keeps only
-                        // the low 16 bits.
-                        par.m_addr = unchecked((ushort)(((int)m_pAll - (int)m_pAll) / 2)); 
+                        // RwKey at byte 1000 becomes register 500.
+                        par.m_addr = 0;
                         par.m_size = 40;
                         break;  
                     case TVarProperties.Current:
                         // Each block starts 200 bytes after the previous one, and its m_size is a
                         // word count, so Current covers bytes 200..235.
-                        par.m_addr = unchecked((ushort)(((int)((byte*)m_pAll + 200) - (int)m_pAll) / 2)); 
+                        par.m_addr = 200 / 2;
                         par.m_size = 18; 
                         break;
                     case TVarProperties.Access:
-                        par.m_addr = unchecked((ushort)(((int)((byte*)m_pAll + 400) - (int)m_pAll) / 2)); 
+                        par.m_addr = 400 / 2;
                         par.m_size = 11; 
                         break;                    
                     case TVarProperties.RwButton:
-                        par.m_addr = unchecked((ushort)(((int)((byte*)m_pAll + 600) - (int)m_pAll) / 2)); 
+                        par.m_addr = 600 / 2;
                         par.m_size = 40; 
                         break;
                     case TVarProperties.RwPass:
-                        par.m_addr = unchecked((ushort)(((int)((byte*)m_pAll + 800) - (int)m_pAll) / 2)); 
+                        par.m_addr = 800 / 2;
                         // Up to SetComparatorF2, the float at bytes 880..883.
                         par.m_size = 42; 
                         break;
                     case TVarProperties.RwKey:
-                        par.m_addr = unchecked((ushort)(((int)((byte*)m_pAll + 1000) - (int)m_pAll) / 2)); 
+                        par.m_addr = 1000 / 2;
                         // The size is given as a byte length converted to words: 186 bytes are 93
                         // registers.
-                        par.m_size = unchecked((ushort)(186 / 2)); 
+                        par.m_size = 186 / 2;
                         break;
                     // Any property outside the six blocks, including Size, leaves par untouched
                     // and reports failure.
@@ -153,7 +151,6 @@ namespace Device_PC_Internal
             
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool CopyData(CModbusVarProperties par, byte[] buffer, Direction dir) 
         {
             unsafe 
@@ -174,7 +171,7 @@ namespace Device_PC_Internal
                         System.Runtime.InteropServices.Marshal.Copy(ptr, buffer, 0, par.m_size*2);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return false;
                 }
@@ -197,7 +194,6 @@ namespace Device_PC_Internal
 
 		}
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool GotClock()
         {
             // Only bit 0 of the word at byte 12 in the Version block is tested.
@@ -235,7 +231,6 @@ namespace Device_PC_Internal
         {
             OpcValue Value = null;
 
-            Value = null;
             // Any exception from a typed reader, for example a null m_pAll, becomes a
             // BAD_COMM_FAILURE value with no data. An unknown type returns null.
             try
@@ -258,16 +253,15 @@ namespace Device_PC_Internal
                         break;
                 }
             }
-            catch (Exception exc)
+            catch (Exception)
             {
-                DateTime d = DateTime.Now;
-                Value = new OpcValue(null, OpcQuality.BAD_COMM_FAILURE, d);
+                Value = new OpcValue(null, OpcQuality.BAD_COMM_FAILURE, DateTime.Now);
             }
 
             return Value;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -298,46 +292,34 @@ namespace Device_PC_Internal
         {
             OpcValue Value = null;
 
-
-            Value = null;
-
             switch (iAttr._subtype)
             {
                 case 0: //версия ПО
                     {
-                        string strValue = "";
-
                         // The result is the fixed prefix, then the words at bytes 1080 and 1120,
                         // then the low byte of the word at 1100 as a single character.
-                        strValue = string.Format("{0}-{1}-{2}-{3}",
-                            new object[] {"Elletec",*(ushort*)((byte*)m_pAll + 1080),
-                             *(ushort*)((byte*)m_pAll + 1120),new string((char)(sbyte)(*(ushort*)((byte*)m_pAll + 1100) & 255), 1)});
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)strValue, OpcQuality.GOOD, t);
+                        string strValue = string.Format("{0}-{1}-{2}-{3}", "Elletec", *(ushort*)((byte*)m_pAll + 1080),
+                             *(ushort*)((byte*)m_pAll + 1120), new string((char)(sbyte)(*(ushort*)((byte*)m_pAll + 1100) & 255), 1));
+                        Value = new OpcValue(strValue, OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 1: //текущий архивный каунтер
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(int*)((byte*)m_pAll + 1140), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(int*)((byte*)m_pAll + 1140), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 2: //количество импульсов(долита)
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 14), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 14), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 3: //количество импульсов(перелита)
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 18), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 18), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 4: //внутреннее меню
                     {
-                        DateTime t = DateTime.Now;
-                        string strValue = "";
                         ushort a, b;
 
                         // The word at byte 2 holds major.minor in its high and low bytes. For
@@ -345,8 +327,8 @@ namespace Device_PC_Internal
                         // two digits.
                         b = unchecked((ushort)(*(ushort*)((byte*)m_pAll + 2) & 255));
                         a = unchecked((ushort)(*(ushort*)((byte*)m_pAll + 2) >> 8 & 255));
-                        strValue = string.Format("{0}.{1}", a.ToString(), b.ToString("D2"));
-                        Value = new OpcValue((object)strValue, OpcQuality.GOOD, t);
+                        string strValue = string.Format("{0}.{1}", a.ToString(), b.ToString("D2"));
+                        Value = new OpcValue(strValue, OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 default:
@@ -359,55 +341,45 @@ namespace Device_PC_Internal
         {
             OpcValue Value = null;
 
-
-            Value = null;
-
             switch (iAttr._subtype)
             {
                 case 0: //текущий расход
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 200), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 200), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 1: //код ошибки
                     {
-                        DateTime t = DateTime.Now;
                         // The error word is reinterpreted as unsigned before it is turned into
                         // text.
-                        Value = new OpcValue((object)PrintSysError(unchecked((uint)(*(int*)((byte*)m_pAll + 204)))), OpcQuality.GOOD, t);
+                        Value = new OpcValue(PrintSysError(*(uint*)((byte*)m_pAll + 204)), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 2: //коэффициент затухания переходных процессов
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(double*)((byte*)m_pAll + 208), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(double*)((byte*)m_pAll + 208), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 3: //абстрактная единица силы тока
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(double*)((byte*)m_pAll + 216), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(double*)((byte*)m_pAll + 216), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 4://секунды накопления ошибочного расхода
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(int*)((byte*)m_pAll + 224), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(int*)((byte*)m_pAll + 224), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 5: //набор битов событий
                     {
-                        DateTime t = DateTime.Now;
                         // This case reads bytes 232..235, which is the end of the 18-word Current
                         // block. Case 6 reads byte 228, which lies between cases 4 and 5.
-                        Value = new OpcValue((object)*(int*)((byte*)m_pAll + 232), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(int*)((byte*)m_pAll + 232), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 6: //объем газа на выходе КС
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 228), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 228), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
             }
@@ -417,19 +389,8 @@ namespace Device_PC_Internal
 
         private unsafe OpcValue GetOpcValue_Access(CItemProperties iAttr)
         {
-            string strAccess = null;
-            int i;
-            string[] strAccessLevels = null;
-            string access = null;
-
-            strAccess = null;
-            access = null;
-            access = "";
-            strAccess = "";
-            strAccessLevels = new string[3];
-            strAccessLevels[0] = "пароль";
-            strAccessLevels[1] = "ключ";
-            strAccessLevels[2] = "кнопка";
+            string access = "";
+            string[] strAccessLevels = { "пароль", "ключ", "кнопка" };
 
             switch (iAttr._subtype)
             {
@@ -438,16 +399,15 @@ namespace Device_PC_Internal
                         // Every set bit among the three low bits adds its name in bit order. For
                         // example, bits 0 and 2 give "пароль, кнопка", and no bits set gives
                         // "нет".
-                        for (i = 0; i < strAccessLevels.Length; i++)
+                        for (int i = 0; i < strAccessLevels.Length; i++)
                         {
                             if ((*(ushort*)((byte*)m_pAll + 400) & (1 << i)) != 0)
                             {
-                                strAccess = strAccessLevels[i];
                                 if (access != "")
                                 {
                                     access = access + ", ";
                                 }
-                                access = access + strAccess;
+                                access = access + strAccessLevels[i];
                             }
                         }
                         if (access == "")
@@ -455,17 +415,13 @@ namespace Device_PC_Internal
                             access = "нет";
                         }
 
-                        DateTime t = DateTime.Now;
-                        OpcValue retValue = new OpcValue((object)access, OpcQuality.GOOD, t);
-                        return retValue;
+                        return new OpcValue(access, OpcQuality.GOOD, DateTime.Now);
                     }
                 case 1: //пароль
                     {
-                        DateTime t = DateTime.Now;
                         // The value is the locally stored password string, not data read from the
                         // device. It is null until it has been assigned.
-                        OpcValue retValue = new OpcValue((object)_password, OpcQuality.GOOD, t);
-                        return retValue;
+                        return new OpcValue(_password, OpcQuality.GOOD, DateTime.Now);
                     }
                 default:
                     break;
@@ -478,35 +434,28 @@ namespace Device_PC_Internal
         {
             OpcValue Value = null;
 
-
-            Value = null;
-
             switch (iAttr._subtype)
             {
                 case 0: //ток разряда
                     {
-                        DateTime t = DateTime.Now;
                         // The readings sit 20 bytes apart within the RwButton block, at bytes 600,
                         // 620, 640 and 660.
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 600), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 600), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 case 1: //сигнал на выходе F1
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 620), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 620), OpcQuality.GOOD, DateTime.Now);
                     }
                      break;
                 case 2: //сигнал на выходе F2
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 640), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 640), OpcQuality.GOOD, DateTime.Now);
                     }
                      break;
                 case 3: //текущее время до среза КРАБ
                     {
-                        DateTime t = DateTime.Now;
-                        Value = new OpcValue((object)*(float*)((byte*)m_pAll + 660), OpcQuality.GOOD, t);
+                        Value = new OpcValue(*(float*)((byte*)m_pAll + 660), OpcQuality.GOOD, DateTime.Now);
                     }
                     break;
                 default:
