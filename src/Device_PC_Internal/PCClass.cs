@@ -283,7 +283,7 @@ namespace Device_PC_Internal
             if (m_pAll != null)
             {
 
-                Module1.delete((void*)m_pAll);
+                Globals.delete((void*)m_pAll);
                 m_pAll = null;
 
             }

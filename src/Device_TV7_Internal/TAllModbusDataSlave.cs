@@ -224,7 +224,7 @@ namespace Device_TV7_Internal
     {
         public ushort m_SoftwareVersion;
         public fixed byte m_ValueType[30];      // запрос архива, пароль
-        public TAllModbusDataSlave.__Ctest m_ServiceCmd;
+        public TAllModbusDataSlave.TServiceCmd m_ServiceCmd;
         public TBuildTunesNoProtect m_BuildTunesNoProtect;
     }
 
@@ -453,7 +453,7 @@ namespace Device_TV7_Internal
     public struct TAllModbusDataSlave
     {
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        public unsafe struct __Ctest           // служебная команда: код и значение
+        public unsafe struct TServiceCmd       // служебная команда: код и значение
         {
             public ushort m_code;
             public float m_value;
@@ -473,7 +473,7 @@ namespace Device_TV7_Internal
         public TAgroL m_AgroL;
     }
 
-    public static unsafe class Module1
+    public static unsafe class Globals
     {
         /// <summary>Текст недопустимого значения списка, native string.</summary>
         public static readonly sbyte* ConstStrIllegalVal = (sbyte*)Marshal.StringToHGlobalAnsi("Недопустимое значение");

@@ -300,7 +300,7 @@ namespace Device_TV7_Internal
                 case TVarProperties.ServiceCmd:
                     {
                         par.m_addr = (UInt16)(((int)(((byte*)(&(m_pAll->m_Info.m_ServiceCmd)))) - ((int)((byte*)m_pAll))) >> 1);
-                        par.m_size = (UInt16)(sizeof(TAllModbusDataSlave.__Ctest) >> 2);
+                        par.m_size = (UInt16)(sizeof(TAllModbusDataSlave.TServiceCmd) >> 2);
                     }; break;
                 default: return false;
             };
@@ -481,11 +481,11 @@ namespace Device_TV7_Internal
         /// Frees the image and clears the pointer, so a second call does nothing. The field's
         /// address can only be taken inside a fixed block.
         /// </summary>
-        private unsafe void kw()
+        private unsafe void ReleaseData()
         {
             if (m_pAll != null)
             {
-                Module1.delete(m_pAll);
+                Globals.delete(m_pAll);
                 fixed (TAllModbusDataSlave** m_pAll2 = &m_pAll)
                 {
                     *(m_pAll2) = null;
@@ -614,7 +614,7 @@ namespace Device_TV7_Internal
             }
             else
             {
-                Result = string.Format("{0} ({1})", new string(Module1.ConstStrIllegalVal), (UInt16)(type));
+                Result = string.Format("{0} ({1})", new string(Globals.ConstStrIllegalVal), (UInt16)(type));
             };
 
             return Result;
@@ -632,7 +632,7 @@ namespace Device_TV7_Internal
                 }
                 else
                 {
-                    par.strValue[a] = string.Format("{0} ({1})", new string(Module1.ConstStrIllegalVal), bMO);
+                    par.strValue[a] = string.Format("{0} ({1})", new string(Globals.ConstStrIllegalVal), bMO);
                 };
             };
         }
@@ -847,12 +847,12 @@ namespace Device_TV7_Internal
             return Result;
         }
 
-        protected virtual void Dispose(bool t)
+        protected virtual void Dispose(bool disposing)
         {
             // Only an explicit Dispose releases the image. Dispose(false) frees nothing.
-            if (t)
+            if (disposing)
             {
-                kw();
+                ReleaseData();
             }
         }
         public void Dispose()
