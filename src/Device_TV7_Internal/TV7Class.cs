@@ -58,16 +58,14 @@ namespace Device_TV7_Internal
         {
             // Versions are stored as major in the high byte and minor in the low byte, so 1280 =
             // 0x0500 is 5.00.
-            bool Less0500;
-
-            Less0500 = IsLess0500();
+            bool Less0500 = IsLess0500();
             switch (type)
             {
                 case TVarProperties.Version:
                     {
-                        // Shift binds looser than subtraction, so the whole byte difference is
-                        // halved. For example, a field 40 bytes into the image gives register 20.
-                        par.m_addr = (UInt16)(((int)((byte*)(&(m_pAll->m_chPC6MLogo)))) - ((int)((byte*)m_pAll)) >> 1);
+                        // The byte offset is halved: a field 40 bytes into the image gives
+                        // register 20.
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_chPC6MLogo - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TV7Version) >> 1);
                     }; break;
                 case TVarProperties.Current:
@@ -76,7 +74,7 @@ namespace Device_TV7_Internal
                         // m_AgroL block with its own struct sizes.
                         if (Less0500)
                         {
-                            par.m_addr = (UInt16)(((int)((byte*)(&m_pAll->m_CurrentDataPlus.m_cdb))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_CurrentDataPlus.m_cdb - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TCurrentData) >> 1);
                             // 512 = 0x0200, so firmware below 2.00 maps two fewer registers than
                             // sizeof(TCurrentData) gives.
@@ -85,7 +83,7 @@ namespace Device_TV7_Internal
                         }
                         else
                         {
-                            par.m_addr = (UInt16)(((int)((byte*)(&m_pAll->m_AgroL.m_Current.m_cdb))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_Current.m_cdb - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TCurrentData_AgroL) >> 1);
                         };
                     }; break;
@@ -93,45 +91,45 @@ namespace Device_TV7_Internal
                     {
                         if (Less0500)
                         {
-                            par.m_addr = (UInt16)(((int)((byte*)(&(m_pAll->m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb)))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TCurrentData_HourArch) >> 1);
                             // 1032 = 0x0408. Below 4.08 the block ends just before m_size_gaz, so
                             // the size is the byte distance from m_cdb to m_size_gaz, halved.
                             if (m_pAll->m_stInfoValue.m_SoftwareVersion < 1032)
                             {
-                                par.m_size = (UInt16)((((int)((byte*)(&m_pAll->m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_size_gaz))) - ((int)((byte*)(&(m_pAll->m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb))))) >> 1);
+                                par.m_size = (UInt16)(((byte*)&m_pAll->m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_size_gaz - (byte*)&m_pAll->m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb) >> 1);
                             }
                         }
                         else
                         {
-                            par.m_addr = (UInt16)(((int)((byte*)(&(m_pAll->m_AgroL.m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb)))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TCurrentData_HourArch_AgroL) >> 1);
                             // 1281 = 0x0501. Below 5.01 the block ends where m_CurrentDataPlus_len
                             // begins.
                             if (m_pAll->m_stInfoValue.m_SoftwareVersion < 1281)
                             {
-                                par.m_size = (UInt16)((((int)((byte*)(&m_pAll->m_AgroL.m_CurrentDataPlus_len))) - ((int)((byte*)(&(m_pAll->m_AgroL.m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb))))) >> 1);
+                                par.m_size = (UInt16)(((byte*)&m_pAll->m_AgroL.m_CurrentDataPlus_len - (byte*)&m_pAll->m_AgroL.m_CurrentDataPlus.m_CurrentDataArch.m_HourArch.m_cdb) >> 1);
                             }
                         }
                     }; break;
                 case TVarProperties.ArchiveValueInfo:
                     {
-                        par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_Archives)))) - ((int)((byte*)m_pAll))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_Archives - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TArchives) >> 1);
                     }; break;
                 case TVarProperties.ArchiveAsyncInfo:
                     {
-                        par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_AsyncArchives)))) - ((int)((byte*)m_pAll))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_AsyncArchives - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TAsyncArchives) >> 1);
                     }; break;
                 case TVarProperties.TunesInfo:
                     {
-                        par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_Info)))) - ((int)((byte*)(m_pAll)))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_Info - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TAllInfo) >> 1);
                     }; break;
                 case TVarProperties.TunesInfoNoProtect:
                     {
-                        par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_Info.m_BuildTunesNoProtect)))) - ((int)((byte*)(m_pAll)))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_Info.m_BuildTunesNoProtect - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TBuildTunesNoProtect) >> 1);
                     }; break;
                 case TVarProperties.Tunes:
@@ -140,32 +138,32 @@ namespace Device_TV7_Internal
                         // they start at m_CBD, and from 5.00 on they sit in the m_AgroL block.
                         if (m_pAll->m_stInfoValue.m_SoftwareVersion < 512)
                         {
-                            par.m_addr = (UInt16)((((int)((byte*)(&m_pAll->m_TunesPlus.m_Tunes_1_1))) - ((int)((byte*)m_pAll))) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_TunesPlus.m_Tunes_1_1 - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TTunes_1_1) >> 1);
                         }
                         else
                             if (Less0500)
                             {
-                                par.m_addr = (UInt16)(((int)((byte*)(&(m_pAll->m_TunesPlus.m_CBD))) - ((int)((byte*)m_pAll))) >> 1);
+                                par.m_addr = (UInt16)(((byte*)&m_pAll->m_TunesPlus.m_CBD - (byte*)m_pAll) >> 1);
                                 par.m_size = (UInt16)(sizeof(TTunes) >> 1);
                             }
                             else
                             {
-                                par.m_addr = (UInt16)((((int)((byte*)(&m_pAll->m_AgroL.m_TunesPlus.m_CBD))) - ((int)((byte*)m_pAll))) >> 1);
+                                par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_TunesPlus.m_CBD - (byte*)m_pAll) >> 1);
                                 par.m_size = (UInt16)(sizeof(TTunes_AgroL) >> 1);
                             };
                     }; break;
                 case TVarProperties.TunesNoProtect:
                     {
                         // This address does not depend on the firmware version.
-                        par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_TunesPlus.m_TunesNoProtect)))) - ((int)((byte*)m_pAll))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_TunesPlus.m_TunesNoProtect - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TTunesNoProtect) >> 1);
                     }; break;
                 case TVarProperties.ArchiveRecord:
                     {
                         if (Less0500)
                         {
-                            par.m_addr = (UInt16)(((int)((byte*)(&(m_pAll->m_CurrentArchive.m_Hour.m_cdb)))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_CurrentArchive.m_Hour.m_cdb - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TCurrentArchive_Hour) >> 1);
                             // The subtractions trim the hour record by firmware: 16 registers
                             // below 2.00, 14 for 2.00 to 2.02 (515 = 0x0203), and 4 for 2.03 to
@@ -196,12 +194,12 @@ namespace Device_TV7_Internal
                         }
                         else
                         {
-                            par.m_addr = (UInt16)(((int)((byte*)(&(m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_cdb)))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_cdb - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TCurrentArchive_Hour_AgroL) >> 1);
                             // Below 5.01 the record ends where m_arh_len begins.
                             if (m_pAll->m_stInfoValue.m_SoftwareVersion < 1281)
                             {
-                                par.m_size = (UInt16)((((int)((byte*)(&(m_pAll->m_AgroL.m_arh_len)))) - ((int)((byte*)(&(m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_cdb))))) >> 1);
+                                par.m_size = (UInt16)(((byte*)&m_pAll->m_AgroL.m_arh_len - (byte*)&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_cdb) >> 1);
                             }
                         };
                     }; break;
@@ -211,11 +209,11 @@ namespace Device_TV7_Internal
                         {
                             // The totals part of the hour record starts at m_size_gaz rather than
                             // at m_cdb.
-                            par.m_addr = (UInt16)(((int)(((byte*)(&(m_pAll->m_CurrentArchive.m_Hour.m_size_gaz))) - ((int)((byte*)m_pAll)))) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_CurrentArchive.m_Hour.m_size_gaz - (byte*)m_pAll) >> 1);
                             // Register count from m_size_gaz to the end of TCurrentArchive_Hour:
                             // struct size minus the offset of m_size_gaz inside the record,
                             // halved.
-                            par.m_size = (UInt16)(((sizeof(TCurrentArchive_Hour) - ((int)((byte*)(&(m_pAll->m_CurrentArchive.m_Hour.m_size_gaz))) - ((int)((byte*)(&(m_pAll->m_CurrentArchive.m_Hour.m_cdb)))))) >> 1));
+                            par.m_size = (UInt16)((sizeof(TCurrentArchive_Hour) - ((byte*)&m_pAll->m_CurrentArchive.m_Hour.m_size_gaz - (byte*)&m_pAll->m_CurrentArchive.m_Hour.m_cdb)) >> 1);
                             // Below 2.03 the totals part shrinks by 20 registers. From 2.03 to
                             // 4.07 it shrinks by 8.
                             if (m_pAll->m_stInfoValue.m_SoftwareVersion < 515)
@@ -235,12 +233,12 @@ namespace Device_TV7_Internal
                         }
                         else
                         {
-                            par.m_addr = (UInt16)(((int)((byte*)(&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_size_gaz))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_size_gaz - (byte*)m_pAll) >> 1);
                             // Runs from m_size_gaz to the end of m_CurrentArchive, in registers.
-                            par.m_size = (UInt16)((((int)((byte*)(&m_pAll->m_AgroL.m_CurrentArchive))) + sizeof(TCurrentArchive_AgroL) - ((int)((byte*)(&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_size_gaz)))) >> 1);
+                            par.m_size = (UInt16)(((byte*)&m_pAll->m_AgroL.m_CurrentArchive + sizeof(TCurrentArchive_AgroL) - (byte*)&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_size_gaz) >> 1);
                             if (m_pAll->m_stInfoValue.m_SoftwareVersion < 1281)
                             {
-                                par.m_size = (UInt16)((((int)((byte*)(&m_pAll->m_AgroL.m_arh_len))) - ((int)((byte*)(&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_size_gaz)))) >> 1);
+                                par.m_size = (UInt16)(((byte*)&m_pAll->m_AgroL.m_arh_len - (byte*)&m_pAll->m_AgroL.m_CurrentArchive.m_Hour.m_size_gaz) >> 1);
                             }
                         };
                     }; break;
@@ -251,12 +249,12 @@ namespace Device_TV7_Internal
                             // Convert.ToUInt16 throws OverflowException when the offset falls
                             // outside 0..65535, whereas the casts elsewhere keep only the low 16
                             // bits.
-                            par.m_addr = Convert.ToUInt16(((int)((byte*)(&(m_pAll->m_AsyncArchive.m_arhcbd_Less0500)))) - ((int)((byte*)m_pAll)) >> 1);
+                            par.m_addr = Convert.ToUInt16(((byte*)&m_pAll->m_AsyncArchive.m_arhcbd_Less0500 - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TArchChangeBd_Less0500) >> 1);
                         }
                         else
                         {
-                            par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_AgroL.m_AsyncArchives.m_arhcbd)))) - ((int)((byte*)m_pAll))) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_AsyncArchives.m_arhcbd - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TArchChangeBd_AgroL) >> 1);
                         };
                     }; break;
@@ -264,12 +262,12 @@ namespace Device_TV7_Internal
                     {
                         if (Less0500)
                         {
-                            par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_AsyncArchive.m_arhadm_Less0500)))) - ((int)((byte*)m_pAll))) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AsyncArchive.m_arhadm_Less0500 - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TArchChangeBd_Less0500) >> 1);
                         }
                         else
                         {
-                            par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_AgroL.m_AsyncArchives.m_arhadm)))) - ((int)((byte*)m_pAll))) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_AsyncArchives.m_arhadm - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TArchChangeBd_AgroL) >> 1);
                         };
                     }; break;
@@ -277,29 +275,29 @@ namespace Device_TV7_Internal
                     {
                         if (Less0500)
                         {
-                            par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_AsyncArchive.m_arhdi_Less0500)))) - ((int)((byte*)m_pAll))) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AsyncArchive.m_arhdi_Less0500 - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TArchChangeBd_Less0500) >> 1);
                         }
                         else
                         {
-                            par.m_addr = (UInt16)((((int)((byte*)(&(m_pAll->m_AgroL.m_AsyncArchives.m_arhdi)))) - ((int)((byte*)m_pAll))) >> 1);
+                            par.m_addr = (UInt16)(((byte*)&m_pAll->m_AgroL.m_AsyncArchives.m_arhdi - (byte*)m_pAll) >> 1);
                             par.m_size = (UInt16)(sizeof(TArchChangeBd_AgroL) >> 1);
                         };
                     }; break;
                 case TVarProperties.ValueType:
                     {
                         // This kind starts at m_Info.m_SoftwareVersion, not at m_stInfoValue.
-                        par.m_addr = (UInt16)(((int)(((byte*)(&(m_pAll->m_Info.m_SoftwareVersion))) - ((int)((byte*)m_pAll)))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_Info.m_SoftwareVersion - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TVariablesTypes) >> 1);
                     }; break;
                 case TVarProperties.ChangeParam:
                     {
-                        par.m_addr = (UInt16)(((int)(((byte*)(&(m_pAll->m_ChangeParam)))) - ((int)((byte*)m_pAll))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_ChangeParam - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TChangeParams) >> 1);
                     }; break;
                 case TVarProperties.ServiceCmd:
                     {
-                        par.m_addr = (UInt16)(((int)(((byte*)(&(m_pAll->m_Info.m_ServiceCmd)))) - ((int)((byte*)m_pAll))) >> 1);
+                        par.m_addr = (UInt16)(((byte*)&m_pAll->m_Info.m_ServiceCmd - (byte*)m_pAll) >> 1);
                         par.m_size = (UInt16)(sizeof(TAllModbusDataSlave.TServiceCmd) >> 2);
                     }; break;
                 default: return false;
@@ -397,7 +395,6 @@ namespace Device_TV7_Internal
         {
             InSAT.OPC.OpcValue Result = null;
 
-            Result = null;
             try
             {
                 switch (iAttr._type)
@@ -433,8 +430,7 @@ namespace Device_TV7_Internal
             }
             catch (Exception)
             {
-                DateTime v = DateTime.Now;
-                Result = new InSAT.OPC.OpcValue(null, InSAT.OPC.OpcQuality.CommFailure, v);
+                Result = new InSAT.OPC.OpcValue(null, InSAT.OPC.OpcQuality.CommFailure, DateTime.Now);
             };
 
             return Result;
@@ -448,7 +444,6 @@ namespace Device_TV7_Internal
         {
             InSAT.OPC.OpcValue Result = null;
 
-            Result = null;
 
             try
             {
@@ -465,8 +460,7 @@ namespace Device_TV7_Internal
             }
             catch (Exception)
             {
-                DateTime v = DateTime.Now;
-                Result = new InSAT.OPC.OpcValue(null, InSAT.OPC.OpcQuality.CommFailure, v);
+                Result = new InSAT.OPC.OpcValue(null, InSAT.OPC.OpcQuality.CommFailure, DateTime.Now);
             };
 
             return Result;
@@ -478,18 +472,14 @@ namespace Device_TV7_Internal
         }
 
         /// <summary>
-        /// Frees the image and clears the pointer, so a second call does nothing. The field's
-        /// address can only be taken inside a fixed block.
+        /// Frees the image and clears the pointer, so a second call does nothing.
         /// </summary>
         private unsafe void ReleaseData()
         {
             if (m_pAll != null)
             {
                 Globals.delete(m_pAll);
-                fixed (TAllModbusDataSlave** m_pAll2 = &m_pAll)
-                {
-                    *(m_pAll2) = null;
-                };
+                m_pAll = null;
             };
         }
 
@@ -497,41 +487,34 @@ namespace Device_TV7_Internal
         {
             InSAT.OPC.OpcValue Value = null;
 
-            Value = null;
-
             // Subtypes 0 to 3 are model, software version, hardware version and m_LongSimm. Any
             // other subtype yields null.
             switch (iAttr._subtype)
             {
                 case 0:
                     {
-                        DateTime v = DateTime.Now;
-                        Value = new InSAT.OPC.OpcValue(GetStrModel(), InSAT.OPC.OpcQuality.Good, v);
+                        Value = new InSAT.OPC.OpcValue(GetStrModel(), InSAT.OPC.OpcQuality.Good, DateTime.Now);
                     }; break;
                 case 1:
                     {
-                        DateTime v = DateTime.Now;
                         UInt16 Minors, Majors;
                         Minors = (UInt16)(m_pAll->m_stInfoValue.m_SoftwareVersion & 0xFF);
                         Majors = (UInt16)((m_pAll->m_stInfoValue.m_SoftwareVersion >> 8) & 0xFF);
                         // Minor is padded to two digits, so 0x0501 shows as "5.01" and 0x0210 as
                         // "2.16".
-                        Value = new InSAT.OPC.OpcValue(Majors.ToString() + "." + Minors.ToString("D2"), InSAT.OPC.OpcQuality.Good, v);
+                        Value = new InSAT.OPC.OpcValue(Majors.ToString() + "." + Minors.ToString("D2"), InSAT.OPC.OpcQuality.Good, DateTime.Now);
                     }; break;
                 case 2:
                     {
-                        DateTime v = DateTime.Now;
                         UInt16 Minors, Majors;
                         Minors = (UInt16)(m_pAll->m_stInfoValue.m_HardwareVersion & 0xFF);
                         Majors = (UInt16)((m_pAll->m_stInfoValue.m_HardwareVersion >> 8) & 0xFF);
-                        Value = new InSAT.OPC.OpcValue(Majors.ToString() + "." + Minors.ToString("D2"), InSAT.OPC.OpcQuality.Good, v);
+                        Value = new InSAT.OPC.OpcValue(Majors.ToString() + "." + Minors.ToString("D2"), InSAT.OPC.OpcQuality.Good, DateTime.Now);
                     }; break;
                 case 3:
                     {
-                        DateTime v = DateTime.Now;
-
                         // m_LongSimm is published as Int32.
-                        Value = new InSAT.OPC.OpcValue((Int32)m_pAll->m_stInfoValue.m_LongSimm, InSAT.OPC.OpcQuality.Good, v);
+                        Value = new InSAT.OPC.OpcValue((Int32)m_pAll->m_stInfoValue.m_LongSimm, InSAT.OPC.OpcQuality.Good, DateTime.Now);
                     }; break;
             };
 
@@ -542,20 +525,16 @@ namespace Device_TV7_Internal
         {
             InSAT.OPC.OpcValue Value = null;
 
-            Value = null;
-
             switch (iAttr._subtype)
             {
                 case 0:
                     {
-                        DateTime v = DateTime.Now;
                         // Subtype 0 always reads as 0, whatever is in the device.
-                        Value = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.Good, v);
+                        Value = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.Good, DateTime.Now);
                     }; break;
                 case 1:
                     {
-                        DateTime v = DateTime.Now;
-                        Value = new InSAT.OPC.OpcValue(_password, InSAT.OPC.OpcQuality.Good, v);
+                        Value = new InSAT.OPC.OpcValue(_password, InSAT.OPC.OpcQuality.Good, DateTime.Now);
                     }; break;
             };
 
@@ -610,11 +589,11 @@ namespace Device_TV7_Internal
             // rather than reading outside pStrList.
             if (type < ListSize)
             {
-                Result = string.Format("{0}", new string(pStrList[type]));
+                Result = new string(pStrList[type]);
             }
             else
             {
-                Result = string.Format("{0} ({1})", new string(Globals.ConstStrIllegalVal), (UInt16)(type));
+                Result = string.Format("{0} ({1})", new string(Globals.ConstStrIllegalVal), type);
             };
 
             return Result;
@@ -811,9 +790,7 @@ namespace Device_TV7_Internal
 
         private unsafe string GetStrModel()
         {
-            string Result = null;
-
-            Result = "";
+            string Result = "";
 
             // m_typ 0-5 map to model strings. Any other value returns "unknown" straight away,
             // without the "M" suffix.
