@@ -22,11 +22,11 @@ namespace LanvoTia
 		public static ushort Crc16(byte[] Data, int size)
 		{
 			byte	j;
-			int		i2 = size;
+			int		count = size;
 			ushort		CRC = 0xFFFF;
 			int		data_ptr = 0;
 
-			while(i2-- > 0)
+			while(count-- > 0)
 			{
 				CRC = (ushort)(CRC / 0x100 * 0x100 + ((CRC % 0x100) ^  Data[data_ptr]));
 				for(j = 0; j < 8; j++)

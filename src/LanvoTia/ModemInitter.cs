@@ -490,7 +490,7 @@ namespace LanvoTia
 		/// Same as SendModemCommand, except that no \r is appended, so the caller supplies any
 		/// terminator.
 		/// </summary>
-		internal TypeError SenData(string cmd)
+		internal TypeError SendData(string cmd)
 		{
 			int i;
 			TypeError res = TypeError.no_error;

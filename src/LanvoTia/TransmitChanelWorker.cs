@@ -424,7 +424,7 @@ namespace LanvoTia
 				
 						// The "+++" escape is sent as raw data rather than as an AT command, and
 						// its failure is not logged.
-						if((errTypeError = _modemInitter.SenData("+++"))
+						if((errTypeError = _modemInitter.SendData("+++"))
 							!=CommonNamespace.TypeError.no_error)
 						{
 							err = true;

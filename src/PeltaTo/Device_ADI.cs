@@ -2632,10 +2632,10 @@ namespace PeltaTo
                         val = _tunes._iinputs[date._number]._pmax;
                         break;
                     case Device_ADI_ItemData.Tunes.IOutGmin:
-                        val = _tunes._iouputs[date._number]._gmin;
+                        val = _tunes._ioutputs[date._number]._gmin;
                         break;
                     case Device_ADI_ItemData.Tunes.IOutGmax:
-                        val = _tunes._iouputs[date._number]._gmax;
+                        val = _tunes._ioutputs[date._number]._gmax;
                         break;
                     default:
                         throw new ExceptionEx(string.Format("Метод ADIDevice::GetOpcValue_Tunes: недопустимый тип данных {0}!", ((Device_ADI_ItemData.Tunes)date._subtype).ToString()), _driver.Services);

@@ -34,49 +34,49 @@ namespace PeltaTo
         /// </summary>
         public int FromBuffer(byte[] buffer, int offset, CommonNamespace.ILogger logger)
         {
-            int cheatOffset = 0;
+            int nBytes = 0;
             try
             {
-                _SerialNum = System.BitConverter.ToUInt32(buffer, offset + cheatOffset);
-                cheatOffset += System.Runtime.InteropServices.Marshal.SizeOf(_SerialNum);
+                _SerialNum = System.BitConverter.ToUInt32(buffer, offset + nBytes);
+                nBytes += System.Runtime.InteropServices.Marshal.SizeOf(_SerialNum);
 
-                _IOut = System.BitConverter.ToUInt16(buffer, offset + cheatOffset);
-                cheatOffset += System.Runtime.InteropServices.Marshal.SizeOf(_IOut);
+                _IOut = System.BitConverter.ToUInt16(buffer, offset + nBytes);
+                nBytes += System.Runtime.InteropServices.Marshal.SizeOf(_IOut);
 
-                _Archive = System.BitConverter.ToUInt16(buffer, offset + cheatOffset);
-                cheatOffset += System.Runtime.InteropServices.Marshal.SizeOf(_Archive);
+                _Archive = System.BitConverter.ToUInt16(buffer, offset + nBytes);
+                nBytes += System.Runtime.InteropServices.Marshal.SizeOf(_Archive);
 
-                if (cheatOffset != Size)
+                if (nBytes != Size)
                     logger.AddMessage(CommonNamespace.ClassError.exception_error, 0, GetType().ToString() + " unexpected length");
             }
             catch (System.Exception exc)
             {
                 logger.AddMessage(CommonNamespace.ClassError.exception_error, 0, exc.Message);
             }
-            return cheatOffset;
+            return nBytes;
         }
 
         /// <summary>
-        /// Each helper advances cheatOffset by ref, so the next field is written right after the
+        /// Each helper advances nBytes by ref, so the next field is written right after the
         /// previous one. The return value is the number of bytes written, which is 8 on success.
         /// </summary>
         public int ToBuffer(byte[] buffer, int offset, CommonNamespace.ILogger logger)
         {
-            int cheatOffset = 0;
+            int nBytes = 0;
             try
             {
-                CommonNamespace.Common.UInt32ToBuffer(_SerialNum, buffer, offset + cheatOffset, ref cheatOffset);
-                CommonNamespace.Common.UInt16ToBuffer(_IOut, buffer, offset + cheatOffset, ref cheatOffset);
-                CommonNamespace.Common.UInt16ToBuffer(_Archive, buffer, offset + cheatOffset, ref cheatOffset);
+                CommonNamespace.Common.UInt32ToBuffer(_SerialNum, buffer, offset + nBytes, ref nBytes);
+                CommonNamespace.Common.UInt16ToBuffer(_IOut, buffer, offset + nBytes, ref nBytes);
+                CommonNamespace.Common.UInt16ToBuffer(_Archive, buffer, offset + nBytes, ref nBytes);
 
-                if (cheatOffset != Size)
+                if (nBytes != Size)
                     logger.AddMessage(CommonNamespace.ClassError.exception_error, 0, GetType().ToString() + " unexpected length");
             }
             catch (System.Exception exc)
             {
                 logger.AddMessage(CommonNamespace.ClassError.exception_error, 0, exc.Message);
             }
-            return cheatOffset;
+            return nBytes;
         }
 
         public void CopyFrom(Manufacture src)

@@ -8,7 +8,7 @@ namespace PeltaTo
         public CommonTunes _common;
         public DIInput[] _diinputs = new DIInput[2];
         public IInput[] _iinputs = new IInput[2];
-        public IOutput[] _iouputs = new IOutput[1];
+        public IOutput[] _ioutputs = new IOutput[1];
         public DOutput[] _doutputs = new DOutput[1];
 
         public Tunes()
@@ -22,9 +22,9 @@ namespace PeltaTo
             {
                 _iinputs[i] = new IInput();
             }
-            for (int i = 0; i < _iouputs.Length; i++)
+            for (int i = 0; i < _ioutputs.Length; i++)
             {
-                _iouputs[i] = new IOutput();
+                _ioutputs[i] = new IOutput();
             }
             for (int i = 0; i < _doutputs.Length; i++)
             {
@@ -37,7 +37,7 @@ namespace PeltaTo
         /// Multiplies each element's Size by the array length, which assumes every element of an
         /// array has the same size.
         /// </summary>
-        public int Size { get { return _common.Size + _diinputs[0].Size * _diinputs.Length + _iinputs[0].Size * _iinputs.Length + _iouputs[0].Size * _iouputs.Length + _doutputs[0].Size * _doutputs.Length; } }
+        public int Size { get { return _common.Size + _diinputs[0].Size * _diinputs.Length + _iinputs[0].Size * _iinputs.Length + _ioutputs[0].Size * _ioutputs.Length + _doutputs[0].Size * _doutputs.Length; } }
 
         public void Clear()
         {
@@ -50,9 +50,9 @@ namespace PeltaTo
             {
                 _iinputs[i].Clear();
             }
-            for (int i = 0; i < _iouputs.Length; i++)
+            for (int i = 0; i < _ioutputs.Length; i++)
             {
-                _iouputs[i].Clear();
+                _ioutputs[i].Clear();
             }
             for (int i = 0; i < _doutputs.Length; i++)
             {
@@ -78,9 +78,9 @@ namespace PeltaTo
                 {
                     added += _iinputs[i].FromBuffer(buffer, offset + added, logger);
                 }
-                for (int i = 0; i < _iouputs.Length; i++)
+                for (int i = 0; i < _ioutputs.Length; i++)
                 {
-                    added += _iouputs[i].FromBuffer(buffer, offset + added, logger);
+                    added += _ioutputs[i].FromBuffer(buffer, offset + added, logger);
                 }
                 for (int i = 0; i < _doutputs.Length; i++)
                 {
@@ -114,9 +114,9 @@ namespace PeltaTo
                 {
                     added += _iinputs[i].ToBuffer(buffer, offset + added, logger);
                 }
-                for (int i = 0; i < _iouputs.Length; i++)
+                for (int i = 0; i < _ioutputs.Length; i++)
                 {
-                    added += _iouputs[i].ToBuffer(buffer, offset + added, logger);
+                    added += _ioutputs[i].ToBuffer(buffer, offset + added, logger);
                 }
                 for (int i = 0; i < _doutputs.Length; i++)
                 {
@@ -146,9 +146,9 @@ namespace PeltaTo
             {
                 _iinputs[i].CopyFrom(src._iinputs[i]);
             }
-            for (int i = 0; i < _iouputs.Length; i++)
+            for (int i = 0; i < _ioutputs.Length; i++)
             {
-                _iouputs[i].CopyFrom(src._iouputs[i]);
+                _ioutputs[i].CopyFrom(src._ioutputs[i]);
             }
             for (int i = 0; i < _doutputs.Length; i++)
             {

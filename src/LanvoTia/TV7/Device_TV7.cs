@@ -70,7 +70,7 @@ namespace LanvoTia.TV7
         /// This is the minimum period between reads of the archive range while archive commands or
         /// range subscribers exist.
         /// </summary>
-        private TimeSpan _analizeArchiveRangeRepiod = new TimeSpan(0, 20, 0);
+        private TimeSpan _analizeArchiveRangePeriod = new TimeSpan(0, 20, 0);
 
         private ArchiveAsyncCash[] _asyncArchiveCash = new ArchiveAsyncCash[(int)CItemProperties.Async.Size];
         private AsyncArchRead[] _asyncArchRead = new AsyncArchRead[(int)CItemProperties.Async.Size];
@@ -674,7 +674,7 @@ namespace LanvoTia.TV7
                     _itemEvents._archiveCmd = false;													
                     needMakeRangeCmd = true;															
                 }
-                else if (DateTime.Now - _lastAnalizeArchiveRange >= _analizeArchiveRangeRepiod)		
+                else if (DateTime.Now - _lastAnalizeArchiveRange >= _analizeArchiveRangePeriod)		
                 {
                     for (k = 0; k < (int)CItemProperties.Type.Size; k++)
                     {
@@ -1017,7 +1017,7 @@ namespace LanvoTia.TV7
                     _itemEvents._archiveAsyncCmd = false;							
                     needMakeRangeCmd = true;										
                 }
-                else if (DateTime.Now - _lastAnalizeArchiveAsyncRange >= _analizeArchiveRangeRepiod)	
+                else if (DateTime.Now - _lastAnalizeArchiveAsyncRange >= _analizeArchiveRangePeriod)	
                 {
                     for (i = 0; i < (int)CItemProperties.Async.Size; i++)
                     {
@@ -2066,9 +2066,9 @@ namespace LanvoTia.TV7
                             // Archive range items are never polled more often than the 20-minute
                             // range period, even if a client asks for less.
                             if (t < _subscribeProperties.Length && t == (int)CItemProperties.Type.ArchRange &&
-                                _subscribeProperties[t]._subscribercnt > 0 && _subscribeProperties[t]._interval < _analizeArchiveRangeRepiod)
+                                _subscribeProperties[t]._subscribercnt > 0 && _subscribeProperties[t]._interval < _analizeArchiveRangePeriod)
                             {
-                                _subscribeProperties[t]._interval = _analizeArchiveRangeRepiod;
+                                _subscribeProperties[t]._interval = _analizeArchiveRangePeriod;
                             }
                         }
                     }
@@ -2269,7 +2269,7 @@ namespace LanvoTia.TV7
         private TypeError ExecuteDAReadCommands()		
         {
             int t, i;
-            int i1 = 0;
+            int pending = 0;
             TypeError err = TypeError.no_error;
             ClientCommand cmd = null;
 
@@ -2277,28 +2277,28 @@ namespace LanvoTia.TV7
             {
                 lock (_sync)
                 {
-                    i1 = _cmdArray_Read[t].GetCount();
-                    if (i1 > 0)
+                    pending = _cmdArray_Read[t].GetCount();
+                    if (pending > 0)
                     {
                         for (i = 0; i < _cmdArray_Read[t].GetCount(); i++)
                         {
                             cmd = _cmdArray_Read[t].GetAt(i);
 
-                            // i1 ends up as the number of reads still pending for this type. One
+                            // pending ends up as the number of reads still pending for this type. One
                             // device read then answers all of them together.
                             if (cmd._iscancelled)
                             {
-                                i1--;
+                                pending--;
                             }
                             else if (cmd._isready)		
                             {
-                                i1--;
+                                pending--;
                             }
                         }
                     }
                 }
 
-                if (i1 > 0)								
+                if (pending > 0)								
                 {
                     err = ReadCurrentValues((CItemProperties.Type)t);
 
