@@ -41,7 +41,7 @@ namespace LanvoTia
                 child = _addChild(options, callback);
 
             if (child == null)
-                throw new ExceptionEx(string.Format("Не соответствие категорий (Group::AddChild)"), _driver.Services);
+                throw new ExceptionEx("Не соответствие категорий (Group::AddChild)", _driver.Services);
 
             _driverElements.Add(child);
 

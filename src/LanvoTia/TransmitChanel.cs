@@ -95,7 +95,7 @@ namespace LanvoTia
                         if (_connectionProperties == null)
                             item = _connectionProperties = new DriverItem(options, callback, _driver, GetItemProperties);
                         else
-                            throw new ExceptionEx(string.Format(@"Допускается не более одной переменной ""Канал связи""!"), _driver.Services);
+                            throw new ExceptionEx(@"Допускается не более одной переменной ""Канал связи""!", _driver.Services);
                     }
                     break;
 
@@ -113,7 +113,7 @@ namespace LanvoTia
             }
 
             if (item == null)
-                throw new ExceptionEx(string.Format(@"Не соответствие категорий (TransmitChanel::AddChildItem)"), _driver.Services);
+                throw new ExceptionEx(@"Не соответствие категорий (TransmitChanel::AddChildItem)", _driver.Services);
 
             // Only plain DriverItem children count toward the driver totals; device groups are not
             // counted. RemoveChildItem must mirror this exactly, or the totals drift.
@@ -300,19 +300,19 @@ namespace LanvoTia
                     }
                     break;
 
-                default: writing.OnWrite(int.Parse("80004005", System.Globalization.NumberStyles.HexNumber)); break;
+                default: writing.OnWrite((int)SharedHelpers.ResultCodes.E_FAIL); break;
             }
         }
 
         public InSAT.MasterOpc.Common.IHistoricAdvising Advise(ItemProperties iAttr, System.DateTime startTime, InSAT.MasterOpc.Common.IHistoricAdviseAnswer answer)
         {
-            answer.OnRead(int.Parse("80004005", System.Globalization.NumberStyles.HexNumber));//E_FAIL
+            answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
             return null;
         }
 
         public void HistoryRead(ItemProperties iAttr, System.DateTime startTime, System.DateTime endTime, InSAT.MasterOpc.Common.IHistorianReadAnswer answer)
         {
-            answer.OnRead(int.Parse("80004005", System.Globalization.NumberStyles.HexNumber));//E_FAIL
+            answer.OnRead((int)SharedHelpers.ResultCodes.E_FAIL);
         }
         #endregion
 

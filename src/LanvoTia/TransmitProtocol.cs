@@ -337,8 +337,8 @@ namespace LanvoTia
                 switch (_buf._wBuffer[1])
                 {
                     //////////
-                    case 0x03:
-                    case 0x04:
+                    case ModbusProtocol.FUNCTION_03:
+                    case ModbusProtocol.FUNCTION_04:
                         // Bit 0x80 in the reply's function byte marks an exception reply, which is
                         // accepted at any length.
                         if ((_buf._rBuffer[1] & 0x80) > 0)
@@ -354,7 +354,7 @@ namespace LanvoTia
                         break;
 
                     //////////
-                    case 0x10:
+                    case ModbusProtocol.FUNCTION_10:
                         if ((_buf._rBuffer[1] & 0x80) > 0)
                             fl = true;
                         else if (_buf._rLength == 8)
@@ -362,7 +362,7 @@ namespace LanvoTia
                         break;
 
                     //////////
-                    case 0x48:
+                    case ModbusProtocol.FUNCTION_48:
                         // Request bytes 12 and 13 must come back in reply bytes 4 and 5, otherwise
                         // this is not the answer to this request.
                         if (_buf._wBuffer[12] != _buf._rBuffer[4] || _buf._wBuffer[13] != _buf._rBuffer[5])

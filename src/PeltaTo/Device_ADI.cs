@@ -1886,7 +1886,7 @@ namespace PeltaTo
             ushort recLength = (ushort)(fd._reclength + (fd._reclength % 2));
             TypeError result = TypeError.no_error;
 
-            _driver.Services.Logger.AddMessage(string.Format("Чтение архива (Файл {0}, запись {1})", (object)fd._fileno, (object)recNumber));
+            _driver.Services.Logger.AddMessage(string.Format("Чтение архива (Файл {0}, запись {1})", fd._fileno, recNumber));
 
             result = ModbusProtocol.ReadModbus_14(
                 _transmitChanel._worker._transmitProtocol,
