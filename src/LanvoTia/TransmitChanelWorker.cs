@@ -359,10 +359,10 @@ namespace LanvoTia
 				
 						// Pause sleeps in 100 ms steps so _stop is seen quickly; for example 250
 						// gives 2 steps of 100 ms and anything under 100 still waits one step.
-						int	cnt3 = _cmd._pause/100;
-						if(cnt3 == 0) 
-							cnt3 = 1;
-						for(j = 0; j < cnt3; j++)
+						int	steps = _cmd._pause/100;
+						if(steps == 0) 
+							steps = 1;
+						for(j = 0; j < steps; j++)
 						{
 							if (_stop)
 							{

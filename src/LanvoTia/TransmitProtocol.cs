@@ -307,7 +307,7 @@ namespace LanvoTia
         TypeError AnalizeBuffer_ModbusRTU(bool nonstandart, byte[] buffer,
             ref int nBytesRead, ref string strLastError)
         {
-            bool fl = false;
+            bool complete = false;
             ushort crc = 0;
             ushort crcRead = 0;
             ushort len = 0;
@@ -342,23 +342,23 @@ namespace LanvoTia
                         // Bit 0x80 in the reply's function byte marks an exception reply, which is
                         // accepted at any length.
                         if ((_buf._rBuffer[1] & 0x80) > 0)
-                            fl = true;
+                            complete = true;
                         else
                         {
                             // The register count in request bytes 4 and 5 fixes the length; for
                             // example, 10 registers need 10*2 + 5 = 25 bytes.
                             len = (ushort)((_buf._wBuffer[4] << 8) + _buf._wBuffer[5]);
                             if (_buf._rLength == len * 2 + 5)
-                                fl = true;
+                                complete = true;
                         }
                         break;
 
                     //////////
                     case ModbusProtocol.FUNCTION_10:
                         if ((_buf._rBuffer[1] & 0x80) > 0)
-                            fl = true;
+                            complete = true;
                         else if (_buf._rLength == 8)
-                            fl = true;
+                            complete = true;
                         break;
 
                     //////////
@@ -368,7 +368,7 @@ namespace LanvoTia
                         if (_buf._wBuffer[12] != _buf._rBuffer[4] || _buf._wBuffer[13] != _buf._rBuffer[5])
                             break;
                         if ((_buf._rBuffer[1] & 0x80) > 0)
-                            fl = true;
+                            complete = true;
                         else
                         {
                             len = (ushort)((_buf._wBuffer[4] << 8) + _buf._wBuffer[5]);
@@ -376,24 +376,24 @@ namespace LanvoTia
                             if (len == 0)
                             {
                                 if (_buf._rLength == 8)
-                                    fl = true;
+                                    complete = true;
                             }
                             else
                             {
                                 // For example, with len 4 the frame must be 4*2 + 8 = 16 bytes;
                                 // len 0 expects exactly 8.
                                 if (_buf._rLength == (len * 2) + 8)
-                                    fl = true;
+                                    complete = true;
                             }
                         }
                         break;
                     //////////
                     default:
-                        fl = true;
+                        complete = true;
                         break;
                 }
 
-                if (fl)
+                if (complete)
                 {
                     ret = TypeError.no_error;
                     Array.Copy(_buf._rBuffer, 0, buffer, 0, _buf._rLength);
