@@ -387,10 +387,15 @@ namespace Device_PC_Internal
 
         }
 
+        /// <summary>
+        /// The names of the access-level bits 0, 1 and 2, as the Access_Level item reads them and
+        /// a write to it gives them.
+        /// </summary>
+        public static readonly string[] AccessLevelNames = { "пароль", "ключ", "кнопка" };
+
         private unsafe OpcValue GetOpcValue_Access(CItemProperties iAttr)
         {
             string access = "";
-            string[] strAccessLevels = { "пароль", "ключ", "кнопка" };
 
             switch (iAttr._subtype)
             {
@@ -399,7 +404,7 @@ namespace Device_PC_Internal
                         // Every set bit among the three low bits adds its name in bit order. For
                         // example, bits 0 and 2 give "пароль, кнопка", and no bits set gives
                         // "нет".
-                        for (int i = 0; i < strAccessLevels.Length; i++)
+                        for (int i = 0; i < AccessLevelNames.Length; i++)
                         {
                             if ((*(ushort*)((byte*)m_pAll + 400) & (1 << i)) != 0)
                             {
@@ -407,7 +412,7 @@ namespace Device_PC_Internal
                                 {
                                     access = access + ", ";
                                 }
-                                access = access + strAccessLevels[i];
+                                access = access + AccessLevelNames[i];
                             }
                         }
                         if (access == "")

@@ -634,12 +634,11 @@ namespace LanvoTia.PC
         /// <summary>The access level as it reads ("пароль, кнопка" or "нет") to its bits.</summary>
         private static ushort GetAccessBits(string level)
         {
-            string[] names = { "пароль", "ключ", "кнопка" };
             ushort bits = 0;
 
             foreach (string name in level.Split(','))
             {
-                int i = Array.IndexOf(names, name.Trim());
+                int i = Array.IndexOf(PCClass.AccessLevelNames, name.Trim());
                 if (i >= 0)
                     bits |= (ushort)(1 << i);
                 else if (name.Trim() != "нет")
