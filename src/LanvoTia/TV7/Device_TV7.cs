@@ -2284,8 +2284,8 @@ namespace LanvoTia.TV7
                         {
                             cmd = _cmdArray_Read[t].GetAt(i);
 
-                            // pending ends up as the number of reads still pending for this type. One
-                            // device read then answers all of them together.
+                            // pending ends up as the number of reads not yet answered for this
+                            // type. One device read then answers all of them together.
                             if (cmd._iscancelled)
                             {
                                 pending--;
